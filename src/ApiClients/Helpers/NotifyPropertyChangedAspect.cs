@@ -1,0 +1,78 @@
+using Get.Front.SoldaFen.Services.IikoServices.Models;
+using PostSharp.Aspects;
+using PostSharp.Serialization;
+using System.Linq;
+using Get.Front.SoldaFen.Services.IikoServices.Enums;
+using Get.Front.SoldaFen.ApiClients.CrptApiClient.DTOs;
+using Get.Front.SoldaFen.ApiClients.LanroVelApiClient.DTOs;
+using Get.Front.SoldaFen.ApiClients.TsPiotApiClient.Models;
+using Get.Front.SoldaFen.ApiClients.TsPiotApiClient.Models.Enums;
+using JetBrains.Annotations;
+
+namespace Get.Front.SoldaFen.ApiClients.Helpers
+{
+    [PublicAPI]
+    [PSerializable]
+    public class NotifyPropertyChangedAspect: LocationInterceptionAspect
+    {
+        /// <summary>
+        /// Intercepts assignments to a keg data location. The value is stored only when the aspect
+        /// is disabled or the keg code actually changes. An assignment that keeps the same code is
+        /// dropped without being stored.
+        /// </summary>
+        public override void OnSetValue(LocationInterceptionArgs args)
+        {
+            if (AspectControl.DisableNotifyPropertyChangedAspect)
+            {
+                args.ProceedSetValue();
+                return;
+            }
+
+            // A value that is not Taps, including null, counts as an empty code. So replacing one
+            // non-Taps value with another is never stored.
+            var oldCis = args.GetCurrentValue() is Taps currentTaps ? currentTaps.Keg.Cis : string.Empty;
+            var newCis = args.Value is Taps newTaps ? newTaps.Keg.Cis : string.Empty;
+            if (!Equals(oldCis, newCis))
+            {
+                // Uses the legal person whose LanroVel token equals the first marking token. If
+                // there is none, the new value is stored without any validation.
+                var legalPerson = LanroVelHandler.LegalPersonsList.FirstOrDefault(x => x.LanroVelToken == SoldaFenPlugin.LanroVelMarkingToken.FirstOrDefault());
+                if (legalPerson != null)
+                {
+                    if (args.Instance is KegExternalDataObject obj)
+                    {
+                        // The keg-specific permissive flag is passed here, not the general one.
+                        var (validateResponseIsNotNull, validateResponse) = CrptHelper.ValidateCis(legalPerson, newCis, legalPerson.IsPermissiveModeForKegActive, null, obj.OrderItemId);
+
+                        if (!validateResponseIsNotNull)
+                        {
+                            // No validation response leaves the request ids unchanged and marks
+                            // the code as not available.
+                            obj.MarkStatus = MarkStatus.NotAvailable;
+                        }
+                        else
+                        {
+                            if (validateResponse.ResponseType == ValidateResponse.ResponseMode.Crpt)
+                            {
+                                var verifiedMark = validateResponse.GetResponse<VerifiedMark>();
+                                obj.ReqId = verifiedMark.ReqId;
+                                obj.ReqTimeStamp = verifiedMark.ReqTimestamp;
+                            }
+                            else
+                            {
+                                var tsPiotValidateResponse = validateResponse.GetResponse<TsPiotValidateResponse>();
+                                obj.ReqId = tsPiotValidateResponse.ReqId;
+                                obj.ReqTimeStamp = tsPiotValidateResponse.ReqTimestamp;
+                                obj.Inst = tsPiotValidateResponse.Inst;
+                                obj.Version = tsPiotValidateResponse.Version;
+                                // Both valid and valid_offline set this flag to true.
+                                obj.IsCheckedOffline = tsPiotValidateResponse.Status is ValidateStatus.valid or ValidateStatus.valid_offline;
+                            }
+                        }
+                    }
+                }
+                args.ProceedSetValue();
+            }
+        }
+    }
+}

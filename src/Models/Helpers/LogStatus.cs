@@ -1,0 +1,12 @@
+namespace Get.Front.SoldaFen.Models.Helpers
+{
+    /// <summary>
+    /// Values are implicit (0 to 2), so reordering members changes their numeric values.
+    /// </summary>
+    public enum LogStatus
+    {
+        MeasureTime,
+        Info,
+        LanroVelApi
+    }
+}
