@@ -24,10 +24,8 @@ using Get.Front.SoldaFen.ApiClients.TsPiotApiClient;
 using Get.Front.SoldaFen.ApiClients.TsPiotApiClient.DTOs;
 using Get.Front.SoldaFen.ApiClients.TsPiotApiClient.Models;
 using Get.Front.SoldaFen.DAL;
-using Get.Front.SoldaFen.DAL.Entities;
 using Get.Front.SoldaFen.Draft;
 using Get.Front.SoldaFen.Draft.Helpers;
-using Get.Front.SoldaFen.Extenstions;
 using Get.Front.SoldaFen.HardAlco;
 using Get.Front.SoldaFen.HardAlco.Helpers;
 using Get.Front.SoldaFen.Interfaces;
@@ -44,16 +42,12 @@ using Get.Front.SoldaFen.Services.IikoServices.Models;
 using Get.Front.SoldaFen.Services.IntegrationServices.Plugins.Models;
 using Get.Front.SoldaFen.Services.StorageServices.Implementations;
 using Get.Front.SoldaFen.Services.StorageServices.Interfaces;
-using Get.Front.SoldaFen.Services.StorageServices.Models;
 using Newtonsoft.Json;
 using PostSharp.Patterns.Caching;
 using PostSharp.Patterns.Caching.Backends;
 using ChequeTaskHelper = Get.Front.SoldaFen.Services.IikoServices.Helper.ChequeTaskHelper;
 using Get.Front.SoldaFen.ApiClients.CrptApiClient;
-using Get.Front.SoldaFen.ApiClients.CrptApiClient.Models;
 using Get.Front.SoldaFen.ApiClients.CrptApiClient.DTOs;
-using Get.Front.SoldaFen.Services.StorageServices.Interfaces.Parameters;
-using Get.Front.SoldaFen.Services.StorageServices.Implementations.Parameters;
 
 namespace Get.Front.SoldaFen
 {

@@ -42,7 +42,7 @@ namespace Get.Front.SoldaFen.Draft
                     const int hectoliter = 1000;
                     try
                     {
-                        if (order.Status == OrderStatus.NEW)
+                        if (order.Status == OrderStatus.New)
                         {
                             // Splitting happens only while the order is NEW, and before draft
                             // items are looked up, so the lookup sees the split lines.
@@ -77,7 +77,7 @@ namespace Get.Front.SoldaFen.Draft
                                 // below.
                                 if (Properties.Settings.Default.IsHardModeBeer || legalPerson.IsPermissiveModeForKegActive)
                                 {
-                                    if (order.Status == OrderStatus.NEW)
+                                    if (order.Status == OrderStatus.New)
                                     {
                                         if (extProduct == null)
                                         {
@@ -259,7 +259,7 @@ namespace Get.Front.SoldaFen.Draft
                             order = obj.Item2.GetOrderById(order.Id);
                             var jsonData = JsonConvert.SerializeObject(extData);
 
-                            if (order.Status != OrderStatus.CLOSED && order.Status != OrderStatus.DELETED)
+                            if (order.Status != OrderStatus.Closed && order.Status != OrderStatus.Deleted)
                             {
                                 IikoService.TryAddOrderExternalData("LanroVel_Draft", jsonData, false, order, obj.Item2);
                             }

@@ -12,6 +12,7 @@ using Resto.Front.Api.Data.Common;
 using Get.Front.SoldaFen.Interfaces;
 using Get.Front.SoldaFen.Marking.Helpers;
 using Get.Front.SoldaFen.Services.IikoServices;
+using Get.Front.SoldaFen.Services.IikoServices.Enums;
 using Get.Front.SoldaFen.Services.IikoServices.Models;
 
 namespace Get.Front.SoldaFen.Marking
@@ -120,7 +121,7 @@ namespace Get.Front.SoldaFen.Marking
 
                             // Beer bottles are handled only for a new order whose change affects
                             // exactly one unprocessed product.
-                            if ((data.MarkStatus == AmpqMarkStatus.NonPrinted ||
+                            if ((data.MarkStatus == MarkStatus.Unverified ||
                                  (Properties.Settings.Default.IsHardModeBeer && data.IsNullMarkingCode()))
                                 && order.Status == OrderStatus.New && unprocessedProducts.Count == 1)
                             {

@@ -115,5 +115,23 @@ namespace Get.Front.SoldaFen.Properties
                 return ((string)(this["LanroVelHardAlcoToken"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://cdn.crpt.ru/api/v4/true-api/")]
+        public string CrptBaseUrl {
+            get {
+                return ((string)(this["CrptBaseUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://cdn.config-host.example/iiko/configs/")]
+        public string ConfigsBaseUrl {
+            get {
+                return ((string)(this["ConfigsBaseUrl"]));
+            }
+        }
     }
 }

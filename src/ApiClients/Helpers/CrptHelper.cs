@@ -22,8 +22,10 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
         /// A null legal person gives NotAvailable without calling either service. TOKEN mode checks
         /// online; every other mode goes through the TS PIoT module.
         /// </summary>
-        public static (bool isValid, ValidateResponse validateResponse) ValidateCis(LegalPerson legalPerson, string cis, bool isPermissiveModeActive, IOrder order, Guid orderProductId, IOperationService os)
+        public static (bool isValid, ValidateResponse validateResponse) ValidateCis(LegalPerson legalPerson, string cis, bool isPermissiveModeActive, IOrder order = null, Guid orderProductId = default, IOperationService os = null)
         {
+            os ??= PluginContext.Operations;
+
             if (legalPerson == null)
             {
                 var result =  new ValidateResponse()

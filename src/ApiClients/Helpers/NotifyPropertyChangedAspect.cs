@@ -4,6 +4,7 @@ using PostSharp.Serialization;
 using System.Linq;
 using Get.Front.SoldaFen.Services.IikoServices.Enums;
 using Get.Front.SoldaFen.ApiClients.CrptApiClient.DTOs;
+using Get.Front.SoldaFen.ApiClients.Helpers.Enums;
 using Get.Front.SoldaFen.ApiClients.LanroVelApiClient.DTOs;
 using Get.Front.SoldaFen.ApiClients.TsPiotApiClient.Models;
 using Get.Front.SoldaFen.ApiClients.TsPiotApiClient.Models.Enums;
@@ -52,7 +53,7 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
                         }
                         else
                         {
-                            if (validateResponse.ResponseType == ValidateResponse.ResponseMode.Crpt)
+                            if (validateResponse.ResponseType == PermissiveModeType.TOKEN)
                             {
                                 var verifiedMark = validateResponse.GetResponse<VerifiedMark>();
                                 obj.ReqId = verifiedMark.ReqId;
@@ -65,8 +66,8 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
                                 obj.ReqTimeStamp = tsPiotValidateResponse.ReqTimestamp;
                                 obj.Inst = tsPiotValidateResponse.Inst;
                                 obj.Version = tsPiotValidateResponse.Version;
-                                // Both valid and valid_offline set this flag to true.
-                                obj.IsCheckedOffline = tsPiotValidateResponse.Status is ValidateStatus.valid or ValidateStatus.valid_offline;
+                                // Both Ok and OfflineMarkOk set this flag to true.
+                                obj.IsCheckedOffline = tsPiotValidateResponse.Status is ValidateStatus.Ok or ValidateStatus.OfflineMarkOk;
                             }
                         }
                     }

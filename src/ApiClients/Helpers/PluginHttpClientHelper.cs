@@ -37,7 +37,7 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
                     SetDefaultRequestHeaders();
                     break;
                 case PluginMode.Crpt:
-                    BaseAddress = new Uri("https://cdn.crpt.ru/api/v4/true-api/");
+                    BaseAddress = new Uri(Settings.Default.CrptBaseUrl);
                     if (!string.IsNullOrEmpty(token))
                         DefaultRequestHeaders.Add("X-API-KEY", token);
                     // Short fixed timeout so a slow CDN host fails fast and the next host can be
@@ -53,7 +53,7 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
                     break;
                 case PluginMode.LanrovelCdn:
                     // baseUrl is appended to the config path. A null baseUrl leaves just the path.
-                    BaseAddress = new Uri("https://cdn.config-host.example/iiko/configs/" + baseUrl);
+                    BaseAddress = new Uri(Settings.Default.ConfigsBaseUrl + baseUrl);
                     break;
                 case PluginMode.CrptCdn:
                     // Without both baseUrl and token, BaseAddress stays unset, and a relative

@@ -1,4 +1,4 @@
-using JetBrains.Annotations;
+﻿using JetBrains.Annotations;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -55,15 +55,15 @@ namespace Get.Front.SoldaFen.Services.IikoServices
     /// Набор вспомогательных методов
     /// </summary>
     [UsedImplicitly]
-    public class IikoService
+    public static class IikoService
     {
         private static readonly object Locker = new object();
         private static readonly object MetricsLocker = new object();
         /// <summary>
-        /// The PIN is used to authenticate once, when the type is first touched. Every
-        /// SubmitChanges in this class reuses these credentials.
+        /// The credentials the plugin authenticated with at start-up. Every SubmitChanges in this
+        /// class reuses them.
         /// </summary>
-        private static readonly ICredentials Credentials = PluginContext.Operations.AuthenticateByPin(Settings.Default.IikoUserPIN);
+        private static ICredentials Credentials => LanroVelHandler.Credentials;
 
         /// <summary>
         /// These id lists live only in process memory and start empty after a restart.
@@ -144,7 +144,7 @@ namespace Get.Front.SoldaFen.Services.IikoServices
         /// <param name="order"></param>
         /// <returns></returns>
         /// <remarks>В Resto существует ограничение на длину данных внешнего источника. Данный метод читает такие данные целиком</remarks>
-        public static T TryGetExternalData<T>(IOrder order, string key, IOperationService os = null)
+        public static T TryGetExternalData<T>(this IOrder order, string key, IOperationService os = null)
         {
             os ??= PluginContext.Operations; // получаем operationService из контекста плагина, если вдруг он не был передан через аргементы метода
 

@@ -3,7 +3,6 @@ namespace Get.Front.SoldaFen.Services.IikoServices.ChequeTaskProcessors
     using System;
     using System.Linq;
     using SoldaFen.Services.IntegrationServices.Plugins;
-    using SoldaFen.Services.Logging.LoggingExtensions;
     using PostSharp.Patterns.Diagnostics;
     using Resto.Front.Api;
     using Resto.Front.Api.Data.Common;

@@ -3,11 +3,15 @@ namespace Get.Front.SoldaFen.Services.IikoServices.Enums
     public enum MarkStatus
     {
         /// <summary>
-        /// No explicit values are set; Unvalidated is 0 and is the default state.
+        /// The first four values are implicit; Unvalidated is 0 and is the default state. Orders store
+        /// the number, so later values are appended with explicit numbers.
         /// </summary>
         Unvalidated,
         Validated,
         NotAvailable,
-        Forbidden
+        Forbidden,
+        None = 4,
+        OnlineFNSValidated = 5,
+        Unverified = 6
     }
 }

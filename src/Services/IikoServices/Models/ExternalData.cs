@@ -255,8 +255,9 @@ namespace Get.Front.SoldaFen.Services.IikoServices.Models
             // regular session ones.
             ShiftNumber = SoldaFenPlugin.IsMainCashDesk ? SoldaFenPlugin.CurrentCafeSessionMainDeskNumber : SoldaFenPlugin.CurrentCafeSessionNumber;
             ShiftOpenDate = SoldaFenPlugin.IsMainCashDesk ? SoldaFenPlugin.CurrentCafeSessionMainDeskOpenDate : SoldaFenPlugin.CurrentCafeSessionOpenDate;
-            // WorkWithPackagesEnabled is not set here and stays false.
-            AutosaveGtinEnabled = false;
+            // The terminal's switches are kept as they are, so a new shift does not reset them.
+            AutosaveGtinEnabled = SoldaFenPlugin.AutosaveGtinEnabled;
+            WorkWithPackagesEnabled = SoldaFenPlugin.WorkWithPackagesEnabled;
         }
 
         [JsonProperty("terminal")]

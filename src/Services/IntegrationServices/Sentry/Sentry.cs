@@ -123,7 +123,7 @@ namespace Get.Front.SoldaFen.Services.IntegrationServices.Sentry
         }
 
         /// <summary> Добавление список кег/бутылок в кружку </summary>
-        internal void AddMarkingProductsListToScope(List<KegExternalDataObject> kegList, List<MarkingProductExternalDataObject> bottleList)
+        internal void AddMarkingProductsListToScope(List<KegExternalDataObject> kegList, List<MarkingProductExternalDataObject> bottleList = null)
         {
             // Only kegList is checked. A null kegList drops bottle data too, and a null bottleList
             // is recorded as null.

@@ -8,10 +8,10 @@ namespace Get.Front.SoldaFen.Services.IntegrationServices.Sentry.Helpers
 
     #endregion
 
-    public class EnumMemberHelper
+    public static class EnumMemberHelper
     {
         /// <summary> Хоть в SharpRaven.MVC 5 сэмпла есть как сериализовать enum, оно не работало </summary>
-        public static string GetEnumMemberValue(Enum enumValue)
+        public static string GetEnumMemberValue(this Enum enumValue)
         {
             // Flag combinations print as "A, B", match no member, and fall back to "a, b".
             var member = enumValue.GetType().GetMember(enumValue.ToString()).FirstOrDefault();
