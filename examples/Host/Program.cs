@@ -23,6 +23,8 @@
 //   payment                       go to the payment screen of the current order
 //   bill                          print the bill (pre-cheque) of the current order
 //   cheque                        print the fiscal cheque of the current order
+//   remote bill|cheque            the bill or the cheque of the current order started from another device (a waiter
+//                                 terminal, another plug-in): the plug-in gets no view manager
 //   close                         close the current order
 //   refund [N]                    print a refund cheque for a closed order
 //   storno [N]                    storno of a closed order: a storno order, its refund cheque, closed
@@ -30,7 +32,10 @@
 //   split                         split the current order by cash registers
 //   session open|close            open or close the cafe session
 //   call <service> <operation> <request>  call an external operation that a plug-in registered, as another plug-in would;
-//                                 a tuple request is its parts separated by '|'; {order} and {line N} stand for ids of the current order
+//                                 a tuple request is its parts separated by '|'; {order} and {line N} stand for ids of the current order,
+//                                 {reqId} for the ReqId of the last OnlineCheck-like answer (a JSON object with ReqId)
+//   listen <service>              register the host's own operation <service>/"" (the empty operation name), as another plug-in
+//                                 would, to receive the plug-ins' messages: it prints each and answers success
 //   show [N]                      print an order with its external data
 //   wait <seconds>                wait (the plug-in's timer goes on meanwhile)
 using System;
@@ -175,6 +180,11 @@ internal static class Program
             case "payment": host.GoToPayment(); break;
             case "bill": host.Bill(); break;
             case "cheque": host.PrintCheque(); break;
+            case "remote":
+                if (rest == "bill") host.Bill(true);
+                else if (rest == "cheque") host.PrintCheque(true);
+                else throw new InvalidOperationException("remote bill|cheque");
+                break;
             case "close": host.CloseOrder(); break;
             case "refund": host.Refund(Number()); break;
             case "storno": host.Storno(Number()); break;
@@ -186,11 +196,20 @@ internal static class Program
                 else throw new InvalidOperationException("session open|close");
                 break;
             case "call": Call(host, rest); break;
+            case "listen":
+                host.RegisterExternalOperation<string, (bool success, string description)>(2, rest, "", x =>
+                {
+                    host.Print($"[message to {rest} from {x.callerName}] {x.request}");
+                    return (true, "");
+                });
+                break;
             case "show": host.ShowOrder(Number()); break;
             case "wait": Thread.Sleep(TimeSpan.FromSeconds((double)Decimal(rest))); break;
             default: throw new InvalidOperationException($"unknown action \"{action}\"");
         }
     }
+
+    private static string _lastReqId = "";
 
     /// <summary>Calls an external operation as another plug-in ("ExampleHost", id 2) would.</summary>
     private static void Call(FrontHost host, string rest)
@@ -201,6 +220,7 @@ internal static class Program
         var text = Unescape(parts.Length > 2 ? parts[2] : "");
         text = Regex.Replace(text, @"\{order\}", _ => host.CurrentOrderId.ToString());
         text = Regex.Replace(text, @"\{line (\d+)\}", m => host.CurrentOrderLineId(int.Parse(m.Groups[1].Value)).ToString());
+        text = Regex.Replace(text, @"\{reqId\}", _ => _lastReqId);
         var type = host.GetExternalOperationRequestType(service, operation)
                    ?? throw new InvalidOperationException($"no external operation {service}/{operation} is registered");
         object request;
@@ -217,6 +237,8 @@ internal static class Program
         }
 
         var result = host.CallExternalOperation(service, operation, request, "ExampleHost", 2, new Guid("2f000000-0000-0000-0000-000000000002"));
+        if (result is string answer && answer.StartsWith("{"))
+            _lastReqId = (string)Newtonsoft.Json.Linq.JObject.Parse(answer)["ReqId"] ?? "";
         host.Print($"[external {service}/{operation}] -> {(result == null ? "null" : JsonConvert.SerializeObject(result))}");
     }
 

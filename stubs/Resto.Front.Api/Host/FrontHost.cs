@@ -291,14 +291,18 @@ namespace FrontHostStandIn
             return true;
         }
 
-        /// <summary>Prints the bill (pre-cheque) of the current order; false when a plug-in cancelled it.</summary>
-        public bool Bill()
+        /// <summary>
+        /// Prints the bill (pre-cheque) of the current order; false when a plug-in cancelled it. Started from another
+        /// device (a waiter terminal, another plug-in), the plug-ins get no view manager.
+        /// </summary>
+        public bool Bill(bool fromAnotherDevice = false)
         {
+            var viewManager = fromAnotherDevice ? null : ViewManager;
             var order = CurrentOrder();
             if (order.Status != OrderStatus.New) throw new InvalidOperationException($"Order #{order.Number} is {order.Status}.");
             try
             {
-                _notifications.BeforeOrderBillSubject.RaiseCancellable((order, CurrentUser, _operations, ViewManager));
+                _notifications.BeforeOrderBillSubject.RaiseCancellable((order, CurrentUser, _operations, viewManager));
             }
             catch (Exception e)
             {
@@ -311,16 +315,17 @@ namespace FrontHostStandIn
             return true;
         }
 
-        /// <summary>Prints the fiscal cheque of the current order; false when it was cancelled.</summary>
-        public bool PrintCheque()
+        /// <summary>Prints the fiscal cheque of the current order; false when it was cancelled. As for the bill, from another device.</summary>
+        public bool PrintCheque(bool fromAnotherDevice = false)
         {
+            var viewManager = fromAnotherDevice ? null : ViewManager;
             var order = CurrentOrder();
             if (order.Status != OrderStatus.New && order.Status != OrderStatus.Bill)
                 throw new InvalidOperationException($"Order #{order.Number} is {order.Status}.");
             var payments = new List<IPaymentItem> { new PaymentItem { Type = "Наличные", Sum = order.ResultSum } };
             try
             {
-                _notifications.BeforeDoChequeSubject.RaiseCancellable((order, payments.AsReadOnly(), _operations, ViewManager));
+                _notifications.BeforeDoChequeSubject.RaiseCancellable((order, payments.AsReadOnly(), _operations, viewManager));
             }
             catch (Exception e)
             {
@@ -328,7 +333,7 @@ namespace FrontHostStandIn
                 return false;
             }
 
-            return DoCheque(order.Id, false);
+            return DoCheque(order.Id, false, fromAnotherDevice);
         }
 
         /// <summary>Closes the current order.</summary>
@@ -547,6 +552,11 @@ namespace FrontHostStandIn
             return CallExternalOperation(operation.PluginId, serviceName, operationName, request, operation.RequestType, operation.ResponseType,
                 callerName, callerId, callerGuid);
         }
+
+        /// <summary>Registers an operation of another plug-in (the given id), as that plug-in would.</summary>
+        public IDisposable RegisterExternalOperation<TRequest, TResponse>(int pluginId, string serviceName, string operationName,
+            Func<(TRequest request, string callerName, int callerId, Guid callerGuid), TResponse> handler) =>
+            RegisterExternalOperation(pluginId, serviceName, operationName, typeof(TRequest), typeof(TResponse), handler);
 
         internal IDisposable RegisterExternalOperation(int pluginId, string serviceName, string operationName, Type requestType, Type responseType, Delegate handler)
         {
@@ -805,8 +815,9 @@ namespace FrontHostStandIn
         /// (a result's Sales replace the lines; an exception stops the cheque), print, register result, the fiscal
         /// number added to the order, the processors' After actions, OrderChanged.
         /// </summary>
-        private bool DoCheque(Guid orderId, bool isRefund)
+        private bool DoCheque(Guid orderId, bool isRefund, bool fromAnotherDevice = false)
         {
+            var viewManager = fromAnotherDevice ? null : ViewManager;
             ChequeTask task;
             CashRegister register;
             lock (Sync)
@@ -835,7 +846,7 @@ namespace FrontHostStandIn
             {
                 try
                 {
-                    var result = processor.BeforeDoChequeAction(task, register, new CashRegisterChequeExtensions(), ViewManager);
+                    var result = processor.BeforeDoChequeAction(task, register, new CashRegisterChequeExtensions(), viewManager);
                     if (result?.Sales != null)
                     {
                         task.Sales = result.Sales;
@@ -885,7 +896,7 @@ namespace FrontHostStandIn
 
             foreach (var processor in ProcessorsCopy())
             {
-                RunAfter(processor, () => processor.AfterDoChequeAction(task, postResult, register, _operations, ViewManager));
+                RunAfter(processor, () => processor.AfterDoChequeAction(task, postResult, register, _operations, viewManager));
             }
 
             RaiseOrdersChanged(changed);

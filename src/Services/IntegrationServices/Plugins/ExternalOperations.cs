@@ -217,8 +217,9 @@ public class ExternalOperations
             }
 
             // The code is attached only if CheckMark has already stored a check result under this
-            // request id. Without a prior check the call returns false.
-            if (!SoldaFenPlugin.WaiterInstance.CodesCheckData.TryGetValue(arg.Item1.Item4, out var checkResult))
+            // request id and the check passed it. Without a prior check, or for a refused code, the
+            // call returns false.
+            if (!SoldaFenPlugin.WaiterInstance.CodesCheckData.TryGetValue(arg.Item1.Item4, out var checkResult) || !checkResult.IsValid)
             {
                 return false;
             }
@@ -253,7 +254,7 @@ public class ExternalOperations
                         Count = orderItem.Amount,
                         MarkStatus = MarkStatus.Validated,
                         OrderItemId = orderItem.Id,
-                        Token = legalPerson.CrptToken,
+                        Token = legalPerson.LanroVelToken,
                         ReqTimeStamp = data.ReqTimestamp,
                         ReqId = arg.Item1.Item4
                     };
@@ -269,7 +270,7 @@ public class ExternalOperations
                         Count = orderItem.Amount,
                         MarkStatus = MarkStatus.Validated,
                         OrderItemId = orderItem.Id,
-                        Token = legalPerson.CrptToken,
+                        Token = legalPerson.LanroVelToken,
                         ReqTimeStamp = data.ReqTimestamp,
                         ReqId = arg.Item1.Item4,
                         IsCheckedOffline = data.Status.Equals(ValidateStatus.OfflineMarkOk),
