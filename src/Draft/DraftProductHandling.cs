@@ -75,7 +75,7 @@ namespace Get.Front.SoldaFen.Draft
                                 // In hard or permissive mode the operator is asked, but only for
                                 // NEW orders. Other orders drop through to the silent derivation
                                 // below.
-                                if (Properties.Settings.Default.IsHardModeBeer || legalPerson.IsPermissiveModeForKegActive)
+                                if (Properties.Settings.Default.IsHardModeBeer || legalPerson?.IsPermissiveModeForKegActive == true)
                                 {
                                     if (order.Status == OrderStatus.New)
                                     {
@@ -143,7 +143,7 @@ namespace Get.Front.SoldaFen.Draft
 
                                             if (inputValue == null)
                                             {
-                                                obj.Item2.AddErrorMessage("Необходимо выбрать кран для " + beer.Product.Name + " в меню LanroVel Beer", "LanroVel", TimeSpan.FromSeconds(15));
+                                                obj.Item2.AddErrorMessage("Необходимо выбрать кран для " + beer.Product.Name + " в меню LanroVel: Напитки на розлив", "LanroVel", TimeSpan.FromSeconds(15));
                                             }
                                         }
                                         else if (extProduct.Count != (decimal)beer.Amount)
