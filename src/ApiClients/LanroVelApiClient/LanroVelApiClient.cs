@@ -576,13 +576,13 @@ namespace Get.Front.SoldaFen.ApiClients.LanroVelApiClient
         }
 
         /// <summary>
-        /// Anchored at both ends. The value after receiptCount= may not contain '&amp;', so a URL
-        /// with a second query parameter does not match.
+        /// Anchored at both ends, with receiptCount and then force as the query parameters, as
+        /// FinalizeHardAlcoOrder builds the URL.
         /// </summary>
         private static bool CheckFinalizeUrlByRegex(string input)
         {
             Regex regex = new Regex(
-            @"^orders/[0-9A-Fa-f]{8}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{12}/finalize\?receiptCount=[^&]+$",
+            @"^orders/[0-9A-Fa-f]{8}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{12}/finalize\?receiptCount=[^&]+&force=[^&]+$",
             RegexOptions.IgnoreCase);
             return regex.IsMatch(input);
         }
