@@ -597,6 +597,9 @@ class ChequeTaskHelper : IDisposable
             var ffdVersion = order.FiscalChequeNumbers.Count;
 
             var response = SoldaFenPlugin.LanroVelApiClientInstance.FiscalizeHardAlcoOrder(receiptItem, order.Id.ToString(), ffdVersion);
+            // Recorded only once the server has taken the receipt; RefundHardAlcoOrder and the
+            // close path then treat the order as fiscalized.
+            FiscalizeHardAlcoOrderIds.Add(orderId);
 
             if (response != null)
             {
@@ -610,12 +613,6 @@ class ChequeTaskHelper : IDisposable
         {
             // Errors are only logged and never reach the caller.
             PluginContext.Log.Error($"Ошибка при фискализации заказа c крепким алкоголем {ex}");
-        }
-        finally
-        {
-            // Runs on every path, including a missing order, no items and a failed call.
-            // RefundHardAlcoOrder then treats the order as fiscalized.
-            FiscalizeHardAlcoOrderIds.Add(orderId);
         }
     }
 
@@ -702,7 +699,7 @@ class ChequeTaskHelper : IDisposable
             if (order == null)
                 return;
 
-            // The refund goes ahead when the order has stamps or was passed to
+            // The refund goes ahead when the order has stamps or was fiscalized through
             // FiscalizeHardAlcoOrder before; otherwise it is skipped.
             if (!HardAlcoHelper.GetActualStampsInfo(order).Any() 
                 && !FiscalizeHardAlcoOrderIds.Contains(order.Id))
