@@ -48,6 +48,9 @@
 //   Admin (for tests)
 //     POST /admin/accounts/{token}/permissive?on=b&keg=b  switch an account's permissive mode (bottles, kegs)
 //     POST /admin/egais/{token}/unblocking?on=b           switch an EGAIS account's unblockingModeEnabled
+//     POST /admin/egais/fault?call=text&status=n&count=n  the next count EGAIS API requests whose path holds text
+//                                                         get status n with a {message} body; status 0: no answer
+//                                                         (the connection is dropped)
 //     POST /admin/reset                                   reread the data files, forget all posted
 //     GET  /admin/state                                   accounts, learned GTINs, EGAIS orders, code checks
 // https://localhost:<T> (self-signed certificate made at start, in memory)
@@ -126,6 +129,28 @@ if (logFile != null)
         lock (logLock) File.AppendAllText(logFile, line);
     });
 }
+
+// The EGAIS fault switch (POST /admin/egais/fault), before the endpoints.
+app.Use(async (ctx, next) =>
+{
+    int? status = null;
+    lock (store.Lock)
+    {
+        var fault = store.EgaisFault;
+        if (fault is { Count: > 0 } && ctx.Connection.LocalPort == port
+            && ctx.Request.Path.StartsWithSegments("/api/integration/egais/v2") && ctx.Request.Path.Value!.Contains(fault.Call))
+        {
+            fault.Count--;
+            status = fault.Status;
+        }
+    }
+    if (status == 0)
+        ctx.Abort();
+    else if (status != null)
+        await Results.Json(new { message = $"Сбой сервера ЕГАИС (HTTP {status})" }, statusCode: status).ExecuteAsync(ctx);
+    else
+        await next();
+});
 
 var wire = new JsonSerializerOptions { PropertyNamingPolicy = null, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 IResult J(object? body, int status = 200) => Results.Json(body, wire, statusCode: status);
@@ -617,6 +642,15 @@ app.MapPost("/admin/egais/{token:guid}/unblocking", (HttpRequest r, Guid token) 
         a.UnblockingModeEnabled = on;
         return J(new { token = a.Token, unblockingModeEnabled = a.UnblockingModeEnabled });
     }
+}).RequireHost(http);
+
+app.MapPost("/admin/egais/fault", (HttpRequest r) =>
+{
+    if (!int.TryParse(r.Query["status"], out var status) || !int.TryParse(r.Query["count"], out var count))
+        return J(new { message = "expected call=text&status=n&count=n" }, 400);
+    lock (store.Lock)
+        store.EgaisFault = new EgaisFault { Call = r.Query["call"].ToString(), Status = status, Count = count };
+    return J(new { status = "OK" });
 }).RequireHost(http);
 
 app.MapPost("/admin/reset", () =>
