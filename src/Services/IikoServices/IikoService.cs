@@ -1170,6 +1170,7 @@ namespace Get.Front.SoldaFen.Services.IikoServices
 
                     break;
                 }
+                case MarkStatus.OnlineFNSValidated: // Без разрешительного режима: в чек передается GTIN
                 case MarkStatus.NotAvailable:
                     {// Не в обороте
                         data =
