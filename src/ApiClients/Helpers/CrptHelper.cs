@@ -44,7 +44,7 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
                 var result = new ValidateResponse()
                 {
                     IsValid = isMarkValid,
-                    ReqId = verifiedMark.ReqId,
+                    ReqId = verifiedMark?.ReqId,
                     MarkStatus = markStatus,
                     Response = verifiedMark,
                     ResponseType = PermissiveModeType.TOKEN,
