@@ -167,6 +167,9 @@ namespace Get.Front.SoldaFen.Marking
                         {
                             newMarkingProduct = new MarkingProductExternalDataObject(
                                 arg.os.AddOrderProductItem(1, product, order, guest, size, LanroVelHandler.Credentials), dish.Token, legalPerson, arg.barcode, validationResult.MarkStatus);
+
+                            newMarkingProduct.ReqId = validationResult.ReqId;
+                            newMarkingProduct.ReqTimeStamp = validationResult.GetResponse<VerifiedMark>().ReqTimestamp;
                         }
                     }
                     else if (validationResult.MarkStatus == MarkStatus.NotAvailable)
