@@ -619,7 +619,7 @@ namespace Get.Front.SoldaFen.Marking.Helpers
         {
             sentry.SetOrderTags(obj.order);
             sentry.AddOrderBeerItemsToScope(beerItems);
-            sentry.AddMarkingProductsListToScope(null, bottleList.ToList());
+            sentry.AddMarkingProductsListToScope(new List<KegExternalDataObject>(), bottleList.ToList());
             var data = new Dictionary<string, string>
             {
                 { "Number", obj.order.Number.ToString() },
