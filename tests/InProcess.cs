@@ -12,6 +12,9 @@ namespace Get.Front.SoldaFen.Tests
     {
         private static FrontHost _host;
 
+        /// <summary>The stand-in host behind PluginContext (after <see cref="Start"/>).</summary>
+        public static FrontHost Host => _host;
+
         /// <summary>
         /// Must run before the plug-in's types are first touched (their static fields read the settings and the host),
         /// in a method of its own.
