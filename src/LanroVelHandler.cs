@@ -43,7 +43,7 @@ namespace Get.Front.SoldaFen
 
         /// <summary>
         /// Starts with one entry per marking token holding only the token. GetLegalPersonData later
-        /// replaces the whole list.
+        /// replaces the entries it refreshes.
         /// </summary>
         public static List<LegalPerson> LegalPersonsList = SoldaFenPlugin.LanroVelMarkingToken.Select(s => new LegalPerson { LanroVelToken = s }).ToList();
 
@@ -191,9 +191,9 @@ namespace Get.Front.SoldaFen
                 {
                     var legalPerson = GetCdnTokenFromLanroVel(lanrovelToken);
                     
-                    // An entry is replaced when fewer than six hours have passed since
+                    // An entry is replaced when six hours have passed since
                     // LastTimeUpdateCdnPlatform, or when the stored entry is missing or differs.
-                    if (DateTime.Now - LastTimeUpdateCdnPlatform < TimeSpan.FromHours(6) || CompareLegalPerson(legalPerson))
+                    if (DateTime.Now - LastTimeUpdateCdnPlatform > TimeSpan.FromHours(6) || CompareLegalPerson(legalPerson))
                     {
                         if (legalPerson.PermissiveMode.Equals(PermissiveModeType.TOKEN))
                         {
@@ -230,10 +230,8 @@ namespace Get.Front.SoldaFen
             if (!updatedList.Any())
                 return;
             
-            // Clear empties the old list object, so any code still holding that reference sees it
-            // empty. Entries not refreshed in this pass are dropped.
-            LegalPersonsList.Clear();
-            LegalPersonsList = updatedList;
+            // Entries not refreshed in this pass stay.
+            LegalPersonsList.AddRange(updatedList);
         }
 
         private static bool CompareLegalPerson(LegalPerson legalPerson)

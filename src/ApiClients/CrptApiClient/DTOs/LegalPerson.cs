@@ -42,16 +42,17 @@ namespace Get.Front.SoldaFen.ApiClients.CrptApiClient.DTOs
         public string LegalPersonName { get; set; }
 
         /// <summary>
-        /// Null counts as changed. Otherwise a change is reported only while this instance has a
-        /// permissive mode on. With both flags off, every difference is ignored. Ip, Port, name,
-        /// hosts and LanroVel token are never compared.
+        /// Null counts as changed. Otherwise a change is reported only while this instance or the
+        /// other one has a permissive mode on, so switching it off counts too. With both flags off
+        /// in both, every difference is ignored. Ip, Port, name, hosts and LanroVel token are never
+        /// compared.
         /// </summary>
         public bool HasChangedSince(LegalPerson other)
         {
             if (other == null)
                 return true;
 
-            return (IsPermissiveModeActive || IsPermissiveModeForKegActive) && (
+            return (IsPermissiveModeActive || IsPermissiveModeForKegActive || other.IsPermissiveModeActive || other.IsPermissiveModeForKegActive) && (
                 IsPermissiveModeActive != other.IsPermissiveModeActive ||
                 IsPermissiveModeForKegActive != other.IsPermissiveModeForKegActive ||
                 PermissiveMode != other.PermissiveMode ||
