@@ -57,6 +57,16 @@ namespace Get.Front.SoldaFen.Tests
         }
 
         [Fact]
+        public void ServiceAppInstallerThatCannotBeDownloadedLeavesThePluginRunning()
+        {
+            // The installer's address has no stand-in: the download fails in the background and the host goes on.
+            using var run = new HostRun(_servers);
+            Assert.True(run.WaitFor("ServiceAppInstallHelper | Ошибка при установке ServiceApp", System.TimeSpan.FromSeconds(60)), run.Output);
+
+            Assert.Contains("[host] order #1 created", run.Finish("order"));
+        }
+
+        [Fact]
         public void DatabaseMovesToItsNewPlaceAndTokenFileIsWritten()
         {
             using var first = new HostRun(_servers);
