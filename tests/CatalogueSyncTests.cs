@@ -34,10 +34,16 @@ namespace Get.Front.SoldaFen.Tests
         }
 
         [Fact]
-        public void StartFillsTheThreeProductLists()
+        public void StartRegistersProcessorsAndFillsTheThreeProductLists()
         {
             var output = HostRun.Run(_servers, "",
                 new Dictionary<string, string> { ["LanroVelToken"] = StandInServers.TokenA + "," + StandInServers.TokenB });
+
+            Assert.Contains("[notification LanroVel] LanroVel(акцизные марки): Плагин успешно запущен.", output);
+            Assert.Contains("[host] cheque task processor registered: ChequeTaskProcessorEgais", output);
+            Assert.Contains("[host] cheque task processor registered: ChequeTaskProcessor", output);
+            Assert.Contains("[host] button added to the order edit screen: LanroVel: Маркированные товары", output);
+            Assert.Contains("IsMainCashDesk[True]", output);
 
             // The plug-in logs the product data it holds after each run.
             var data = JObject.Parse(Regex.Match(output, @"\(LanroVelHandler\.UpdateDateFromServer:\d+\): (\{.*\})").Groups[1].Value);

@@ -124,6 +124,25 @@ namespace Get.Front.SoldaFen.Tests
         }
 
         [Fact]
+        public void CorrectionChequeIsFiscalizedAndARefundChequeCorrectionReturned()
+        {
+            var output = HostRun.Run(_servers, $@"
+                order
+                add {Vodka}
+                cheque
+                close
+                correction cheque 1
+                correction refund 1
+                correction refundcheque 1");
+
+            var order = ServerOrder(output, 1);
+            Assert.Equal(new[] { "PUT", "FINALIZE", "FISCALIZATION", "CLOSE", "FINALIZE", "FISCALIZATION", "RETURN" },
+                order["history"].Select(x => ((string)x).Split(' ')[0]));
+            Assert.Equal("2", (string)order["receipts"].Last()["receipt"]["number"]);
+            Assert.Contains($"<qrcode size=\"medium\" correction=\"medium\">{order["receipts"].Last()["url"]}</qrcode>", output);
+        }
+
+        [Fact]
         public void DeletedOrderWithdrawsItsLines()
         {
             var output = HostRun.Run(_servers, $@"

@@ -6,13 +6,9 @@ using Get.Front.SoldaFen.ApiClients.CrptApiClient.DTOs;
 using Get.Front.SoldaFen.ApiClients.Helpers;
 using Get.Front.SoldaFen.ApiClients.LanroVelApiClient.DTOs;
 using Get.Front.SoldaFen.Marking.Helpers;
-using Get.Front.SoldaFen.Services.IikoServices;
-using Get.Front.SoldaFen.Services.IikoServices.ChequeTaskProcessors;
 using Get.Front.SoldaFen.Services.IikoServices.Enums;
-using Get.Front.SoldaFen.Services.IikoServices.Models;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.Data.Orders;
 using Xunit;
 
@@ -61,10 +57,10 @@ namespace Get.Front.SoldaFen.Tests
         }
 
         /// <summary>The lines of the last printed cheque of a kind ("sale" or "refund").</summary>
-        private static List<string> ChequeLines(string output, string kind = "sale")
+        private static List<string> ChequeLines(string output, string kind = "cheque sale")
         {
             var lines = output.Split('\n').Select(x => x.TrimEnd('\r')).ToList();
-            var start = lines.FindLastIndex(x => x.StartsWith($"[cheque {kind} #"));
+            var start = lines.FindLastIndex(x => x.StartsWith($"[{kind} #"));
             Assert.True(start >= 0, $"no {kind} cheque printed:\n{output}");
             return lines.Skip(start + 1).TakeWhile(x => !x.StartsWith("    total")).ToList();
         }
@@ -256,7 +252,7 @@ namespace Get.Front.SoldaFen.Tests
             var offline = $"    2. {Zhiguli}: amount 1, price 150, sum 150{Marking(marks[1])}&Inst=standin-1&Ver=1.0.0\" status 1 unit 0";
             Assert.True((bool)marks[1]["IsCheckedOffline"]);
             Assert.Equal(new[] { online, offline }, ChequeLines(output));
-            Assert.Equal(new[] { online, offline }, ChequeLines(output, "refund"));
+            Assert.Equal(new[] { online, offline }, ChequeLines(output, "cheque refund"));
         }
 
         [Fact]
@@ -299,26 +295,19 @@ namespace Get.Front.SoldaFen.Tests
         [Fact]
         public void CorrectionChequeIsRewrittenLikeASaleAndARefundCorrectionIsLeft()
         {
-            var host = InProcess.Host;
-            LanroVelHandler.Credentials = PluginContext.Operations.AuthenticateByPin("1234");
-            host.CreateOrder();
-            host.AddProduct(Zhiguli, 1);
-            var order = PluginContext.Operations.GetOrderById(host.CurrentOrderId);
-            var item = (IOrderProductItem)order.Items.Single();
-            var legalPerson = SoldaFenPlugin.LanroVelApiClientInstance.GetLegalPerson(Guid.Parse(StandInServers.TokenA)).Result;
-            IikoService.AddOrUpdateOrderMarkInfo(order,
-                new MarkingProductExternalDataObject(item, Guid.Parse(StandInServers.TokenA), legalPerson, ZhiguliGtin, MarkStatus.NotAvailable), PluginContext.Operations);
+            var output = HostRun.Run(_servers, $@"
+                order
+                scan {Code("ZHVALID000001")}
+                add Картофель фри
+                cheque
+                close
+                correction refund 1
+                correction cheque 1");
 
-            Ffd11CorrectionTask Task(CorrectionDocumentType type) => new Ffd11CorrectionTask
-            {
-                DocumentType = type, OrderId = order.Id, OrderNumber = order.Number, ResultSum = 150m,
-                Sales = new List<ChequeSale> { new ChequeSale(Zhiguli, null, 150m, 1m, null, null, null, 0m, 0m, 150m, null, null) { ProductId = ZhiguliId } }
-            };
-
-            var processor = new ChequeTaskProcessor();
-            Assert.Null(processor.BeforeDoFfd11CorrectionOnPaymentOrderAction(Task(CorrectionDocumentType.Refund), null, null));
-            var sale = processor.BeforeDoFfd11CorrectionOnPaymentOrderAction(Task(CorrectionDocumentType.Cheque), null, null).Sales.Single();
-            Assert.Equal(GtinData, sale.Ffd12.MarkingCode);
+            var marked = $"    2. {Zhiguli}: amount 1, price 150, sum 150{Marking(Marks(output)[0])}\" status 1 unit 0";
+            Assert.Equal(new[] { "    1. Картофель фри: amount 1, price 150, sum 150", marked }, ChequeLines(output, "correction cheque"));
+            Assert.Equal(new[] { $"    1. {Zhiguli}: amount 1, price 150, sum 150", "    2. Картофель фри: amount 1, price 150, sum 150" },
+                ChequeLines(output, "correction refund"));
         }
 
         [Fact]

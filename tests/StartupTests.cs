@@ -21,19 +21,6 @@ namespace Get.Front.SoldaFen.Tests
         }
 
         [Fact]
-        public void StartRegistersProcessorsAndFetchesFromTheServers()
-        {
-            var output = HostRun.Run(_servers, "");
-
-            Assert.Contains(Started, output);
-            Assert.Contains("[host] cheque task processor registered: ChequeTaskProcessorEgais", output);
-            Assert.Contains("[host] cheque task processor registered: ChequeTaskProcessor", output);
-            Assert.Contains("[host] button added to the order edit screen: LanroVel: Маркированные товары", output);
-            Assert.Contains("IsMainCashDesk[True]", output);
-            Assert.Contains("Получено 3 маркированных продуктов с сервера", output);
-        }
-
-        [Fact]
         public void TokensThatAreNoGuidsTurnTheFeaturesOff()
         {
             var output = HostRun.Run(_servers, "",
@@ -59,11 +46,12 @@ namespace Get.Front.SoldaFen.Tests
         [Fact]
         public void ServiceAppInstallerThatCannotBeDownloadedLeavesThePluginRunning()
         {
-            // The installer's address has no stand-in: the download fails in the background and the host goes on.
+            // The installer's address has no stand-in: the download fails in the background and the plug-in goes on.
             using var run = new HostRun(_servers);
             Assert.True(run.WaitFor("ServiceAppInstallHelper | Ошибка при установке ServiceApp", System.TimeSpan.FromSeconds(60)), run.Output);
 
-            Assert.Contains("[host] order #1 created", run.Finish("order"));
+            // The plug-in still follows the host: it tracks the order opened after the failure.
+            Assert.Contains("Смена экрана [FrontHostStandIn.OrderEditScreen]: Id редактируемого заказа", run.Finish("order"));
         }
 
         [Fact]

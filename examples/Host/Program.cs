@@ -27,6 +27,8 @@
 //                                 terminal, another plug-in): the plug-in gets no view manager
 //   close                         close the current order
 //   refund [N]                    print a refund cheque for a closed order
+//   correction cheque|refund|refundcheque [N]
+//                                 an FFD 1.1 correction of that type for order N (the current order by default)
 //   storno [N]                    storno of a closed order: a storno order, its refund cheque, closed
 //   delete-order [N]              delete an order
 //   split                         split the current order by cash registers
@@ -48,6 +50,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using FrontHostStandIn;
 using Newtonsoft.Json;
+using Resto.Front.Api.Data.Device.Tasks;
 
 internal static class Program
 {
@@ -187,6 +190,11 @@ internal static class Program
                 break;
             case "close": host.CloseOrder(); break;
             case "refund": host.Refund(Number()); break;
+            case "correction":
+                var correction = rest.Split(new[] { ' ' }, 2);
+                host.Correction((CorrectionDocumentType)Enum.Parse(typeof(CorrectionDocumentType), correction[0], true),
+                    correction.Length > 1 ? int.Parse(correction[1], CultureInfo.InvariantCulture) : (int?)null);
+                break;
             case "storno": host.Storno(Number()); break;
             case "delete-order": host.DeleteOrder(Number()); break;
             case "split": host.SplitByCashRegisters(); break;

@@ -30,10 +30,12 @@
 //                                         drops the item (200 also when not kept); 406 past finalize
 //     POST   orders/{o}/finalize?receiptCount=n&force=b {orderItems}
 //                                         200 when identity/product/quantity agree with the kept items, else 406
-//                                         naming the differences; force=true takes the posted items instead
+//                                         naming the differences; force=true takes the posted items instead;
+//                                         also for a closed order (a correction cheque), not when returned/cancelled
 //     POST   orders/{o}/fiscalization?receiptCount=n {receipt}
 //                                         records the receipt; answers url (GET /egais/receipts/{id}) and sign
-//                                         (SHA-256 hex of the receipt); 404 unknown order
+//                                         (SHA-256 hex of the receipt); 404 unknown order; a closed order (a
+//                                         correction cheque) is fiscalized again
 //     POST   orders/{o}/fiscalization/return?receiptCount=n
 //                                         the order becomes returned (also an order never seen)
 //     POST   orders/{o}/close             closed; 406 when never fiscalized, returned or cancelled
@@ -330,7 +332,7 @@ egais.MapPost("orders/{orderId:guid}/finalize", async (HttpRequest r, Guid order
         if (posted == null || posted.Any(x => x == null))
             return J(new { message = "Ожидается orderItems [{identity, nomenclatureId, price, quantity}]" }, 400);
         store.Orders.TryGetValue(orderId, out var order);
-        if (order != null && !(Editable(order) || order.State == "fiscalized"))
+        if (order != null && !(Editable(order) || order.State is "fiscalized" or "closed"))
             return Reject(a, $"Заказ {orderId} уже {StateRu(order)}");
         var kept = order?.Items ?? new Dictionary<Guid, OrderItem>();
         var differences = new List<string>();
@@ -367,7 +369,7 @@ egais.MapPost("orders/{orderId:guid}/fiscalization", async (HttpRequest r, Guid 
             return J(new { message = "Ожидается receipt {identity, date, number, cashMachine, shift, type}" }, 400);
         if (!store.Orders.TryGetValue(orderId, out var order))
             return J(new { message = $"Заказ {orderId} не найден" }, 404);
-        if (!(Editable(order) || order.State == "fiscalized"))
+        if (!(Editable(order) || order.State is "fiscalized" or "closed"))
             return Reject(a, $"Заказ {orderId} уже {StateRu(order)}");
         if (order.Items.Count == 0)
             return Reject(a, $"В заказе {orderId} нет позиций крепкого алкоголя");

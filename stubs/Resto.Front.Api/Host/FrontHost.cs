@@ -1,5 +1,6 @@
 // Stand-in for the POS host: a plain in-memory host behind PluginContext, and the public actions a host performs
-// (orders, screens, buttons, popups answers, payment, bill, cheques, refunds, cafe session, external operations).
+// (orders, screens, buttons, popups answers, payment, bill, cheques, refunds, FFD 1.1 corrections, cafe session,
+// external operations).
 // Written from the plug-in's callers only. Thread-safe: state under one lock, output through one synchronized sink.
 using System;
 using System.Collections.Concurrent;
@@ -352,6 +353,16 @@ namespace FrontHostStandIn
             var order = number.HasValue ? OrderSnapshotByNumber(number.Value) : CurrentOrder();
             if (order.Status != OrderStatus.Closed) throw new InvalidOperationException($"Order #{order.Number} is {order.Status}.");
             return DoCheque(order.Id, true);
+        }
+
+        /// <summary>
+        /// An FFD 1.1 correction (cheque, refund or refund cheque) of an order (the current one when no number is
+        /// given), run as a cheque is, through the processors' correction actions.
+        /// </summary>
+        public bool Correction(CorrectionDocumentType type, int? number = null)
+        {
+            var order = number.HasValue ? OrderSnapshotByNumber(number.Value) : CurrentOrder();
+            return DoCheque(order.Id, type != CorrectionDocumentType.Cheque, false, type);
         }
 
         /// <summary>
@@ -813,9 +824,10 @@ namespace FrontHostStandIn
         /// <summary>
         /// A fiscal cheque (or refund cheque) for an order: a task from its lines, the processors' Before actions
         /// (a result's Sales replace the lines; an exception stops the cheque), print, register result, the fiscal
-        /// number added to the order, the processors' After actions, OrderChanged.
+        /// number added to the order, the processors' After actions, OrderChanged. A correction runs the processors'
+        /// correction actions instead.
         /// </summary>
-        private bool DoCheque(Guid orderId, bool isRefund, bool fromAnotherDevice = false)
+        private bool DoCheque(Guid orderId, bool isRefund, bool fromAnotherDevice = false, CorrectionDocumentType? correction = null)
         {
             var viewManager = fromAnotherDevice ? null : ViewManager;
             ChequeTask task;
@@ -824,20 +836,18 @@ namespace FrontHostStandIn
             {
                 var state = Orders[orderId];
                 var guest = state.Guests.FirstOrDefault()?.Name;
-                task = new ChequeTask
+                task = correction.HasValue ? new Ffd11CorrectionTask { DocumentType = correction.Value } : new ChequeTask();
+                task.OrderId = state.Id;
+                task.OrderNumber = state.Number;
+                task.IsRefund = isRefund;
+                task.ResultSum = state.ResultSum;
+                task.RoundSum = 0m;
+                task.Sales = state.Items.Where(x => !x.Deleted).Select(x => new ChequeSale(
+                    x.Product.Name + (x.Size != null ? " " + x.Size.Name : ""), x.Product.Code, x.Price, x.Amount, guest, null,
+                    null, 0m, 0m, x.Price * x.Amount, null, null)
                 {
-                    OrderId = state.Id,
-                    OrderNumber = state.Number,
-                    IsRefund = isRefund,
-                    ResultSum = state.ResultSum,
-                    RoundSum = 0m,
-                    Sales = state.Items.Where(x => !x.Deleted).Select(x => new ChequeSale(
-                        x.Product.Name + (x.Size != null ? " " + x.Size.Name : ""), x.Product.Code, x.Price, x.Amount, guest, null,
-                        null, 0m, 0m, x.Price * x.Amount, null, null)
-                    {
-                        ProductId = x.Product.Id
-                    }).ToList()
-                };
+                    ProductId = x.Product.Id
+                }).ToList();
                 register = (CashRegister)PointsOfSale.FirstOrDefault()?.CashRegister
                            ?? throw new InvalidOperationException("The terminal has no cash register.");
             }
@@ -846,7 +856,9 @@ namespace FrontHostStandIn
             {
                 try
                 {
-                    var result = processor.BeforeDoChequeAction(task, register, new CashRegisterChequeExtensions(), viewManager);
+                    var result = task is Ffd11CorrectionTask correctionTask
+                        ? processor.BeforeDoFfd11CorrectionOnPaymentOrderAction(correctionTask, register, viewManager)
+                        : processor.BeforeDoChequeAction(task, register, new CashRegisterChequeExtensions(), viewManager);
                     if (result?.Sales != null)
                     {
                         task.Sales = result.Sales;
@@ -854,7 +866,7 @@ namespace FrontHostStandIn
                 }
                 catch (Exception e)
                 {
-                    Print($"[host] cheque cancelled by {processor.GetType().Name}: {e.Message}");
+                    Print($"[host] {(correction.HasValue ? "correction" : "cheque")} cancelled by {processor.GetType().Name}: {e.Message}");
                     return false;
                 }
             }
@@ -880,7 +892,7 @@ namespace FrontHostStandIn
 
             var lines = new List<string>
             {
-                $"[cheque {(isRefund ? "refund" : "sale")} #{postResult.DocumentNumber}] order #{task.OrderNumber}, register {register.Name}, session {postResult.Session}"
+                $"[{(correction.HasValue ? "correction " + correction.Value.ToString().ToLowerInvariant() : isRefund ? "cheque refund" : "cheque sale")} #{postResult.DocumentNumber}] order #{task.OrderNumber}, register {register.Name}, session {postResult.Session}"
             };
             var n = 0;
             foreach (var sale in task.Sales)
@@ -896,7 +908,13 @@ namespace FrontHostStandIn
 
             foreach (var processor in ProcessorsCopy())
             {
-                RunAfter(processor, () => processor.AfterDoChequeAction(task, postResult, register, _operations, viewManager));
+                RunAfter(processor, () =>
+                {
+                    if (task is Ffd11CorrectionTask correctionTask)
+                        processor.AfterDoFfd11CorrectionOnPaymentOrderAction(correctionTask, postResult, register, viewManager);
+                    else
+                        processor.AfterDoChequeAction(task, postResult, register, _operations, viewManager);
+                });
             }
 
             RaiseOrdersChanged(changed);
