@@ -33,6 +33,7 @@ namespace Get.Front.SoldaFen.Tests
             settings["LanroVelBaseUrl"] = servers.BaseUrl + "api/integration/egais/v2/";
             settings["CrptBaseUrl"] = servers.BaseUrl + "api/v4/true-api/";
             settings["ConfigsBaseUrl"] = servers.BaseUrl + "iiko/configs/";
+            settings["SentryDsn"] = servers.BaseUrl.Replace("//", "//SENTRY_PUBLIC_KEY@") + "2";
             settings["LanroVelToken"] = StandInServers.TokenA;
             settings["LanroVelHardAlcoToken"] = StandInServers.EgaisToken;
             settings["IikoUserPIN"] = "1234";

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using Get.Front.SoldaFen.ApiClients.CrptApiClient.DTOs;
 using Get.Front.SoldaFen.ApiClients.Helpers;
 using Get.Front.SoldaFen.ApiClients.LanroVelApiClient.DTOs;
@@ -268,6 +269,10 @@ namespace Get.Front.SoldaFen.Tests
             Assert.Equal(2, Marks(output).Count);
             Assert.Contains($"[host] cheque cancelled by ChequeTaskProcessor: Необходимо отсканировать марку продукту \"{Zhiguli}\"!", output);
             Assert.DoesNotContain("[cheque sale", output);
+            // The error names the event that the stand-in Sentry got, tagged with the order.
+            var error = Regex.Match(output, @"Event: (\w+)\r?\nId: ([-0-9a-f]+)");
+            var sentEvent = JObject.Parse(_servers.Admin("admin/state", HttpMethod.Get))["sentryEvents"].Single(x => (string)x["id"] == error.Groups[1].Value);
+            Assert.Equal(error.Groups[2].Value, (string)sentEvent["tags"]["OrderId"]);
         }
 
         [Fact]

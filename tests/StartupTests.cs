@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using LiteDB;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -44,14 +45,19 @@ namespace Get.Front.SoldaFen.Tests
         }
 
         [Fact]
-        public void ServiceAppInstallerThatCannotBeDownloadedLeavesThePluginRunning()
+        public void ServiceAppIsDownloadedAndInstalledOnceInTheBackground()
         {
-            // The installer's address has no stand-in: the download fails in the background and the plug-in goes on.
-            using var run = new HostRun(_servers);
-            Assert.True(run.WaitFor("ServiceAppInstallHelper | Ошибка при установке ServiceApp", System.TimeSpan.FromSeconds(60)), run.Output);
+            using var first = new HostRun(_servers);
+            Assert.True(first.WaitFor("Временный файл установщика удалён: ", System.TimeSpan.FromSeconds(60)), first.Output);
+            var output = first.Finish();
+            Assert.Contains($"ServiceAppInstallHelper | Загрузка установщика ServiceApp из {_servers.BaseUrl}updates/app/windows-service-app/ServiceApp-win-Setup.exe в ", output);
+            Assert.Contains("ServiceAppInstallHelper | Установщик завершил работу с кодом 0", output);
+            var installer = Regex.Match(output, "Временный файл установщика удалён: (.+)").Groups[1].Value.Trim();
+            Assert.False(File.Exists(installer));
 
-            // The plug-in still follows the host: it tracks the order opened after the failure.
-            Assert.Contains("Смена экрана [FrontHostStandIn.OrderEditScreen]: Id редактируемого заказа", run.Finish("order"));
+            using var second = new HostRun(_servers, home: first.Home);
+            Assert.True(second.WaitFor("ServiceAppInstallHelper | ServiceApp уже установлен. Установка не требуется.", System.TimeSpan.FromSeconds(60)), second.Output);
+            Assert.DoesNotContain("Загрузка установщика", second.Finish());
         }
 
         [Fact]

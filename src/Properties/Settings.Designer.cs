@@ -133,5 +133,23 @@ namespace Get.Front.SoldaFen.Properties
                 return ((string)(this["ConfigsBaseUrl"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://SENTRY_PUBLIC_KEY@sentry.example/2")]
+        public string SentryDsn {
+            get {
+                return ((string)(this["SentryDsn"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://cdn.vendor.example/updates/app/windows-service-app/ServiceApp-win-Setup.exe")]
+        public string ServiceAppInstallerUrl {
+            get {
+                return ((string)(this["ServiceAppInstallerUrl"]));
+            }
+        }
     }
 }

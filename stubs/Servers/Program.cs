@@ -1,6 +1,6 @@
 // Stand-in servers for the plug-in's outside services, for local runs and tests on this machine: the LanroVel
-// marking and EGAIS APIs, the config CDN (marking-code rules file), CRPT true-api and the TS PIoT module.
-// Sentry and the installer download get no stand-in.
+// marking and EGAIS APIs, the config CDN (marking-code rules file), CRPT true-api, the TS PIoT module,
+// Sentry's store API and the ServiceApp installer download (stubs/ServiceApp, copied next to the executable).
 //
 // Start: dotnet stubs/Servers/bin/<Configuration>/net10.0/Servers.dll --port <P> [--data <dir>]
 //        [--tspiot-port <T>] [--log <file>]
@@ -47,6 +47,12 @@
 //     GET  cdn/health/check               {code:0, avgTimeMs: average handling time of the code checks}
 //     POST codes/check {codes,fiscalDriveNumber}
 //                                         one entry per code from the code store; unknown: found:false
+//   Sentry store API
+//     POST /api/{project}/store/ {event}  401 when X-Sentry-Auth has no sentry_key; else writes one line (event_id,
+//                                         exception type and value or the message, tags) to stderr, keeps the event
+//                                         for /admin/state and answers {id: event_id}
+//   GET  /updates/app/windows-service-app/ServiceApp-win-Setup.exe
+//                                         the stand-in installer (stubs/ServiceApp)
 //   Admin (for tests)
 //     POST /admin/accounts/{token}/permissive?on=b&keg=b  switch an account's permissive mode (bottles, kegs)
 //     POST /admin/egais/{token}/unblocking?on=b           switch an EGAIS account's unblockingModeEnabled
@@ -54,7 +60,8 @@
 //                                                         get status n with a {message} body; status 0: no answer
 //                                                         (the connection is dropped)
 //     POST /admin/reset                                   reread the data files, forget all posted
-//     GET  /admin/state                                   accounts, learned GTINs, EGAIS orders, code checks
+//     GET  /admin/state                                   accounts, learned GTINs, EGAIS orders, code checks,
+//                                                         Sentry events
 // https://localhost:<T> (self-signed certificate made at start, in memory)
 //   TS PIoT, /api/v1/
 //     POST info                           module identity and codesCheckTimeout (ms)
@@ -453,6 +460,38 @@ app.MapGet("/iiko/configs/{file}", (string file) =>
     lock (store.Lock)
         return store.ConfigFiles.TryGetValue(file, out var content) ? J(content.DeepClone()) : J(new { message = "not found" }, 404);
 }).RequireHost(http);
+#endregion
+
+#region Sentry store API, the ServiceApp installer download
+app.MapPost("/api/{project}/store/", async (HttpRequest r, string project) =>
+{
+    // X-Sentry-Auth: "Sentry sentry_version=7, sentry_client=..., sentry_key=<key>, sentry_secret=..."
+    var key = r.Headers["X-Sentry-Auth"].ToString().Replace("Sentry ", "").Split(',')
+        .Select(p => p.Trim().Split('=', 2)).FirstOrDefault(p => p[0] == "sentry_key" && p.Length == 2)?[1];
+    if (string.IsNullOrEmpty(key))
+        return J(new { detail = "missing sentry_key" }, 401);
+    if (await Body(r) is not JsonObject evt)
+        return J(new { detail = "invalid event" }, 400);
+    var exception = evt["exception"]?["values"]?[0];
+    var entry = new JsonObject
+    {
+        ["id"] = Str(evt["event_id"]) ?? Guid.NewGuid().ToString("N"),
+        ["project"] = project,
+        ["type"] = Str(exception?["type"]),
+        ["value"] = Str(exception?["value"]),
+        ["message"] = Str(evt["message"]),
+        ["tags"] = evt["tags"]?.DeepClone(),
+    };
+    lock (store.Lock)
+        store.SentryEvents.Add(entry);
+    var what = exception != null ? $"{entry["type"]}: {entry["value"]}" : (string?)entry["message"];
+    var tags = (evt["tags"] as JsonObject)?.Select(t => $"{t.Key}={Str(t.Value)}") ?? Array.Empty<string>();
+    Console.Error.WriteLine($"sentry event {entry["id"]} (project {project}): {what} [{string.Join(", ", tags)}]");
+    return J(new { id = (string?)entry["id"] });
+}).RequireHost(http);
+
+app.MapGet("/updates/app/windows-service-app/ServiceApp-win-Setup.exe", () =>
+    Results.File(Path.Combine(AppContext.BaseDirectory, "ServiceApp-win-Setup.exe"), "application/octet-stream")).RequireHost(http);
 #endregion
 
 #region CRPT true-api

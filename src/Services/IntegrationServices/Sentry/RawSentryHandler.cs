@@ -40,9 +40,9 @@ namespace Get.Front.SoldaFen.Services.IntegrationServices.Sentry
                 var uri = new Uri(dsn);
                 var userInfo = uri.UserInfo?.Split(':');
                 var projectId = uri.AbsolutePath.Trim('/');
-                // A DSN path of "/42" yields the endpoint "/api/42/store/" on the same scheme and
-                // host.
-                _sentryUri = new Uri($"{uri.Scheme}://{uri.Host}/api/{projectId}/store/");
+                // A DSN path of "/42" yields the endpoint "/api/42/store/" on the same scheme, host
+                // and port.
+                _sentryUri = new Uri($"{uri.Scheme}://{uri.Authority}/api/{projectId}/store/");
                 // The secret is optional. A DSN with only a key sends an empty sentry_secret.
                 _authHeader = $"Sentry sentry_version=7, sentry_client={_clientName}, sentry_key={userInfo[0]}, sentry_secret={(userInfo.Length > 1 ? userInfo[1] : string.Empty)}";
                 var fileVersionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);

@@ -5,6 +5,7 @@ namespace Get.Front.SoldaFen.Services.IntegrationServices.Sentry
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using Get.Front.SoldaFen.Properties;
     using Get.Front.SoldaFen.Services.IikoServices.Models;
     using Get.Front.SoldaFen.Services.IntegrationServices.Sentry.DTOs;
     using Get.Front.SoldaFen.Services.IntegrationServices.Sentry.Enums;
@@ -25,11 +26,10 @@ namespace Get.Front.SoldaFen.Services.IntegrationServices.Sentry
         #region Constants
 
         /// <summary>
-        /// Every instance reports to this one project; the handler receives it when it is
-        /// constructed.
+        /// Every instance reports to this one project (the SentryDsn setting); the handler receives
+        /// it when it is constructed.
         /// </summary>
-        private const string Dsn =
- "https://SENTRY_PUBLIC_KEY@sentry.example/2";
+        private static string Dsn => Settings.Default.SentryDsn;
 
         #endregion
         private readonly ISentry _iSentry;

@@ -1,3 +1,4 @@
+using Get.Front.SoldaFen.Properties;
 using Microsoft.Win32;
 using Resto.Front.Api;
 using System;
@@ -45,7 +46,7 @@ namespace Get.Front.SoldaFen.Services.InternalServices.Helpers
                 var installerDirectory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                 Directory.CreateDirectory(installerDirectory);
                 var installerPath = Path.Combine(installerDirectory, "ServiceApp-win-Setup.exe");
-                var url = "https://cdn.vendor.example/updates/app/windows-service-app/ServiceApp-win-Setup.exe";
+                var url = Settings.Default.ServiceAppInstallerUrl;
 
                 strLogMess = $"ServiceAppInstallHelper | Загрузка установщика ServiceApp из {url} в {installerPath}";
 
