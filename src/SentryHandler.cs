@@ -24,11 +24,17 @@ namespace Get.Front.SoldaFen
     /// </summary>
     public class SentryHandler : IDisposable
     {
+        /// <summary>
+        /// Returned by SentrySdk.Init; disposing it flushes the pending events and releases the
+        /// client.
+        /// </summary>
+        private readonly IDisposable _sentrySdk;
+
         public SentryHandler()
         {
             // Init must run before any capture or scope call. The Front API context has to be
             // ready, because the options read the host restaurant and the terminal group.
-            SentrySdk.Init(options =>
+            _sentrySdk = SentrySdk.Init(options =>
             {
                 options.Dsn = new Dsn("https://SENTRY_KEY_PLACEHOLDER@sentry.example/7");
                 options.Debug = true;
@@ -54,12 +60,13 @@ namespace Get.Front.SoldaFen
 
         /// <summary>
         /// Breadcrumbs are kept by the SDK and attached to later captured events. The type is sent
-        /// as the enum member name returned by ToString.
+        /// as the member's EnumMember value, so ddefault goes as "default".
         /// </summary>
         public void AddBreadcrumb(Dictionary<string, string> dictionary, string message, BreadcrumbType type, string category, BreadcrumbLevel level)
         {
             SentrySdk.AddBreadcrumb(message: message, category: category,
-                    type: type.ToString(), data: dictionary, level: level);
+                    type: ((EnumMemberAttribute)Attribute.GetCustomAttribute(typeof(BreadcrumbType).GetField(type.ToString()), typeof(EnumMemberAttribute))).Value,
+                    data: dictionary, level: level);
         }
 
         public void AddOrderBeerItemsToScope(List<IOrderProductItem> orderIteem)
@@ -198,7 +205,11 @@ namespace Get.Front.SoldaFen
             PluginContext.Log.Info($"Sentry event - {sendedEvent}");
         }
 
-        public void Dispose() => GC.SuppressFinalize(this);
+        public void Dispose()
+        {
+            _sentrySdk?.Dispose();
+            GC.SuppressFinalize(this);
+        }
 
         public enum BreadcrumbType
         {

@@ -369,7 +369,6 @@ namespace Get.Front.SoldaFen
             }
 
             _subscriptions.Add(_timer);
-            _subscriptions.Add(PostSharp.Patterns.Caching.CachingServices.DefaultBackend);
 
             // NotSendedCache must exist before the terminal data is read from it further down.
             NotSendedCache = new NotSendedCache(PluginContext.Integration.GetDataStorageDirectoryPath() + "\\pluginDB.db");
@@ -381,6 +380,7 @@ namespace Get.Front.SoldaFen
             WritePluginInfoInFile();
 
             PostSharp.Patterns.Caching.CachingServices.DefaultBackend = new MemoryCachingBackend(ExternalWaiterInstance.MemoryCache);
+            _subscriptions.Add(PostSharp.Patterns.Caching.CachingServices.DefaultBackend);
             
             try
             {
@@ -705,6 +705,9 @@ namespace Get.Front.SoldaFen
 
         public void Dispose()
         {
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
+
             foreach (var subscription in _subscriptions)
             {
                 // Null entries in the list are skipped.

@@ -19,15 +19,16 @@ namespace Get.Front.SoldaFen.Models
     {
         public void Processing(IOrder order, IEnumerable<object> products)
         {
+            // Reentrancy guard: edits made below raise further order change events, and this
+            // flag makes those nested calls return at once instead of asking for taps again. It
+            // is checked before the try, so a nested call does not clear it in the finally.
+            if (LanroVelHandler.IsChangedByPlugin)
+                return;
+
             try
             {
                 // Проверка на доставку, плагин не применяется
                 if (order is IDeliveryOrder)
-                    return;
-
-                // Reentrancy guard: edits made below raise further order change events, and this
-                // flag makes those nested calls return at once instead of asking for taps again.
-                if (LanroVelHandler.IsChangedByPlugin)
                     return;
 
                 var orderBeer = products.OfType<IOrderProductItem>().ToList();
@@ -64,8 +65,8 @@ namespace Get.Front.SoldaFen.Models
                         // Проверка, есть ли напитки в заказе
                         if (!BeerHelper.TryFindKegsBeerInOrder(order, out List<object> beerProducts))
                         {
-                            // With no draught lines there is nothing to record, and stale entries
-                            // are not cleaned up on this path.
+                            // Apart from a failed lookup, this is false only when there are neither
+                            // draught lines nor stored entries, so nothing is left to clean up.
                             return;
                         }
 

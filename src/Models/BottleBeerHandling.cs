@@ -18,13 +18,13 @@ namespace Get.Front.SoldaFen.Models
     {
         public void Processing(IOrder order, IEnumerable<object> products)
         {
+            // Checked before the try, so a nested call does not clear the flag in the finally.
+            if (LanroVelHandler.IsChangedByPlugin)
+                return;
+
             try
             {
                 var unprocessedProducts = products.OfType<IOrderProductItem>().ToList();
-
-
-                if (LanroVelHandler.IsChangedByPlugin)
-                    return;
 
                 PluginContext.Log.Info($"OrderChanged - {order.Number}({order.Id})");
 
@@ -101,8 +101,8 @@ namespace Get.Front.SoldaFen.Models
                     }
                     finally
                     {
-                        // Unlike BeerHandling, the guard is released only inside the edit
-                        // callback, so an exception thrown before the callback runs leaves it set.
+                        // As in BeerHandling, the guard is released here and again in the outer
+                        // finally, so it is cleared even when the callback does not run.
                         LanroVelHandler.IsChangedByPlugin = false;
                     }
                 });
@@ -111,6 +111,10 @@ namespace Get.Front.SoldaFen.Models
             catch (Exception e)
             {
                 PluginContext.Log.Error(e.Message);
+            }
+            finally
+            {
+                LanroVelHandler.IsChangedByPlugin = false;
             }
         }
     }

@@ -326,7 +326,8 @@ namespace Get.Front.SoldaFen.Models
       private void SplitSaleNameIfNecessary(SentryHandler sentryClient, ChequeSale oldSale, List<KegExternalDataObject> kegsList, List<BottleBeerExternalDataObject> bottleList)
       {
          var productName = GetProductNameFromKegsList(oldSale, kegsList) ?? GetProductNameFromBottleList(oldSale, bottleList) ?? string.Empty;
-         var split = oldSale.Name.Replace(productName, "").Split(' ');
+         // A name that holds no stored product name gives no tokens, so its Amount is kept.
+         var split = productName.Length == 0 ? Array.Empty<string>() : oldSale.Name.Replace(productName, "").Split(' ');
 
          if (!(oldSale.Amount.Value == 1 && split.Length > 1 && decimal.TryParse(split[1], out var tmpAmount)))
          {

@@ -237,7 +237,8 @@ namespace Get.Front.SoldaFen.Models
         
         /// <summary>
         /// Cached per argument tuple including the json. A repeated identical call returns the
-        /// cached JSON without contacting the service or recording ReqId again.
+        /// cached JSON without contacting the service or recording ReqId again, until
+        /// ClearCodesCheckData empties the cache.
         /// </summary>
         [PostSharp.Patterns.Caching.Cache]
         public static string CheckMark((string json, string restoToken, int timeout, Guid pluginId) arg)
@@ -271,10 +272,14 @@ namespace Get.Front.SoldaFen.Models
                         ReqId = result.ReqId,
                         CodeCheckStatus = CrptHelper.GetCheckStatus(result)
                     };
-                    // A ReqId that is already present keeps its first timestamp.
-                    if (!CodesCheckData.ContainsKey(result.ReqId))
+                    // A ReqId that is already present keeps its first timestamp. The dictionary is
+                    // shared with SetOrderItemMarkingCode and ClearCodesCheckData, hence the lock.
+                    lock (_locker)
                     {
-                        CodesCheckData.Add(result.ReqId, result.ReqTimestamp);
+                        if (!CodesCheckData.ContainsKey(result.ReqId))
+                        {
+                            CodesCheckData.Add(result.ReqId, result.ReqTimestamp);
+                        }
                     }
                     PluginContext.Log.Info($"Результата операции валидации кода маркировки {JsonConvert.SerializeObject(markCheckResponse)}");
                     return JsonConvert.SerializeObject(markCheckResponse);
@@ -290,7 +295,13 @@ namespace Get.Front.SoldaFen.Models
 
         public static void ClearCodesCheckData()
         {
-            CodesCheckData.Clear();
+            lock (_locker)
+            {
+                CodesCheckData.Clear();
+                // The cached CheckMark answers carry the request ids cleared above, so the cache
+                // is emptied too and the next check records a fresh id.
+                ExternalWaiterInstance.MemoryCache.Trim(100);
+            }
         }
     }
 }

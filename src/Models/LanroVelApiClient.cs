@@ -235,7 +235,9 @@ namespace Get.Front.SoldaFen.Models
                     }
                     else if (url == $"receipts")
                     {
-                        return (T)(object)(false, ex.Message);
+                        // Same (status code, text) shape as the answered case; with no response
+                        // the status code is 0.
+                        return (T)(object)(response?.StatusCode ?? default(HttpStatusCode), ex.Message);
                     }
                     throw ex;
                 }

@@ -63,6 +63,8 @@ namespace Get.Front.SoldaFen.Models
 
         private static object _refundOrderLocker = new object();
 
+        private static readonly object _markingProductsLock = new object();
+
         /// <summary>
         /// Periodic refresh. The hard-alcohol products and the marking data are each loaded only
         /// when their feature is enabled.
@@ -89,15 +91,19 @@ namespace Get.Front.SoldaFen.Models
         private static void GetLegalPersonData()
         {
             List<LegalPerson> newLegalPersonsList = new List<LegalPerson>();
+            // Read once per pass, so a token updated first does not make the later tokens wait
+            // another six hours.
+            var isCdnPlatformActual = DateTime.Now - LastTimeUpdateCdnPlatform < TimeSpan.FromHours(6);
             foreach (Guid lanrovelToken in SoldaFenPlugin.LanroVelMarkingToken)
             {
                 try
                 {
                     LegalPerson legalPerson = GetCdnTokenFromLanroVel(lanrovelToken);
-                    // The CDN host lookup is skipped only when two things hold: at least six hours
+                    // The CDN host lookup is skipped only when two things hold: less than six hours
                     // have passed since the last successful update, and CompareLegalPerson reports
-                    // no relevant change. Within six hours the hosts are fetched again every time.
-                    if (DateTime.Now - LastTimeUpdateCdnPlatform >= TimeSpan.FromHours(6) &&
+                    // no relevant change. After six hours, and so on the first pass after start,
+                    // every person is loaded again.
+                    if (isCdnPlatformActual &&
                         CompareLegalPerson(legalPerson) == false)
                         continue;
 
@@ -124,7 +130,9 @@ namespace Get.Front.SoldaFen.Models
             if (!newLegalPersonsList.Any())
                 return;
 
-            // This empties the old list instance before the field is pointed at the new one.
+            // Persons not refreshed in this pass are carried over from the old list. This then
+            // empties the old list instance before the field is pointed at the new one.
+            newLegalPersonsList.AddRange(LegalPersonsList);
             LegalPersonsList.Clear();
             LegalPersonsList = newLegalPersonsList;
 
@@ -180,9 +188,14 @@ namespace Get.Front.SoldaFen.Models
                 PluginContext.Log.Info($"Запрос маркированной продукции для токена [{legalPerson.LanroVelToken}]");
 
                 // bool.ToString gives "True" or "False", so it is lowered for the query string.
-                ProductData.MarkingProducts.AddRange(SoldaFenPlugin.LanroVelApiClient.GetMarkingProducts(
+                var markingProducts = SoldaFenPlugin.LanroVelApiClient.GetMarkingProducts(
                     "dishes?includeWithoutGtin=" + legalPerson.IsPermissiveModeActive.ToString().ToLower(),
-                    HttpMethod.Get, legalPerson.LanroVelToken.ToString()).Result);
+                    HttpMethod.Get, legalPerson.LanroVelToken.ToString()).Result;
+                // Runs from Parallel.ForEach, so the shared list is written under the lock.
+                lock (_markingProductsLock)
+                {
+                    ProductData.MarkingProducts.AddRange(markingProducts);
+                }
 
                 PluginContext.Log.Info($"Products received from the server: {ProductData.MarkingProducts.Count}");
             }
@@ -281,8 +294,9 @@ namespace Get.Front.SoldaFen.Models
         }
 
         /// <summary>
-        /// A failure leaves the order in both RefundedOrder and SendedRefundedOrder. Later refund
-        /// calls then stop at the first check, and OrderHardAlcoClosed skips the order.
+        /// A failure puts the order back in RefundedOrder, so OrderHardAlcoClosed skips it and a
+        /// later refund call tries again. A refund that went through is recorded in
+        /// SendedRefundedOrder, so later calls stop at the first check.
         /// </summary>
         public static void OrderHardAlcoRefund(IOrder order)
         {
@@ -313,7 +327,7 @@ namespace Get.Front.SoldaFen.Models
                 }
                 finally
                 {
-                    if (fail)
+                    if (!fail)
                         SendedRefundedOrder.Add(order.Id);
                 }
             }

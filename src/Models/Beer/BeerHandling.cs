@@ -17,14 +17,20 @@ namespace Get.Front.SoldaFen.Models.Beer
 
 		public void Processing(Resto.Front.Api.Data.Orders.IOrder order, System.Collections.Generic.IEnumerable<object> products)
 		{
+			// Changes made while IsChangedByPlugin is set are ignored, so the edits this handler
+			// makes do not re-enter it. This is checked before the try, so such a call does not
+			// clear the flag in the outer finally.
+			if (LanroVelHandler.IsChangedByPlugin)
+			{
+				return;
+			}
 			try
 			{
 				List<Resto.Front.Api.Data.Orders.IOrderProductItem> orderBeer;
 				List<Get.Front.SoldaFen.Models.Beer.KegExternalDataObject> kegsList;
 				bool isUpdate;
-				// Delivery orders are ignored, and so are changes made while IsChangedByPlugin is
-				// set, so the edits this handler makes do not re-enter it.
-				if (!(order is Resto.Front.Api.Data.Orders.IDeliveryOrder) && !LanroVelHandler.IsChangedByPlugin)
+				// Delivery orders are ignored.
+				if (!(order is Resto.Front.Api.Data.Orders.IDeliveryOrder))
 				{
 					Resto.Front.Api.PluginContext.Log.Info(string.Format("Измение заказа для разливного пива - {0}({1})", order.Number, order.Id));
 					orderBeer = products.OfType<Resto.Front.Api.Data.Orders.IOrderProductItem>().ToList<Resto.Front.Api.Data.Orders.IOrderProductItem>();

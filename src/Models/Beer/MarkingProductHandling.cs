@@ -23,6 +23,10 @@ namespace Get.Front.SoldaFen.Models.Beer
         /// </summary>
         public void Processing(IOrder order, IEnumerable<object> products)
         {
+            // The flag stops re-entry while this plugin's own edit raises further order
+            // changes. It is checked before the try, so a nested call leaves it to the call that
+            // set it, and it is cleared in both finally blocks.
+            if (LanroVelHandler.IsChangedByPlugin) return;
             try
             {
                 var orderItems = products?.ToList();
@@ -30,9 +34,6 @@ namespace Get.Front.SoldaFen.Models.Beer
 
                 var productsForProcesing = orderItems.OfType<IOrderProductItem>().ToList();
 
-                // The flag stops re-entry while this plugin's own edit raises further order
-                // changes. It is cleared in both finally blocks.
-                if (LanroVelHandler.IsChangedByPlugin) return;
                 PluginContext.Log.Info($"OrderChanged - {order.Number}({order.Id})");
 
                 // Delivery orders and changes without order product items are not processed.

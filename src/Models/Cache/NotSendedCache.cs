@@ -23,6 +23,7 @@ namespace Get.Front.SoldaFen.Models.Cache
         private readonly ILiteCollection<CrptCacheResponse> _cacheRequests;
         private readonly ILiteCollection<LanroVelClosedOrderBeerInfo> _notSendedBeerOrders;
         private bool _isOffline;
+        private readonly object _resendLocker = new object();
         
         public NotSendedCache(string path)
         {
@@ -39,7 +40,7 @@ namespace Get.Front.SoldaFen.Models.Cache
                 // The interval is in milliseconds: 60000 ms fires the resend every 60 seconds.
                 _orderTimer = new Timer(60000);
                 // Elapsed runs on a thread-pool thread. If one pass takes longer than a minute,
-                // the next pass can overlap it.
+                // the next tick finds it still running and returns at once.
                 _orderTimer.Elapsed += ResentOrders;
                 _orderTimer.AutoReset = true;
                 _orderTimer.Enabled = true;
@@ -130,6 +131,8 @@ namespace Get.Front.SoldaFen.Models.Cache
 
         private void ResentOrders(object sender, ElapsedEventArgs e)
         {
+            if (!System.Threading.Monitor.TryEnter(_resendLocker))
+                return;
             try
             {                
                 var haveErrors = false;                
@@ -153,9 +156,8 @@ namespace Get.Front.SoldaFen.Models.Cache
                             }
                             
                             PluginContext.Log.Info("Попытка переотправить заказ по крепкому алкоголю (" + notSendedOrder.Receipt.Identity + ")");
-                            // This inner catch swallows every send failure. As a result, the outer
-                            // catch, and with it the offline detection, only sees exceptions
-                            // raised outside the send call.
+                            // This inner catch logs a send failure and rethrows it, so the outer
+                            // catch can detect the offline mode.
                             try
                             {
                                 var sendOrderTuple = SoldaFenPlugin.LanroVelApiClient.CloseHardAlcoOrder(notSendedOrder, notSendedOrder.Receipt.Identity);                           
@@ -169,6 +171,7 @@ namespace Get.Front.SoldaFen.Models.Cache
                                     // The entry is removed only after a confirmed success, so a
                                     // failed attempt is retried on the next tick.
                                     RemoveOrder(notSendedOrder.Receipt.Identity);
+                                    haveErrors = true;
                                     // хорошо, вернулись в онлайн
                                     PluginContext.Log.Info("Online mode enabled");
                                     PluginContext.Operations.AddNotificationMessage("LanroVel(акцизные марки): Online-режим", "LanroVel");
@@ -188,6 +191,7 @@ namespace Get.Front.SoldaFen.Models.Cache
                             catch (Exception)
                             {
                                 PluginContext.Log.Info("Отправка заказа по крепкому алкоголю завершилась неудачно (" + notSendedOrder.Receipt.Identity + ")");
+                                throw;
                             }
                         }                       
                         catch (Exception exception)
@@ -205,8 +209,8 @@ namespace Get.Front.SoldaFen.Models.Cache
                     }
                 }                
                 notSendedAlcoOrders = _notSendedOrders.FindAll().ToList();
-                // haveErrors is never set to true in the shown code, so this notification is never
-                // shown.
+                // haveErrors is set once a cached receipt has been resent, so this notification is
+                // shown when such a pass leaves the cache empty.
                 if ((notSendedAlcoOrders == null || notSendedAlcoOrders.Count == 0) && haveErrors)
                 {
                     PluginContext.Operations.AddNotificationMessage("LanroVel(акцизные марки): Данные по всем заказам выгружены.", "LanroVel");
@@ -216,6 +220,10 @@ namespace Get.Front.SoldaFen.Models.Cache
             {
                 PluginContext.Log.Error($"{exception}");
                 PluginContext.Operations.AddErrorMessage("LanroVel(акцизные марки): " + exception.Message, "LanroVel");
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(_resendLocker);
             }
         }
 
@@ -245,10 +253,12 @@ namespace Get.Front.SoldaFen.Models.Cache
         public void Dispose()
         {
             // Both are null if the constructor failed, hence the null-conditional calls. The timer
-            // is disposed after the database, so a tick already running may still touch the
-            // disposed database.
-            _db?.Dispose();
+            // is disposed first, and the database only once a tick already running has finished.
             _orderTimer?.Dispose();
+            lock (_resendLocker)
+            {
+                _db?.Dispose();
+            }
         }
     }
 }

@@ -355,9 +355,9 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
         private void SplitSaleNameIfNecessary(SentryHandler sentryClient, ChequeSale oldSale, List<KegExternalDataObject> kegsList, List<MarkingProductExternalDataObject> bottleList)
         {
             // Kegs are searched before bottles. The product name is cut from the sale name so that
-            // its own words are not read as the quantity.
+            // its own words are not read as the quantity; a sale name without it gives no tokens.
             var productName = GetProductNameFromKegsList(oldSale, kegsList) ?? GetProductNameFromBottleList(oldSale, bottleList) ?? string.Empty;
-            var strs = oldSale.Name.Replace(productName, "").Split(' ').ToList();
+            var strs = IsNullOrEmpty(productName) ? new List<string>() : oldSale.Name.Replace(productName, "").Split(' ').ToList();
             // Only a single-unit sale is checked for a quantity in its name. If the tokens contain
             // "2 <unit>." then Amount goes from 1 to 2. TryParse uses the current culture, so the
             // decimal separator in the name must match it.
@@ -479,7 +479,7 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
                 Amount = decimal.One,
                 DiscountSum = oldSale.DiscountSum.Value / oldSale.Amount.Value,
                 IncreaseSum = oldSale.IncreaseSum.Value / oldSale.Amount.Value,
-                Price = Math.Round(oldSale.Price.Value / oldSale.Amount.Value, 2),
+                Price = oldSale.Price.Value,
                 Sum = Math.Round(oldSale.Sum.Value / oldSale.Amount.Value, 2),
                 Ffd12 = oldSale.Ffd12
             };

@@ -25,8 +25,8 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
 
         public BeforeDoCheckActionResult BeforeDoCheckAction(ChequeTask chequeTask, ICashRegisterInfo device, CashRegisterChequeExtensions chequeExtensions, IViewManager viewManager)
         {
-            // The cast assumes every cheque task here is a BillTask; any other ChequeTask subtype
-            // throws InvalidCastException before the order id is recorded.
+            // ChequeTask derives from BillTask, so this cast holds for every cheque task, refunds
+            // included.
             SoldaFenPlugin.ProcessedOrderId.Add(((BillTask)chequeTask).OrderId);
             // Returning null lets the cheque proceed without altering the check action.
             return null;

@@ -16,23 +16,26 @@ namespace Get.Front.SoldaFen.Models.Components
     [PSerializable]
     public class MeasureTimeAspect : OnMethodBoundaryAspect
     {
-        private Stopwatch _stopwatch;
-
+        /// <summary>
+        /// The stopwatch is kept in the call's own MethodExecutionTag, because one aspect instance
+        /// serves every call of the woven method, concurrent and recursive ones included.
+        /// </summary>
         public override void OnEntry(MethodExecutionArgs args)
         {
-            _stopwatch = Stopwatch.StartNew();
+            args.MethodExecutionTag = Stopwatch.StartNew();
         }
 
         public override void OnExit(MethodExecutionArgs args)
         {
-            _stopwatch.Stop();
+            var stopwatch = (Stopwatch)args.MethodExecutionTag;
+            stopwatch.Stop();
             // Round-trips the method through JSON to pick out the ClassName and Name keys; any key
             // absent there stays null.
             var method = JsonConvert.DeserializeObject<MethodInfo>(JsonConvert.SerializeObject(args.Method));
             // Machine-readable line, "class.method,milliseconds", e.g. "Orders.Close,42".
-            SoldaFenPlugin.LogInstance.LogAsync(string.Format("{0}.{1},{2}", method.ClassName, method.Name, _stopwatch.ElapsedMilliseconds), LogStatus.MeasureTime);
+            SoldaFenPlugin.LogInstance.LogAsync(string.Format("{0}.{1},{2}", method.ClassName, method.Name, stopwatch.ElapsedMilliseconds), LogStatus.MeasureTime);
             SoldaFenPlugin.LogInstance.LogAsync
-                (string.Format("Method {0}.{1} exited, execution time : {2} ms", method.ClassName, method.Name, _stopwatch.ElapsedMilliseconds),
+                (string.Format("Method {0}.{1} exited, execution time : {2} ms", method.ClassName, method.Name, stopwatch.ElapsedMilliseconds),
                 LogStatus.Info);
         }
     }

@@ -25,14 +25,14 @@ namespace Get.Front.SoldaFen.Models.DTOs
         private static Timer _cacheTimer;
         /// <summary>
         /// Each operation is registered only while its handle is still Disposable.Empty. A second
-        /// call keeps the existing registrations.
+        /// call keeps the existing registrations and the existing trim timer.
         /// </summary>
         public void RegisterWaiterInstance()
         {
             PluginContext.Log.Info("Start register waiter instance");
             ClearCache(null);
             // The first trim runs after one hour, then once every hour.
-            _cacheTimer = new Timer(ClearCache, null, new TimeSpan(1, 0, 0), new TimeSpan(1, 0, 0));
+            _cacheTimer = _cacheTimer ?? new Timer(ClearCache, null, new TimeSpan(1, 0, 0), new TimeSpan(1, 0, 0));
             this.IsProductMarked = this.IsProductMarked.Equals(Disposable.Empty) ? 
                 PluginContext.Operations.RegisterExternalOperation<Guid, bool>(
                 eventKey: "MarkingOperations",

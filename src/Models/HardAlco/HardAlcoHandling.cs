@@ -29,11 +29,12 @@ namespace Get.Front.SoldaFen.Models.HardAlco
 
         public void Processing(IOrder order, IEnumerable<object> products)
         {
+            // Edits submitted from here raise order changes again. This flag makes those nested
+            // calls return at once, before the try, so only the call that set it resets it in
+            // the outer finally.
+            if (LanroVelHandler.IsChangedByPlugin) return;
             try
             {
-                // Edits submitted from here raise order changes again. This flag makes those
-                // nested calls return at once, and the outer finally always resets it.
-                if (LanroVelHandler.IsChangedByPlugin) return;
                 LanroVelHandler.IsChangedByPlugin = true;
 
                 var items = products.OfType<HardAlcoItem>().ToList();

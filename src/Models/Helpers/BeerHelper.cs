@@ -128,9 +128,10 @@ namespace Get.Front.SoldaFen.Models.Helpers
 						{
 							lanroVelItems = lanroVelItems.Where(x => x != null).ToList();
 						}
-						// The second check after the window looks only at tap and volume. A count
-						// mismatch that remains after the window does not cancel the operation.
-						if (lanroVelItems.Any(x => x.Taps == null || x.Volume == decimal.Zero))
+						// The second check after the window looks at beer items still without a
+						// record, and at tap and volume. A count mismatch that remains after the
+						// window does not cancel the operation.
+						if (beerItems.Any(x => !lanroVelItems.Select(s => s.OrderItemId).Contains(x.Id)) || lanroVelItems.Any(x => x.Taps == null || x.Volume == decimal.Zero))
 						{
 							sentryHandler.AddBreadcrumb(null, "Не для всех позиций пива выбран кран!", SentryHandler.BreadcrumbType.error, "Not all items are processed!", BreadcrumbLevel.Warning);
 							sentryHandler.CaptureException(new OperationCanceledException($"Не для всех позиций пива выбран кран!"));
@@ -980,7 +981,9 @@ namespace Get.Front.SoldaFen.Models.Helpers
 
 						// After the window closes, the operation is blocked only when a record has
 						// neither Cis nor Gtin. Forbidden or unvalidated records reach the return
-						// below and let the operation go on.
+						// below and let the operation go on, unless items still have an amount
+						// above 1: those go on, with the list read after the window, to the
+						// split-and-cancel step at the end.
 						if (lanroVelItems.Any(x => string.IsNullOrEmpty(x.Cis) && string.IsNullOrEmpty(x.Gtin)))
 						{
 							sentryHandler.AddBreadcrumb(null, "Не для всех позиций отсканирован код маркировки!!", SentryHandler.BreadcrumbType.error,
@@ -989,7 +992,10 @@ namespace Get.Front.SoldaFen.Models.Helpers
 							throw new OperationCanceledException($"Не для всех позиций отсканирован код маркировки!");
 						}
 
-						return;
+						if (!beerItems.Any(x => x.Amount > 1))
+							return;
+
+						bottleList = lanroVelItems;
 					}
 
 					// A record left with neither Cis nor Gtin forces full processing again and

@@ -56,6 +56,7 @@ namespace Get.Front.SoldaFen.Models.Helpers
 				catch (Exception error)
 				{
 					var errorMessage = LanroVelHandler.GetErrorMessage(error);
+					PluginContext.Log.Error($"Ошибка при сохранении марки для позиции {unprocessedItem.Product.Name}: {errorMessage}");
 
 					// A failure does not stop the loop; the item is flagged for removal and the
 					// remaining items are still processed.

@@ -30,7 +30,9 @@ namespace Get.Front.SoldaFen.Models.Helpers
 
         public override void WriteJson(JsonWriter writer, MarkingProduct value, JsonSerializer serializer)
         {
-            serializer.Serialize(writer, value);
+            // Default settings again, as in ReadJson: the passed serializer would call this
+            // converter for the same object without end.
+            JToken.FromObject(value).WriteTo(writer);
         }
     }
 }

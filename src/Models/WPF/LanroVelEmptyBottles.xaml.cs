@@ -219,16 +219,18 @@ namespace Get.Front.SoldaFen.Models.WPF
                     }
                 }
 
-                // Runs after every outcome except an exception, which skips the reset and the
-                // resubscribe, so scanning stays off until the window is reopened.
-                _stamp = string.Empty;
-
-                PreviewTextInput += this.LanroVelEmptyBottles_PreviewTextInput;
-
             }
             catch (Exception e)
             {
                 PluginContext.Log.Error($"[LanroVelEmptyBottles] Error: {e}");
+            }
+            finally
+            {
+                // Runs after every outcome, an exception included, so the next scan starts
+                // from an empty stamp.
+                _stamp = string.Empty;
+
+                PreviewTextInput += this.LanroVelEmptyBottles_PreviewTextInput;
             }
         }
     }

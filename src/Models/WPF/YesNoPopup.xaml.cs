@@ -48,7 +48,8 @@ namespace Get.Front.SoldaFen.Models.WPF
         public bool ShowYesNoPopup()
         {
             // ShowDialog blocks until a button closes the window. Closing it any other way returns
-            // the value left by the previous popup, or false if no popup has set it yet.
+            // false, because the flag is cleared before the window opens.
+            flag = false;
             this.ShowDialog();
 
             return flag;

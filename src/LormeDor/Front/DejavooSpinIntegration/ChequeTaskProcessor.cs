@@ -69,13 +69,14 @@ namespace LormeDor.Front.DejavooSpinIntegration
 					foreach (var sale in chequeTask.Sales)
 					{
 						// Sales above one unit are matched against single-pour keg records, one
-						// record per pour; smaller amounts are matched by exact count.
+						// record per pour and no more records than the sale's amount; smaller
+						// amounts are matched by exact count.
 						if (sale.Amount > minPrice)
 						{
 							var externalDataObjects = new System.Collections.Generic.List<KegExternalDataObject>();
 							// Matching records are collected first and removed after the loop,
 							// because removing from the list while enumerating it would throw.
-							foreach (var kegExternalDataInfo in kegExternalDataInfos.Where(x => x.Dish.Id == sale.ProductId && x.Count == 1).ToList())
+							foreach (var kegExternalDataInfo in kegExternalDataInfos.Where(x => x.Dish.Id == sale.ProductId && x.Count == 1).Take((int)sale.Amount).ToList())
 							{
 								if (kegExternalDataInfo != null)
 								{
@@ -92,9 +93,10 @@ namespace LormeDor.Front.DejavooSpinIntegration
 									sale.Ffd12.MarkingCode = kegExternalDataInfo.Taps.Keg.Cis.Replace(" ", "\x1d");
 									sale.Ffd12.Status = Status;
 									sale.Ffd12.Unit = Unit;
-									// Amount is replaced by the poured volume, so the printed
-									// quantity comes from the keg record, not the order line.
-									sale.Amount = kegExternalDataInfo.Volume;
+									// Amount is replaced by the volume of all pours taken so far,
+									// so the printed quantity comes from the keg records, not the
+									// order line.
+									sale.Amount = externalDataObjects.Sum(x => x.Volume) + kegExternalDataInfo.Volume;
 									externalDataObjects.Add(kegExternalDataInfo);
 									var beerInfoItem = new LanroVelClosedOrderBeerInfoItem(kegExternalDataInfo, kegExternalDataInfo.Taps.Keg, kegExternalDataInfo.Volume);
 									closedOrderBeerInfoItems.Add(beerInfoItem);

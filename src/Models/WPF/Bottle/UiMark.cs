@@ -46,7 +46,7 @@ namespace Get.Front.SoldaFen.Models.WPF.Bottle
                     // The order is refetched on each pass and again after scanning, so the list
                     // and the saved mark use its current state.
                     order = os.TryGetOrderById(order.Id);
-                    var beerItems = order.Items.OfType<IOrderProductItem>().Where(x => (!x.Deleted && x.Product.Category != null && SoldaFenPlugin.BeerCategory.Contains(x.Product.Category.Id)) || LanroVelHandler.ProductData.MarkingProducts.Select(z => z.Id).Contains(x.Product.Id)).ToList();
+                    var beerItems = order.Items.OfType<IOrderProductItem>().Where(x => !x.Deleted && ((x.Product.Category != null && SoldaFenPlugin.BeerCategory.Contains(x.Product.Category.Id)) || LanroVelHandler.ProductData.MarkingProducts.Select(z => z.Id).Contains(x.Product.Id))).ToList();
                     UiDispatcher.DispatcherCallback(() => new LanroVelItems(itemsMarks, beerItems) { Topmost = true }.ShowDialog());
                     if (SelectedItemMarkId != Guid.Empty)
                     {
