@@ -337,7 +337,6 @@ namespace Get.Front.SoldaFen
                 #region Освобождаемые ресурсы
 
                 _timer,
-                CachingServices.DefaultBackend,
                 LanroVelApiClientInstance,
                 TsPiotApiClientInstance,
                 Context
@@ -348,9 +347,9 @@ namespace Get.Front.SoldaFen
             #endregion
 
             WritePluginInfoInFile();
-            // The list above captured the backend that was current before this assignment. The new
-            // memory backend is not in _subscriptions.
+            // The memory backend is released with the subscriptions.
             CachingServices.DefaultBackend = new MemoryCachingBackend(ExternalWaiterInstance.MemoryCache);
+            _subscriptions.Add(CachingServices.DefaultBackend);
             try
             {
                 LanroVelHandler.InitializeTimer();
@@ -659,12 +658,12 @@ namespace Get.Front.SoldaFen
         {
             try
             {
-                // A missing order maps to Guid.Empty, which every OrderChanged filter rejects. The
-                // order edit branch leaves IsDeliveryOrder as it was.
+                // A missing order maps to Guid.Empty, which every OrderChanged filter rejects.
                 if (screen is IOrderEditScreen orderEditScreen)
                 {
                     CurrentEditedOrderId = orderEditScreen.Order?.Id ?? Guid.Empty;
                     CurrentScreen = screen;
+                    IsDeliveryOrder = false;
                 }
                 else if (screen is IDeliveryOrderEditScreen deliveryOrderEditScreen)
                 {
@@ -677,7 +676,7 @@ namespace Get.Front.SoldaFen
                     CurrentEditedOrderId =
                         closedOrderScreen.Order?.Id ?? Guid.Empty;
                     CurrentScreen = screen;
-                    IsDeliveryOrder = CurrentEditedOrderId != Guid.Empty;
+                    IsDeliveryOrder = closedOrderScreen.Order is IDeliveryOrder;
                 }
                 else
                 {
@@ -852,6 +851,9 @@ namespace Get.Front.SoldaFen
 
         public void Dispose()
         {
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
+
             foreach (var subscription in _subscriptions)
             {
                 // The null check is needed because entries such as _timer can be null.

@@ -114,6 +114,26 @@ namespace Get.Front.SoldaFen.Tests
             Assert.DoesNotContain("[popup input", output);
             Assert.Equal(1.0m, (decimal)Kegs(output)[Dark]["ResultVolume"]);
             Assert.Contains("1. Пиво разливное Темное: amount 1, price 220, sum 220, marking \"010460000000005921TMKEG00000001<GS>93A1b2\"", output);
+
+            // Derived without asking (neither hard mode nor keg permissive mode): a litre for each unit.
+            _servers.Admin($"admin/accounts/{StandInServers.TokenA}/permissive?keg=false");
+            try
+            {
+                output = HostRun.Run(_servers, @"
+                    answer 2
+                    answer 0
+                    answer -1
+                    answer -1
+                    menu LanroVel: Настройки
+                    order
+                    add Пиво разливное Темное 2", new Dictionary<string, string> { ["IsHardModeBeer"] = "False" });
+            }
+            finally
+            {
+                _servers.Admin($"admin/accounts/{StandInServers.TokenA}/permissive?keg=true");
+            }
+
+            Assert.Equal(2.0m, (decimal)Kegs(output)[Dark]["ResultVolume"]);
         }
 
         [Fact]

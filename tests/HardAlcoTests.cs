@@ -45,6 +45,25 @@ namespace Get.Front.SoldaFen.Tests
         }
 
         [Fact]
+        public void LineNotSentForAServerFaultIsSentWithTheNextChange()
+        {
+            _servers.Admin("admin/egais/fault?call=/items/&status=503&count=1");
+            try
+            {
+                var output = HostRun.Run(_servers, $@"
+                    order
+                    add {Vodka}
+                    add {Cognac}");
+
+                Assert.Equal(2, ServerOrder(output, 1)["items"].Count());
+            }
+            finally
+            {
+                _servers.Admin("admin/egais/fault?call=&status=0&count=0");
+            }
+        }
+
+        [Fact]
         public void SaleIsFinalizedBeforeTheChequeFiscalizedWithTheQrAfterItAndClosed()
         {
             var output = HostRun.Run(_servers, $@"
@@ -121,6 +140,29 @@ namespace Get.Front.SoldaFen.Tests
             Assert.Equal("closed", (string)ServerOrder(output, 2)["state"]);
             // An order without hard alcohol is no EGAIS order.
             Assert.Null(ServerOrder(output, 4, false));
+        }
+
+        [Fact]
+        public void RefundCancelThatFailedIsSentWithTheNextRefund()
+        {
+            _servers.Admin("admin/egais/fault?call=/cancel&status=0&count=1");
+            try
+            {
+                var output = HostRun.Run(_servers, $@"
+                    order
+                    add {Vodka}
+                    cheque
+                    close
+                    refund 1
+                    refund 1");
+
+                Assert.Equal("CANCEL", ((string)ServerOrder(output, 1)["history"].Last()).Split(' ')[0]);
+                Assert.Contains("[notification LanroVel] Возврат по заказу #1 был успешно отправлен", output);
+            }
+            finally
+            {
+                _servers.Admin("admin/egais/fault?call=&status=0&count=0");
+            }
         }
 
         [Fact]

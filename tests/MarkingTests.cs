@@ -6,6 +6,8 @@ using System.Text.RegularExpressions;
 using Get.Front.SoldaFen.ApiClients.CrptApiClient.DTOs;
 using Get.Front.SoldaFen.ApiClients.Helpers;
 using Get.Front.SoldaFen.ApiClients.LanroVelApiClient.DTOs;
+using Get.Front.SoldaFen.DAL;
+using Get.Front.SoldaFen.DAL.Implementations;
 using Get.Front.SoldaFen.Marking.Helpers;
 using Get.Front.SoldaFen.Services.IikoServices.Enums;
 using Newtonsoft.Json.Linq;
@@ -157,6 +159,15 @@ namespace Get.Front.SoldaFen.Tests
             var (valid, response) = CrptHelper.ValidateCis(legalPerson, Code("SKVALID000001", "04600000000097", false), true);
             Assert.False(valid);
             Assert.Equal(MarkStatus.NotAvailable, response.MarkStatus);
+
+            // A host refusing the CRPT token: the failed check is stored in its own collection, without the key.
+            legalPerson.Hosts = new List<Host> { new Host { Url = _servers.BaseUrl.TrimEnd('/') } };
+            legalPerson.CrptToken = Guid.NewGuid();
+            Assert.False(CrptHelper.ValidateCis(legalPerson, Code("SKVALID000001", "04600000000097", false), true).isValid);
+            var stored = (string)PluginDbContext.Db.GetCollection("CrptResponse").FindAll().Last()["HttpClientInfo"];
+            Assert.Contains("\"X-API-KEY\":\"***\"", stored);
+            Assert.DoesNotContain(legalPerson.CrptToken.ToString(), stored);
+            Assert.Empty(new TsPiotResponseRepository().GetAll());
         }
 
         [Fact]

@@ -28,6 +28,8 @@ namespace Get.Front.SoldaFen.Tests
             Assert.Equal(ValidateStatus.MarkSold, Check(x => x.IsSold = true));
             Assert.Equal(ValidateStatus.ExpirationDateInvalid, Check(x => x.ExpireDate = DateTime.Now.AddDays(-1)));
             Assert.Equal(ValidateStatus.MarkIsNotOwner, Check(x => { x.IsOwner = false; x.IsTracking = true; }));
+            // An error code that no status names refuses the mark.
+            Assert.Equal(ValidateStatus.ValidationError, Check(x => x.ErrorCode = 99));
             // Offline checks only look at the blocked flag.
             Assert.Equal(ValidateStatus.OfflineMarkOk, Check(x => x.IsSold = true, offline: true));
             Assert.Equal(ValidateStatus.OfflineMarkBlocked, Check(x => x.IsBlocked = true, offline: true));

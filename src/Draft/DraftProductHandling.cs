@@ -23,12 +23,13 @@ namespace Get.Front.SoldaFen.Draft
         [CatchExceptionAspect]
         public void Processing(IOrder order, IEnumerable<object> products)
         {
+            // Changes the plugin makes to the order fire this handler again; this flag stops
+            // that re-entry before the try, so the running call keeps it. It is set below and
+            // cleared in both finally blocks.
+            if (LanroVelHandler.IsChangedByPlugin) return;
             try
             {
                 if (order is IDeliveryOrder) return;
-                // Changes the plugin makes to the order fire this handler again; this flag stops
-                // that re-entry. It is set below and cleared in both finally blocks.
-                if (LanroVelHandler.IsChangedByPlugin) return;
 
                 var orderBeer = products.OfType<IOrderProductItem>().ToList();
 
@@ -188,12 +189,11 @@ namespace Get.Front.SoldaFen.Draft
                                     // is left null.
                                     extProduct.Taps = keg.Taps.Count == 1 ? keg.Taps[0] : null;
 
-                                    // With a dish volume, Volume = dish volume × amount, e.g. 0.5
-                                    // × 2 = 1.000. Without one it is the fallback divided by 1000
-                                    // and is not multiplied by the amount.
+                                    // Volume = volume per unit × amount, e.g. 0.5 × 2 = 1.000, with
+                                    // the dish volume, else the fallback divided by 1000.
                                     extProduct.Volume = decimal.Round(keg.Dish.Volume > 0
                                         ? (decimal)keg.Dish.Volume * (decimal)beer.Amount
-                                        : (decimal)volume.Number / hectoliter, 3, MidpointRounding.AwayFromZero);
+                                        : (decimal)volume.Number / hectoliter * (decimal)beer.Amount, 3, MidpointRounding.AwayFromZero);
                                     extProduct.Count = (decimal)beer.Amount;
                                     extProduct.FirstVolume = (decimal)(keg.Dish.Volume > 0 ? keg.Dish.Volume : (decimal)volume.Number / hectoliter);
                                     extProduct.ProductName = beer.Size != null

@@ -22,14 +22,15 @@ namespace Get.Front.SoldaFen.HardAlco
 
 		public void Processing(IOrder order, IEnumerable<object> products)
 		{
+			// Changes made by the plugin itself re-enter this handler, so it returns at once
+			// while the flag is set. This is checked before the try, so only the call that set
+			// the flag clears it: it is set before the other early returns, and the outer finally
+			// always clears it.
+			if (LanroVelHandler.IsChangedByPlugin)
+				return;
+
 			try
 			{
-				// Changes made by the plugin itself re-enter this handler, so it returns at once
-				// while the flag is set. The flag is set before the other early returns, and the
-				// outer finally always clears it.
-				if (LanroVelHandler.IsChangedByPlugin)
-					return;
-
 				LanroVelHandler.IsChangedByPlugin = true;
 
 				if (order is IDeliveryOrder)
@@ -102,11 +103,14 @@ namespace Get.Front.SoldaFen.HardAlco
 					catch (Exception e)
 					{
 						PluginContext.Log.Error($"{e}");
+						// Items after the failed one were not sent, so the snapshot is kept as it
+						// was and the next change sends the differences again.
+						IsUpdate = false;
 					}
 					finally
 					{
-						// IsUpdate is set only when ValidateItem ran, so the snapshot is rewritten
-						// only after a send.
+						// IsUpdate is set only when ValidateItem ran and nothing failed, so the
+						// snapshot is rewritten only after the sends.
 						if (IsUpdate)
 						{
 							if (_orderItems.ContainsKey(order.Id))

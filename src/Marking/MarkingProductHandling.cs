@@ -23,6 +23,12 @@ namespace Get.Front.SoldaFen.Marking
         {
             List<object> productsList = null;
             List<IOrderProductItem> orderProductItems = null;
+            // Edits made below raise change events that re-enter this handler. The flag makes
+            // those nested calls return early, before the try, so only the outer call's finally
+            // blocks clear it.
+            if (LanroVelHandler.IsChangedByPlugin)
+                return;
+
             try
             {
                 // Enumerate once. A null sequence means there is nothing to process.
@@ -31,11 +37,6 @@ namespace Get.Front.SoldaFen.Marking
                     return;
 
                 orderProductItems = productsList.OfType<IOrderProductItem>().ToList();
-
-                // Edits made below raise change events that re-enter this handler. The flag makes
-                // those nested calls return early, and both finally blocks clear it.
-                if (LanroVelHandler.IsChangedByPlugin)
-                    return;
 
                 if (!orderProductItems.Any())
                     return;
@@ -144,8 +145,9 @@ namespace Get.Front.SoldaFen.Marking
                     catch (Exception ex_)
                     {
                         // Retries only when the current screen refuses the edit, matched by the
-                        // exact message text. Every other error goes to the outer catch.
-                        if (ex_.Message == "Current screen doesn't support this operation." && attempts > 0)
+                        // exact message text, also when the parallel loop wraps it. Every other
+                        // error goes to the outer catch.
+                        if ((ex_ is AggregateException aggregate ? aggregate.InnerException : ex_)?.Message == "Current screen doesn't support this operation." && attempts > 0)
                         {
                             Thread.Sleep(700);
                         }

@@ -105,7 +105,11 @@ namespace Get.Front.SoldaFen.UI
                 }
                 catch (Exception e)
                 {
-                    if (e.Message != "Закрыть") break;
+                    if (e.Message != "Закрыть")
+                    {
+                        PluginContext.Log.Error($"{e}");
+                        break;
+                    }
                 }
             }
         }

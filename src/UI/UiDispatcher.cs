@@ -31,6 +31,10 @@ namespace Get.Front.SoldaFen.UI
 
         private static void Initialize()
         {
+            // A domain holds one Application; where UiMarkDispatcher started it, that one is used.
+            if (Application.Current != null)
+                return;
+
             using (var uiThreadStartedSignal = new ManualResetEvent(false))
             {
                 var thread = new Thread(() =>

@@ -46,10 +46,14 @@ namespace Get.Front.SoldaFen.UI
         /// <summary>
         /// Blocks until Startup has fired, so Application.Current is set once the static
         /// constructor returns. OnExplicitShutdown keeps the application alive after each dialog
-        /// closes. The Startup handler removes itself after the first signal.
+        /// closes. The Startup handler removes itself after the first signal. Where UiDispatcher
+        /// already runs the one Application of the domain, that one is used.
         /// </summary>
         private static void Initialize()
         {
+            if (System.Windows.Application.Current != null)
+                return;
+
             using (var uiThreadStartedSignal = new ManualResetEvent(false))
             {
                 var uiThread = new Thread(() =>

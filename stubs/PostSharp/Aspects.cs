@@ -38,6 +38,8 @@ namespace PostSharp.Aspects
         public Exception Exception { get; set; }
 
         public FlowBehavior FlowBehavior { get; set; }
+
+        public object MethodExecutionTag { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = true)]

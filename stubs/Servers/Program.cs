@@ -43,7 +43,7 @@
 //   GET  /egais/receipts/{id}             a recorded receipt (the url printed as the QR code)
 //   Config CDN: GET /iiko/configs/{file}  a file from configs.json (markingCodeVerification.json), else 404
 //   CRPT true-api, /api/v4/true-api/ (X-API-KEY = a CRPT token an account hands out, else 401); also the CDN host
-//     GET  cdn/info                       {code:0, hosts:[{host:"http://127.0.0.1:<P>"}]}
+//     GET  cdn/info                       {code:0, hosts:[{host:"http://127.0.0.1:<P>"}, then the account's cdnHosts]}
 //     GET  cdn/health/check               {code:0, avgTimeMs: average handling time of the code checks}
 //     POST codes/check {codes,fiscalDriveNumber}
 //                                         one entry per code from the code store; unknown: found:false
@@ -502,9 +502,9 @@ string Utc(DateTime d) => d.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ
 crpt.MapGet("cdn/info", (HttpRequest r) =>
 {
     lock (store.Lock)
-        return store.FindAccountByCrptToken(Key(r, "X-API-KEY")) == null
+        return store.FindAccountByCrptToken(Key(r, "X-API-KEY")) is not { } account
             ? BadCrptKey()
-            : J(new { code = 0, description = "ok", hosts = new[] { new { host = $"http://127.0.0.1:{port}" } } });
+            : J(new { code = 0, description = "ok", hosts = account.CdnHosts.Prepend($"http://127.0.0.1:{port}").Select(h => new { host = h }) });
 });
 
 crpt.MapGet("cdn/health/check", (HttpRequest r) =>

@@ -32,11 +32,18 @@ namespace Get.Front.SoldaFen.ApiClients.CrptApiClient
                 var checkResponse =
                     ApiRequest<CdnPlatform>("cdn/info", HttpMethod.Get, PluginMode.Crpt, token: crptToken.ToString());
 
-                // Hosts are probed one after another. A single failing probe, or a null host list,
-                // makes the whole method log and rethrow.
+                // Hosts are probed one after another. A host whose probe fails is ranked last; a
+                // null host list makes the whole method log and rethrow.
                 checkResponse.Hosts.ForEach(x =>
                 {
-                    x.AvgTimeMs = GetCdnHealthStat(crptToken.ToString(), x.Url).AnswerTime;
+                    try
+                    {
+                        x.AvgTimeMs = GetCdnHealthStat(crptToken.ToString(), x.Url).AnswerTime;
+                    }
+                    catch (Exception)
+                    {
+                        x.AvgTimeMs = int.MaxValue;
+                    }
                 });
 
                 // Keeps at most three hosts, fewest milliseconds first. Times 120, 40, 300, 80

@@ -66,8 +66,8 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
                                 obj.ReqTimeStamp = tsPiotValidateResponse.ReqTimestamp;
                                 obj.Inst = tsPiotValidateResponse.Inst;
                                 obj.Version = tsPiotValidateResponse.Version;
-                                // Both Ok and OfflineMarkOk set this flag to true.
-                                obj.IsCheckedOffline = tsPiotValidateResponse.Status is ValidateStatus.Ok or ValidateStatus.OfflineMarkOk;
+                                // Only an offline approval sets this flag.
+                                obj.IsCheckedOffline = tsPiotValidateResponse.Status == ValidateStatus.OfflineMarkOk;
                             }
                         }
                     }

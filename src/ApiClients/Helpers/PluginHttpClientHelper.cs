@@ -88,7 +88,7 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
 
         /// <summary>
         /// JSON of the base URL plus the first value of every default header. Stored with failed
-        /// code checks.
+        /// code checks, so the API keys are masked as in the request log.
         /// </summary>
         public override string ToString()
         {
@@ -99,7 +99,7 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
 
             foreach (var el in DefaultRequestHeaders)
             {
-                output.Add(el.Key, el.Value.FirstOrDefault());
+                output.Add(el.Key, el.Key.EndsWith("Api-Key", StringComparison.OrdinalIgnoreCase) ? "***" : el.Value.FirstOrDefault());
             }
             return JsonConvert.SerializeObject(output);
         }

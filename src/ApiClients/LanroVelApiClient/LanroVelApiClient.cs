@@ -485,11 +485,11 @@ namespace Get.Front.SoldaFen.ApiClients.LanroVelApiClient
                         return (T)(object)((false, responseContentString));
                     }
                     // A 406 on an order URL is treated as a validation failure and given back as
-                    // (false, body) so the caller can show it. Fiscalization is excluded and
-                    // rethrows.
+                    // (false, body) so the caller can show it, or as false to a bool request such
+                    // as cancel. Fiscalization is excluded and rethrows.
                     if (response != null && response.StatusCode == HttpStatusCode.NotAcceptable && url.Contains("orders/") && !CheckFiscalizeUrlByRegex(url)) // Валидационная ошибка
                     {
-                        return (T)(object)((false, responseContentString));
+                        return typeof(T) == typeof(bool) ? (T)(object)false : (T)(object)((false, responseContentString));
                     }
                     // A failed nomenclature load is returned as (false, empty list, message)
                     // instead of throwing. Callers always get a non-null list.
@@ -512,7 +512,7 @@ namespace Get.Front.SoldaFen.ApiClients.LanroVelApiClient
                     }
                     if (response != null && response.StatusCode == HttpStatusCode.NotAcceptable && url.Contains("orders/") && !CheckFiscalizeUrlByRegex(url)) // Валидационная ошибка
                     {
-                        return (T)(object)((false, responseContentString));
+                        return typeof(T) == typeof(bool) ? (T)(object)false : (T)(object)((false, responseContentString));
                     }
                     if (url == "nomenclatures/alco")
                     {

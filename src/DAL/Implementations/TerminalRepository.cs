@@ -60,7 +60,6 @@ namespace Get.Front.SoldaFen.DAL.Implementations
 
         public void Dispose()
         {
-            _terminals?.DeleteAll();
         }
     }
 }

@@ -13,8 +13,8 @@ namespace Get.Front.SoldaFen.DAL.Implementations
         public TsPiotResponseRepository()
         {
             // The collection is opened with ObjectId auto-id, so LiteDB fills in an empty document
-            // id on insert.
-            _crptResponse = PluginDbContext.Db.GetCollection<ValidateCacheResponse>("CrptResponse", BsonAutoId.ObjectId);
+            // id on insert. It is not the CRPT responses' collection.
+            _crptResponse = PluginDbContext.Db.GetCollection<ValidateCacheResponse>("TsPiotResponse", BsonAutoId.ObjectId);
         }
 
         public IEnumerable<ValidateCacheResponse> GetAll()

@@ -218,7 +218,7 @@ namespace Get.Front.SoldaFen.Marking.Helpers
             if (!MarkingHelper.TryFindMarkingProductInOrder(order, out var markingProductBottles))
                 return;
             // The flag stays set while the plugin edits the order itself, and is cleared on the
-            // normal exit and when no marked items remain after splitting.
+            // normal exit and when no marked items remain after splitting or on the lookup below.
             LanroVelHandler.IsChangedByPlugin = true;
             //Получение только пивныx позиций
             var beerItems = markingProductBottles.OfType<IOrderProductItem>().ToList()
@@ -269,7 +269,10 @@ namespace Get.Front.SoldaFen.Marking.Helpers
             //На случай если ранее уже был добавлен маркированный товар - его нужно будет  удалить, чтобы не было дублей и пересчитать все сначала
             order = PluginContext.Operations.TryGetOrderById(tuple.order.Id);
             if (!TryFindMarkingProductInOrder(order, out markingProductBottles))
+            {
+                LanroVelHandler.IsChangedByPlugin = false;
                 return;
+            }
             //Получение только обработанных позиций пива
             var bottleList = new List<MarkingProductExternalDataObject>();
             beerItems = markingProductBottles.OfType<IOrderProductItem>().ToList();
@@ -420,18 +423,19 @@ namespace Get.Front.SoldaFen.Marking.Helpers
                             //Переполучаем заказ по проблеме с ошибкой на оплату при длительной обработке
                             obj.order = obj.operationService.GetOrderById(obj.order.Id);
                             obj.viewManager?.ShowOkPopup("Внимание!", "Не для всех позиций отсканирована маркировка или код маркировки не прошёл валидацию!");
-                            // After the scanning window, the check passes if no entry lacks both
-                            // Cis and Gtin. In that case the code, split and fractional checks
-                            // below are skipped.
-                            if (!ProcessUserMarkScanning(obj, beerItems).Any(x => string.IsNullOrEmpty(x.Cis) && string.IsNullOrEmpty(x.Gtin)))
-                                return;
-
-                            sentry.AddBreadcrumb(null, "Не для всех позиций отсканирована маркировка!!", BreadcrumbType.Error, BreadcrumbCategory.Error, BreadcrumbLevel.Warning);
-                            var ex = new OperationCanceledException("Не для всех позиций отсканирована маркировка!");
-                            sentry.CaptureException(ex, "Не для всех позиций отсканирована маркировка");
-                            // Captured in Sentry before rethrowing. The delivery variant only adds
-                            // a breadcrumb and points the user to the menu instead.
-                            throw ex;
+                            // After the scanning window the same check runs on what the window
+                            // stored; when it passes, the code, split and fractional checks below
+                            // run on that list.
+                            bottleList = ProcessUserMarkScanning(obj, beerItems);
+                            if (IsBeerItemsContainNotMarkingOrNotValidatingProduct(beerItems, bottleList))
+                            {
+                                sentry.AddBreadcrumb(null, "Не для всех позиций отсканирована маркировка!!", BreadcrumbType.Error, BreadcrumbCategory.Error, BreadcrumbLevel.Warning);
+                                var ex = new OperationCanceledException("Не для всех позиций отсканирована маркировка!");
+                                sentry.CaptureException(ex, "Не для всех позиций отсканирована маркировка");
+                                // Captured in Sentry before rethrowing. The delivery variant only
+                                // adds a breadcrumb and points the user to the menu instead.
+                                throw ex;
+                            }
                         }
                         
                         CheckCisAndGtinInBottles(obj, bottleList);
@@ -478,12 +482,13 @@ namespace Get.Front.SoldaFen.Marking.Helpers
 
                             //Переполучаем заказ по проблеме с ошибкой на оплату при длительной обработке
                             obj.order = obj.operationService.GetOrderById(obj.order.Id);
-                            if (!ProcessUserMarkScanning(obj, beerItems).Any(x => string.IsNullOrEmpty(x.Cis) && string.IsNullOrEmpty(x.Gtin)))
-                                return;
-
-                            obj.viewManager?.ShowOkPopup("Внимание!", "Найдены позиции маркированного товара, для которых не отсканирована маркировка или код маркировки не прошёл валидацию.\n\nНеобходимо отсканировать коды маркировки через кнопку \"Дополнительно\" - \"Маркированные товары\"");
-                            sentry.AddBreadcrumb(null, "Не для всех позиций отсканирована маркировка!!", BreadcrumbType.Error, BreadcrumbCategory.Error, BreadcrumbLevel.Warning);
-                            throw new OperationCanceledException("Не для всех позиций отсканирована маркировка!");
+                            bottleList = ProcessUserMarkScanning(obj, beerItems);
+                            if (IsBeerItemsContainNotMarkingOrNotValidatingProduct(beerItems, bottleList))
+                            {
+                                obj.viewManager?.ShowOkPopup("Внимание!", "Найдены позиции маркированного товара, для которых не отсканирована маркировка или код маркировки не прошёл валидацию.\n\nНеобходимо отсканировать коды маркировки через кнопку \"Дополнительно\" - \"Маркированные товары\"");
+                                sentry.AddBreadcrumb(null, "Не для всех позиций отсканирована маркировка!!", BreadcrumbType.Error, BreadcrumbCategory.Error, BreadcrumbLevel.Warning);
+                                throw new OperationCanceledException("Не для всех позиций отсканирована маркировка!");
+                            }
                         }
                         
                         CheckCisAndGtinInBottles(obj, bottleList);

@@ -223,10 +223,17 @@ namespace Get.Front.SoldaFen.Services.IikoServices
             // during deserialization, and switched back on right after.
             AspectControl.DisableNotifyPropertyChangedAspect = true;
             
-            // An empty buffer gives default without calling the deserializer.
-            var resultdata = stringBuilder.Length > 0 ? JsonConvert.DeserializeObject<T>(stringBuilder.ToString()) : default;
-            
-            AspectControl.DisableNotifyPropertyChangedAspect = false;
+            T resultdata;
+            try
+            {
+                // An empty buffer gives default without calling the deserializer.
+                resultdata = stringBuilder.Length > 0 ? JsonConvert.DeserializeObject<T>(stringBuilder.ToString()) : default;
+            }
+            finally
+            {
+                // Also when the stored data is not valid JSON.
+                AspectControl.DisableNotifyPropertyChangedAspect = false;
+            }
             
             // Remove all nulls in the collection so we don't need to make a freaking loop to check for nulls any time
             return FilterNullsFromCollections(resultdata);
@@ -411,20 +418,24 @@ namespace Get.Front.SoldaFen.Services.IikoServices
             // To prevent unwanted event triggering on OrderChangedevent
             LanroVelHandler.IsChangedByPlugin = true;
 
+            try
+            {
+                var operationService = tuple.operationService;
+                // The order is reloaded after processing so the window gets its current state.
+                var order = operationService.TryGetOrderById(tuple.order.Id);
+                var viewManager = tuple.viewManager;
 
-            var operationService = tuple.operationService;
-            // The order is reloaded after processing so the window gets its current state.
-            var order = operationService.TryGetOrderById(tuple.order.Id);
-            var viewManager = tuple.viewManager;
+                var kegExternalDataObjects = TryGetExternalData<List<KegExternalDataObject>>(tuple.order, "LanroVel_Draft", tuple.operationService)
+                                             ?? new List<KegExternalDataObject>();
 
-            var kegExternalDataObjects = TryGetExternalData<List<KegExternalDataObject>>(tuple.order, "LanroVel_Draft", tuple.operationService)
-                                         ?? new List<KegExternalDataObject>();
+                PluginContext.Log.Info("Пивные позиции в заказе для отображения в окне " + JsonConvert.SerializeObject(kegExternalDataObjects));
 
-            PluginContext.Log.Info("Пивные позиции в заказе для отображения в окне " + JsonConvert.SerializeObject(kegExternalDataObjects));
-
-            Ui.ShowLanroVelItemsWPF(kegExternalDataObjects, viewManager, operationService, order);
-
-            LanroVelHandler.IsChangedByPlugin = false;
+                Ui.ShowLanroVelItemsWPF(kegExternalDataObjects, viewManager, operationService, order);
+            }
+            finally
+            {
+                LanroVelHandler.IsChangedByPlugin = false;
+            }
         }
 
         /// <summary>
@@ -438,22 +449,27 @@ namespace Get.Front.SoldaFen.Services.IikoServices
 
             // To prevent unwanted event triggering on OrderChangedevent
             LanroVelHandler.IsChangedByPlugin = true;
-            
-            var operationService = tuple.operationService;
-            // The order is reloaded after ProcessingMarkingProducts, and the list is read from
-            // that fresh copy.
-            var order = operationService.TryGetOrderById(tuple.order.Id);
-            var viewManager = tuple.viewManager;
 
-            var bottleItems = TryGetExternalData<List<MarkingProductExternalDataObject>>(order, "LanroVel_MarkingProducts")
-                              ?? new List<MarkingProductExternalDataObject>();
+            try
+            {
+                var operationService = tuple.operationService;
+                // The order is reloaded after ProcessingMarkingProducts, and the list is read from
+                // that fresh copy.
+                var order = operationService.TryGetOrderById(tuple.order.Id);
+                var viewManager = tuple.viewManager;
 
-            PluginContext.Log.Info("Для отображения маркированного товара в окне найдены позиции " +
-                JsonConvert.SerializeObject(bottleItems));
+                var bottleItems = TryGetExternalData<List<MarkingProductExternalDataObject>>(order, "LanroVel_MarkingProducts")
+                                  ?? new List<MarkingProductExternalDataObject>();
 
-            UiMark.ShowLanroVelItemsWpf(bottleItems, viewManager, operationService, order);
+                PluginContext.Log.Info("Для отображения маркированного товара в окне найдены позиции " +
+                    JsonConvert.SerializeObject(bottleItems));
 
-            LanroVelHandler.IsChangedByPlugin = false;
+                UiMark.ShowLanroVelItemsWpf(bottleItems, viewManager, operationService, order);
+            }
+            finally
+            {
+                LanroVelHandler.IsChangedByPlugin = false;
+            }
         }
 
         /// <summary>
@@ -466,7 +482,8 @@ namespace Get.Front.SoldaFen.Services.IikoServices
                 var orderError = false;
                 try
                 {
-                    // An order that failed here once is skipped on later calls.
+                    // An order already sent here is skipped on later calls; a failed one is sent
+                    // again.
                     if (HardAlcoSendedRefundedOrder.Contains(order.Id))
                     {
                         return;
@@ -498,8 +515,8 @@ namespace Get.Front.SoldaFen.Services.IikoServices
                 }
                 finally
                 {
-                    // The id is added only when an exception was thrown.
-                    if (orderError)
+                    // The id is added only when no exception was thrown.
+                    if (!orderError)
                     {
                         HardAlcoSendedRefundedOrder.Add(order.Id);
                     }

@@ -59,6 +59,8 @@ namespace Get.Front.SoldaFen.UI.Bottle
             if (itemMarkInfo.MarkStatus == MarkStatus.Unvalidated ||
                 itemMarkInfo.MarkStatus == MarkStatus.Forbidden || string.IsNullOrEmpty(itemMarkInfo.Cis))
             {
+                // The scan starts empty, as after "Повторить", not after the stored code.
+                _localMarkingItem.Cis = string.Empty;
                 EnableScanning();
             }
             else

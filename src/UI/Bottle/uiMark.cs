@@ -81,10 +81,11 @@ namespace Get.Front.SoldaFen.UI.Bottle
 				}
 				catch (Exception ex)
 				{
-					// Any other exception ends the loop without a message. After "Закрыть" the
-					// mark is not written to the order.
+					// Any other exception is logged and ends the loop. After "Закрыть" the mark is
+					// not written to the order.
 					if (ex.Message != "Закрыть")
 					{
+						PluginContext.Log.Error($"{ex}");
 						break;
 					}
 				}

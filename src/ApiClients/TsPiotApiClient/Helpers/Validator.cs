@@ -36,11 +36,11 @@ public class Validator
         if (markingCode == null)
             return validatedResponse;
 
-        // An ErrorCode that is not a ValidateStatus member is cast from 0 instead, so the
-        // comparison below never sees an undefined enum value.
+        // An ErrorCode that is not a ValidateStatus member is read as ValidationError, so the
+        // comparison below never sees an undefined enum value and the mark is refused.
         var markingStatus = (ValidateStatus)(Enum.IsDefined(typeof(ValidateStatus), markingCode.ErrorCode)
             ? markingCode.ErrorCode
-            : 0);
+            : (int)ValidateStatus.ValidationError);
 
         if (markingStatus != ValidateStatus.Ok)
             return validatedResponse with { Status = markingStatus };

@@ -130,10 +130,6 @@ namespace Get.Front.SoldaFen.Services.IikoServices.ChequeTaskProcessors
 
             if (sourceOrder == null)
                 return null;
-            
-            // Receipts linked to prepayments are left unchanged.
-            if (chequeTask.PrepaymentIds.Any())
-                return null;
 
             // Refund receipts go through the refund handling first and then follow the same
             // enrichment path as sales.
@@ -142,6 +138,7 @@ namespace Get.Front.SoldaFen.Services.IikoServices.ChequeTaskProcessors
                 ChequeTaskHelper.HandleRefundOrder(chequeTask, sourceOrder);
             }
 
+            // Receipts linked to prepayments are left unchanged.
             if (chequeTask.PrepaymentIds.Any())
                 return null;
 

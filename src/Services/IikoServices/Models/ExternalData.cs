@@ -156,7 +156,7 @@ namespace Get.Front.SoldaFen.Services.IikoServices.Models
                 Count = Count,
                 ProductName = ProductName,
                 Processing = false,
-                Cis = Gtin ?? string.Empty,
+                Cis = Cis ?? string.Empty,
                 Gtin = Gtin ?? string.Empty,
                 Token = Token,
                 MarkStatus = MarkStatus,

@@ -27,7 +27,7 @@ namespace Get.Front.SoldaFen.Services.IikoServices.Models
             var json = JsonConvert.SerializeObject(this);
             using (var sha256 = SHA256.Create())
             {
-                var bytes = Encoding.ASCII.GetBytes(json);
+                var bytes = Encoding.UTF8.GetBytes(json);
                 return BitConverter.ToInt32(sha256.ComputeHash(bytes), 0);
             }
         }

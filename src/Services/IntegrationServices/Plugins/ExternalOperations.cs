@@ -201,7 +201,7 @@ public class ExternalOperations
              
             // Character 29 is the ASCII group separator. All leading ones are trimmed so the
             // stored code does not begin with it. CheckMark trims the same way before validating.
-            if (arg.Item1.Item3.StartsWith(Convert.ToChar(29).ToString()))
+            if (arg.Item1.Item3?.StartsWith(Convert.ToChar(29).ToString()) == true)
             {
                 arg.Item1.Item3 = arg.Item1.Item3.TrimStart(Convert.ToChar(29));
             }

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Get.Front.SoldaFen.Services.InternalServices.Models.Enums;
-using Newtonsoft.Json;
 using PostSharp.Aspects;
 using PostSharp.Aspects.Dependencies;
 using PostSharp.Serialization;
@@ -15,29 +14,30 @@ namespace Get.Front.SoldaFen.Services.InternalServices.Aspects
     [PSerializable]
     public class MeasureTimeAspect : OnMethodBoundaryAspect
     {
-        private Stopwatch _stopwatch;
-
+        /// <summary>
+        /// The stopwatch is kept in the call's own MethodExecutionTag, because one aspect instance
+        /// serves every call of the method, concurrent and recursive ones included.
+        /// </summary>
         public override void OnEntry(MethodExecutionArgs args)
         {
-            _stopwatch = Stopwatch.StartNew();
+            args.MethodExecutionTag = Stopwatch.StartNew();
         }
 
         public override void OnExit(MethodExecutionArgs args)
         {
-            _stopwatch.Stop();
-            // Copies args.Method into the local MethodInfo by matching property names through
-            // JSON. Properties with no match stay null.
-            var arg = JsonConvert.DeserializeObject<MethodInfo>(
-                JsonConvert.SerializeObject(args.Method));
+            var stopwatch = (Stopwatch)args.MethodExecutionTag;
+            stopwatch.Stop();
+            // The class and method names of args.Method.
+            var arg = new MethodInfo { ClassName = args.Method.DeclaringType?.Name, Name = args.Method.Name };
             
             // The first entry is "Class.Method,ms" tagged MeasureTime for parsing. The second is a
             // readable Info line.
             SoldaFenPlugin.MethodTimeTrackingLogInstance.Log(
-                message: $"{arg.ClassName}.{arg.Name},{_stopwatch.ElapsedMilliseconds}",
+                message: $"{arg.ClassName}.{arg.Name},{stopwatch.ElapsedMilliseconds}",
                 status: LogStatus.MeasureTime);
             
             SoldaFenPlugin.MethodTimeTrackingLogInstance.Log(
-                message: $"Method {arg.ClassName}.{arg.Name} exited, execution time : {_stopwatch.ElapsedMilliseconds} ms",
+                message: $"Method {arg.ClassName}.{arg.Name} exited, execution time : {stopwatch.ElapsedMilliseconds} ms",
                 status: LogStatus.Info);
         }
     }

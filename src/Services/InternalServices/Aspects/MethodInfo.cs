@@ -1,7 +1,7 @@
 namespace Get.Front.SoldaFen.Services.InternalServices.Aspects
 {
     /// <summary>
-    /// Target of the JSON copy in MeasureTimeAspect. Unmatched properties stay null.
+    /// The class and method names that MeasureTimeAspect logs.
     /// </summary>
     public class MethodInfo
     {

@@ -62,7 +62,7 @@ namespace Get.Front.SoldaFen.Services.InternalServices.Helpers
                 PluginContext.Log.Info(strLogMess);
 
                 // Запускаем установщик ServiceApp.
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo =
                     {

@@ -40,9 +40,10 @@ namespace Get.Front.SoldaFen.Services.IntegrationServices.Plugins.Models
         {
             PluginContext.Log.Info($"Start register waiter instance");
 
-            // Trims the cache at once, then every hour after a one-hour delay.
+            // Trims the cache at once, then every hour after a one-hour delay. A repeated call
+            // keeps the running timer.
             ClearCache(null);
-            _cacheTimer = new Timer(ClearCache, null, TimeSpan.FromHours(1), TimeSpan.FromHours(1));
+            _cacheTimer ??= new Timer(ClearCache, null, TimeSpan.FromHours(1), TimeSpan.FromHours(1));
 
             // Registers only while the handle is still Disposable.Empty, so calling this again
             // does not register the operation a second time.
@@ -122,6 +123,8 @@ namespace Get.Front.SoldaFen.Services.IntegrationServices.Plugins.Models
         public void ClearCodesCheckData()
         {
             CodesCheckData.Clear();
+            // The cached OnlineCheck answers carry the request ids cleared above, so they go too.
+            ClearCache(null);
         }
 
         /// <summary>
