@@ -8,23 +8,23 @@ namespace Get.Front.SoldaFen.DAL.Implementations
 {
     public class TsPiotResponseRepository : IBaseRepository<ValidateCacheResponse>
     {
-        private readonly ILiteCollection<ValidateCacheResponse> _crptResponse;
+        private readonly ILiteCollection<ValidateCacheResponse> _tsPiotResponse;
 
         public TsPiotResponseRepository()
         {
             // The collection is opened with ObjectId auto-id, so LiteDB fills in an empty document
             // id on insert. It is not the CRPT responses' collection.
-            _crptResponse = PluginDbContext.Db.GetCollection<ValidateCacheResponse>("TsPiotResponse", BsonAutoId.ObjectId);
+            _tsPiotResponse = PluginDbContext.Db.GetCollection<ValidateCacheResponse>("TsPiotResponse", BsonAutoId.ObjectId);
         }
 
         public IEnumerable<ValidateCacheResponse> GetAll()
         {
-            return _crptResponse.FindAll();
+            return _tsPiotResponse.FindAll();
         }
 
         public void Add(ValidateCacheResponse data)
         {
-            _crptResponse.Insert(data);
+            _tsPiotResponse.Insert(data);
         }
 
         /// <summary>
@@ -32,12 +32,12 @@ namespace Get.Front.SoldaFen.DAL.Implementations
         /// </summary>
         public void Delete(ValidateCacheResponse data)
         {
-            _crptResponse.DeleteMany(x => x.Identity.Equals(data.Identity));
+            _tsPiotResponse.DeleteMany(x => x.Identity.Equals(data.Identity));
         }
 
         public void Update(ValidateCacheResponse data)
         {
-            _crptResponse.Upsert(data);
+            _tsPiotResponse.Upsert(data);
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Get.Front.SoldaFen.DAL.Implementations
         /// </summary>
         public ValidateCacheResponse GetById(Guid id)
         {
-            return _crptResponse.FindOne(x => x.Identity.Equals(id));
+            return _tsPiotResponse.FindOne(x => x.Identity.Equals(id));
         }
 
         public void Dispose()
