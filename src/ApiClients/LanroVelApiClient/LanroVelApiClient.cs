@@ -297,9 +297,9 @@ namespace Get.Front.SoldaFen.ApiClients.LanroVelApiClient
                     {
                         // The converter is built per call with this apiKey, so the settings are
                         // not reused between requests.
-                        var marketSerializationSettings = new JsonSerializerSettings();
-                        marketSerializationSettings.Converters.Add(new MarkingProductConverter(apiKey));
-                        var responseData = JsonConvert.DeserializeObject<List<MarkingProduct>>(responseContentString, marketSerializationSettings);
+                        var markingSerializationSettings = new JsonSerializerSettings();
+                        markingSerializationSettings.Converters.Add(new MarkingProductConverter(apiKey));
+                        var responseData = JsonConvert.DeserializeObject<List<MarkingProduct>>(responseContentString, markingSerializationSettings);
 
                         PluginContext.Log.Info($"{nameof(LanroVelApiClient)} | Количество продуктов в ответе: {responseData.Count}");
                         return responseData;
@@ -467,11 +467,11 @@ namespace Get.Front.SoldaFen.ApiClients.LanroVelApiClient
                 }
                 catch (WebException error)
                 {
-                    var wreasponse = error.Response as HttpWebResponse;
-                    if (wreasponse != null)
+                    var webResponse = error.Response as HttpWebResponse;
+                    if (webResponse != null)
                     {
                         PluginContext.Log.Error($"{nameof(LanroVelApiClient)} | Ошибка выполнения запроса {method.Method.ToUpper()} " +
-                                              $"({url}) - {wreasponse.StatusDescription} / Status: {(int)wreasponse.StatusCode}");
+                                              $"({url}) - {webResponse.StatusDescription} / Status: {(int)webResponse.StatusCode}");
                     }
                     else
                     {
