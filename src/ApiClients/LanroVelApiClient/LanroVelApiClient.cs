@@ -174,8 +174,7 @@ namespace Get.Front.SoldaFen.ApiClients.LanroVelApiClient
 
                     if (response.IsSuccessStatusCode)
                     {
-                        var responseData = JsonConvert.DeserializeObject<LegalPerson>(responseContentString);
-                        return responseData;
+                        return JsonConvert.DeserializeObject<LegalPerson>(responseContentString);
                     }
                     else
                     {
