@@ -17,7 +17,7 @@ namespace Get.Front.SoldaFen.ApiClients.TsPiotApiClient.Models
         /// <summary>
         /// Derived from Status on each read, so it always follows the current status.
         /// </summary>
-        public string Message => ((Enum)Status).GetDescription();
+        public string Message => Status.GetDescription();
 
         public decimal CorrectionPrice { set; get; }
 
