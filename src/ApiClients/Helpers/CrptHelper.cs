@@ -162,7 +162,7 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
 			{
 				// Returns before any call with NotAvailable and an Ok response, so the caller
 				// still reads a non-error status.
-				if (!isPermissiveModeActive || (Guid.Empty.Equals(legalPerson.CrptToken) && legalPerson.PermissiveMode == 0))
+				if (!isPermissiveModeActive || (Guid.Empty.Equals(legalPerson.CrptToken) && legalPerson.PermissiveMode == PermissiveModeType.TOKEN))
 				{
 					return false;
 				}
