@@ -40,34 +40,34 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
                 var legalPerson = LanroVelHandler.LegalPersonsList.FirstOrDefault(x => x.LanroVelToken == SoldaFenPlugin.LanroVelMarkingToken.FirstOrDefault());
                 if (legalPerson != null)
                 {
-                    if (args.Instance is KegExternalDataObject obj)
+                    if (args.Instance is KegExternalDataObject keg)
                     {
                         // The keg-specific permissive flag is passed here, not the general one.
-                        var (validateResponseIsNotNull, validateResponse) = CrptHelper.ValidateCis(legalPerson, newCis, legalPerson.IsPermissiveModeForKegActive, null, obj.OrderItemId);
+                        var (isValid, validateResponse) = CrptHelper.ValidateCis(legalPerson, newCis, legalPerson.IsPermissiveModeForKegActive, null, keg.OrderItemId);
 
-                        if (!validateResponseIsNotNull)
+                        if (!isValid)
                         {
-                            // No validation response leaves the request ids unchanged and marks
+                            // A failed validation leaves the request ids unchanged and marks
                             // the code as not available.
-                            obj.MarkStatus = MarkStatus.NotAvailable;
+                            keg.MarkStatus = MarkStatus.NotAvailable;
                         }
                         else
                         {
                             if (validateResponse.ResponseType == PermissiveModeType.TOKEN)
                             {
                                 var verifiedMark = validateResponse.GetResponse<VerifiedMark>();
-                                obj.ReqId = verifiedMark.ReqId;
-                                obj.ReqTimeStamp = verifiedMark.ReqTimestamp;
+                                keg.ReqId = verifiedMark.ReqId;
+                                keg.ReqTimeStamp = verifiedMark.ReqTimestamp;
                             }
                             else
                             {
                                 var tsPiotValidateResponse = validateResponse.GetResponse<TsPiotValidateResponse>();
-                                obj.ReqId = tsPiotValidateResponse.ReqId;
-                                obj.ReqTimeStamp = tsPiotValidateResponse.ReqTimestamp;
-                                obj.Inst = tsPiotValidateResponse.Inst;
-                                obj.Version = tsPiotValidateResponse.Version;
+                                keg.ReqId = tsPiotValidateResponse.ReqId;
+                                keg.ReqTimeStamp = tsPiotValidateResponse.ReqTimestamp;
+                                keg.Inst = tsPiotValidateResponse.Inst;
+                                keg.Version = tsPiotValidateResponse.Version;
                                 // Only an offline approval sets this flag.
-                                obj.IsCheckedOffline = tsPiotValidateResponse.Status == ValidateStatus.OfflineMarkOk;
+                                keg.IsCheckedOffline = tsPiotValidateResponse.Status == ValidateStatus.OfflineMarkOk;
                             }
                         }
                     }
