@@ -29,12 +29,12 @@ namespace Get.Front.SoldaFen.ApiClients.CrptApiClient
         {
             try
             {
-                var checkResponse =
+                var cdnPlatform =
                     ApiRequest<CdnPlatform>("cdn/info", HttpMethod.Get, PluginMode.Crpt, token: crptToken.ToString());
 
                 // Hosts are probed one after another. A host whose probe fails is ranked last; a
                 // null host list makes the whole method log and rethrow.
-                checkResponse.Hosts.ForEach(x =>
+                cdnPlatform.Hosts.ForEach(x =>
                 {
                     try
                     {
@@ -48,9 +48,9 @@ namespace Get.Front.SoldaFen.ApiClients.CrptApiClient
 
                 // Keeps at most three hosts, fewest milliseconds first. Times 120, 40, 300, 80
                 // keep 40, 80, 120.
-                checkResponse.Hosts = checkResponse.Hosts.OrderBy(x => x.AvgTimeMs).Take(3).ToList();
+                cdnPlatform.Hosts = cdnPlatform.Hosts.OrderBy(x => x.AvgTimeMs).Take(3).ToList();
 
-                return checkResponse;
+                return cdnPlatform;
             }
             catch (Exception e)
             {
@@ -128,7 +128,7 @@ namespace Get.Front.SoldaFen.ApiClients.CrptApiClient
                     SoldaFenPlugin.CrptApiLogInstance.Log($"----- {method.Method.ToUpper()} REQUEST [{url}] -----");
                     SoldaFenPlugin.CrptApiLogInstance.Log($"----- HEADERS -----");
 
-                    string resultObj;
+                    string responseString;
 
                     foreach (var header in httpClientHelper.DefaultRequestHeaders)
                     {
@@ -158,10 +158,10 @@ namespace Get.Front.SoldaFen.ApiClients.CrptApiClient
                         response = httpClientHelper.SendAsync(requestMessage, HttpCompletionOption.ResponseContentRead).Result;
                         // The body is read before the status check so it is logged for failures
                         // too.
-                        resultObj = response.Content.ReadAsStringAsync().Result;
+                        responseString = response.Content.ReadAsStringAsync().Result;
 
                         SoldaFenPlugin.CrptApiLogInstance.Log($"----- RESPONSE [{response.StatusCode}] -----");
-                        SoldaFenPlugin.CrptApiLogInstance.Log(resultObj ?? "");
+                        SoldaFenPlugin.CrptApiLogInstance.Log(responseString ?? "");
                     }
 
                     PluginContext.Log.Info("CrptApiClient | Результат выполнения запроса " + method.Method.ToUpper() + " " +
@@ -170,7 +170,7 @@ namespace Get.Front.SoldaFen.ApiClients.CrptApiClient
 
                     if (response.IsSuccessStatusCode)
                     {
-                        var jsonResult = JsonConvert.DeserializeObject<T>(resultObj);
+                        var jsonResult = JsonConvert.DeserializeObject<T>(responseString);
                         // The copy constructor stamps GettingTokenDate with the receive time,
                         // which deserialization alone leaves at its default.
                         if (jsonResult is TokenInfo tokenInfo)
