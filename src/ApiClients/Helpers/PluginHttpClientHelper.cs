@@ -97,9 +97,9 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
                 { "Url", BaseAddress }
             };
 
-            foreach (var el in DefaultRequestHeaders)
+            foreach (var header in DefaultRequestHeaders)
             {
-                output.Add(el.Key, el.Key.EndsWith("Api-Key", StringComparison.OrdinalIgnoreCase) ? "***" : el.Value.FirstOrDefault());
+                output.Add(header.Key, header.Key.EndsWith("Api-Key", StringComparison.OrdinalIgnoreCase) ? "***" : header.Value.FirstOrDefault());
             }
             return JsonConvert.SerializeObject(output);
         }
