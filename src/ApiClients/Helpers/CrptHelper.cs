@@ -183,7 +183,7 @@ namespace Get.Front.SoldaFen.ApiClients.Helpers
 				};
 
 				var request = new CodeCheckRequest(cis, clientInfo);
-				var tsPiotCodeCheckResult = SoldaFenPlugin.TsPiotApiClientInstance.CheckCodesAsync(request);
+				var tsPiotCodeCheckResult = SoldaFenPlugin.TsPiotApiClientInstance.CheckCodes(request);
 
 				if (tsPiotCodeCheckResult != null)
 				{

@@ -18,12 +18,11 @@ using Resto.Front.Api.Exceptions;
 namespace Get.Front.SoldaFen.ApiClients.TsPiotApiClient
 {
 	/// <summary>
-	/// Despite the Async suffix, these calls block the caller until the whole response has been
-	/// read.
+	/// These calls block the caller until the whole response has been read.
 	/// </summary>
 	public class TsPiotApiClient : IDisposable
 	{
-		public CodeCheckResponseWrapper CheckCodesAsync( CodeCheckRequest codeCheck )
+		public CodeCheckResponseWrapper CheckCodes( CodeCheckRequest codeCheck )
 		{
 			return ApiRequest<CodeCheckResponseWrapper>( "codes/check", HttpMethod.Post, PluginMode.TsPiot, codeCheck );
 		}
@@ -31,7 +30,7 @@ namespace Get.Front.SoldaFen.ApiClients.TsPiotApiClient
 		/// <summary>
 		/// Sent as a POST with no body.
 		/// </summary>
-		public KKTInfo GetInfoAsync()
+		public KKTInfo GetInfo()
 		{
 			return ApiRequest<KKTInfo>( "info", HttpMethod.Post, PluginMode.TsPiot );
 		}

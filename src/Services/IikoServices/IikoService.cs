@@ -973,7 +973,7 @@ namespace Get.Front.SoldaFen.Services.IikoServices
         {
             try
             {
-                var response = SoldaFenPlugin.TsPiotApiClientInstance.GetInfoAsync();
+                var response = SoldaFenPlugin.TsPiotApiClientInstance.GetInfo();
 
                 // The result is stored even when null, which replaces any earlier info.
                 SoldaFenPlugin.KKTInfo = response;
