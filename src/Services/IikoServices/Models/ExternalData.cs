@@ -20,7 +20,7 @@ namespace Get.Front.SoldaFen.Services.IikoServices.Models
         /// An unset timestamp reads as long.MinValue rather than 0.
         /// </summary>
         [JsonProperty("reqTimeStamp")]
-        public long ReqTimeStamp { get; set; } = -9223372036854775808L;
+        public long ReqTimeStamp { get; set; } = long.MinValue;
 
         [JsonProperty("inst")]
         public string Inst { get; set; } = string.Empty;
