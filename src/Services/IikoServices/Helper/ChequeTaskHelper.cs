@@ -364,7 +364,7 @@ class ChequeTaskHelper : IDisposable
         // token is read as a block amount. When Amount is 1, that number multiplies Amount. The
         // parse uses the current culture; an unparsable token leaves Amount unchanged.
         var splitedName = oldSale.Name.Replace(productName, "").Split(' ').ToList();
-        if (oldSale.Amount == (decimal)1)
+        if (oldSale.Amount == 1)
         {
             var samanagBlockAmount = default(decimal);
             string unitName = string.Empty;
