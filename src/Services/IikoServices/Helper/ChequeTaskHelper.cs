@@ -367,8 +367,7 @@ class ChequeTaskHelper : IDisposable
         if (oldSale.Amount == 1)
         {
             var samanagBlockAmount = default(decimal);
-            string unitName = string.Empty;
-            unitName = PluginContext.Operations
+            string unitName = PluginContext.Operations
                                    .GetProductById(oldSale.ProductId).MeasuringUnit.Name;
             var priceIndex = splitedName.FindLastIndex(x => x.Equals(unitName + "."));
             if (priceIndex != -1)
@@ -417,7 +416,7 @@ class ChequeTaskHelper : IDisposable
                                         MarkingProductExternalDataObject bottle, IViewManager viewManager)
     {
         var chequeData = GenerateChequeData(keg, bottle, oldSale, viewManager);
-        var sale = new ChequeSale(chequeData.Name, oldSale.Code, chequeData.Price, chequeData.Amount,
+        return new ChequeSale(chequeData.Name, oldSale.Code, chequeData.Price, chequeData.Amount,
                                   oldSale.GuestName, oldSale.Section, oldSale.Vat, chequeData.DiscountSum,
                                   chequeData.IncreaseSum, chequeData.Sum, oldSale.TaxId, oldSale.TransferType)
         {
@@ -437,8 +436,6 @@ class ChequeTaskHelper : IDisposable
             TransferType = oldSale.TransferType,
             UkraineChequeSaleData = oldSale.UkraineChequeSaleData
         };
-
-        return sale;
     }
 
     private ChequeData GenerateChequeData(KegExternalDataObject keg, MarkingProductExternalDataObject bottle,
@@ -457,7 +454,7 @@ class ChequeTaskHelper : IDisposable
             // Sums are split per unit and rounded to 2 places. Example: Sum 100 with Amount 3
             // gives 33.33 per line, 99.99 in total. ValidateSalesSum later puts the 0.01 back on
             // one line.
-            var data = new ChequeData
+            return new ChequeData
             {
                 Name = keg.ProductName,
                 Amount = keg.Volume,
@@ -467,8 +464,6 @@ class ChequeTaskHelper : IDisposable
                 Sum = Math.Round((oldSale.Sum / oldSale.Amount).Value * keg.Count, 2),
                 Ffd12 = IikoService.GetFormattedFfd12Data(keg, oldSale, viewManager) ?? oldSale.Ffd12
             };
-
-            return data;
         }
         
         if (bottle != null)
@@ -483,7 +478,7 @@ class ChequeTaskHelper : IDisposable
             if (bottle.MarkStatus == MarkStatus.Forbidden || bottle.MarkStatus == MarkStatus.None)
                 throw new Exception($"Необходимо отсканировать другой код маркировки товара \"{bottle.ProductName}\". Код маркировки не прошел валидацию");
 
-            var data = new ChequeData
+            return new ChequeData
             {
                 Name = bottle.ProductName,
                 Amount = bottle.Count,
@@ -493,14 +488,12 @@ class ChequeTaskHelper : IDisposable
                 Sum = Math.Round((oldSale.Sum / oldSale.Amount).Value, 2),
                 Ffd12 = IikoService.GetFormattedFfd12Data(bottle, oldSale, viewManager) ?? oldSale.Ffd12
             };
-
-            return data;
         }
         else
         {
             // Reached when there are more units than external entries. The unit stays on the
             // cheque under its old name with the old marking data.
-            var data = new ChequeData
+            return new ChequeData
             {
                 Name = oldSale.Name,
                 Amount = 1,
@@ -510,8 +503,6 @@ class ChequeTaskHelper : IDisposable
                 Sum = Math.Round((oldSale.Sum / oldSale.Amount).Value, 2),
                 Ffd12 = oldSale.Ffd12
             };
-
-            return data;
         }
     }
 
