@@ -366,14 +366,14 @@ class ChequeTaskHelper : IDisposable
         var splitedName = oldSale.Name.Replace(productName, "").Split(' ').ToList();
         if (oldSale.Amount == 1)
         {
-            var samanagBlockAmount = default(decimal);
+            var blockAmount = default(decimal);
             string unitName = PluginContext.Operations
                                    .GetProductById(oldSale.ProductId).MeasuringUnit.Name;
-            var priceIndex = splitedName.FindLastIndex(x => x.Equals(unitName + "."));
-            if (priceIndex != -1)
+            var index = splitedName.FindLastIndex(x => x.Equals(unitName + "."));
+            if (index != -1)
             {
-                priceIndex--;
-                if (decimal.TryParse(splitedName[priceIndex], out samanagBlockAmount) is false)
+                index--;
+                if (decimal.TryParse(splitedName[index], out blockAmount) is false)
                 {
                     return;
                 }
@@ -387,10 +387,10 @@ class ChequeTaskHelper : IDisposable
                         { "Name", oldSale.Name },
                         { "Split", JsonConvert.SerializeObject(splitedName)},
                         { "OldAmount", oldSale.Amount.Value.ToString(CultureInfo.CurrentCulture) },
-                        { "NewAmount", samanagBlockAmount.ToString(CultureInfo.CurrentCulture)}
+                        { "NewAmount", blockAmount.ToString(CultureInfo.CurrentCulture)}
                     };
-            PluginContext.Log.Info($"Включено округление. Изменение количества для продукта в чеке {oldSale.Name} c {oldSale.Amount} на {samanagBlockAmount}");
-            oldSale.Amount = oldSale.Amount * samanagBlockAmount;
+            PluginContext.Log.Info($"Включено округление. Изменение количества для продукта в чеке {oldSale.Name} c {oldSale.Amount} на {blockAmount}");
+            oldSale.Amount = oldSale.Amount * blockAmount;
             sentryClient?.AddBreadcrumb(logData,
                                        "Split product name.",
                                        BreadcrumbType.Debug,
@@ -518,29 +518,29 @@ class ChequeTaskHelper : IDisposable
                                    List<MarkingProductExternalDataObject> markingList,
                                    List<KegExternalDataObject> draftList)
     {
-        // Despite its name, difference holds the total of the lines minus RoundSum, and that is
-        // compared with ResultSum. markingList and draftList must not be null.
-        var difference = sales.Sum(x => x.Sum) - chequeTask.RoundSum;
-        if (chequeTask.ResultSum != difference)
+        // salesSum holds the total of the lines minus RoundSum, and that is compared with
+        // ResultSum. markingList and draftList must not be null.
+        var salesSum = sales.Sum(x => x.Sum) - chequeTask.RoundSum;
+        if (chequeTask.ResultSum != salesSum)
         {
             // The whole gap goes onto the first priced line of a marked or draught product.
             // Example: ResultSum 100 against lines totalling 99.99 with RoundSum 0 adds 0.01 to
             // that line.
-            var roundOffService = chequeTask.ResultSum - difference;
+            var roundValue = chequeTask.ResultSum - salesSum;
             var firstItem = sales.FirstOrDefault(x =>
                 x.Price > 0m && (markingList.Select(m => m.ProductId).Contains(x.ProductId) ||
                                  draftList.Select(m => m.Dish.Id).Contains(x.ProductId)));
             if (firstItem != null)
-                firstItem.Sum += roundOffService;
+                firstItem.Sum += roundValue;
             
             PluginContext.Log.Info(
-                $"Обнаружено расхождение суммы чека. Сумма чека {chequeTask.ResultSum}. Сумма позиций {difference}. Разница {roundOffService}");
+                $"Обнаружено расхождение суммы чека. Сумма чека {chequeTask.ResultSum}. Сумма позиций {salesSum}. Разница {roundValue}");
         }
 
         // Checked again because there may be no eligible line to absorb the gap; a remaining
         // mismatch stops the cheque.
-        difference = sales.Sum(x => x.Sum) - chequeTask.RoundSum;
-        if (chequeTask.ResultSum != difference)
+        salesSum = sales.Sum(x => x.Sum) - chequeTask.RoundSum;
+        if (chequeTask.ResultSum != salesSum)
             throw new Exception("Сумма чека не совпадает с суммой продуктов в чеке!");
     }
 
@@ -638,12 +638,12 @@ class ChequeTaskHelper : IDisposable
         if (string.IsNullOrEmpty(response))
             return;
 
-        var session = JsonConvert.DeserializeObject<CacheResponse>(response) ?? new CacheResponse();
-        var errorMessage = $"Предфискализация крепкого алкоголя завершилась ошибкой: {session.Message}";
+        var responseInfo = JsonConvert.DeserializeObject<CacheResponse>(response) ?? new CacheResponse();
+        var errorMessage = $"Предфискализация крепкого алкоголя завершилась ошибкой: {responseInfo.Message}";
         
         // Without unblocking mode, or without a view manager to ask the user, the operation is
         // cancelled at once.
-        if (!session.UnblockingModeEnabled)
+        if (!responseInfo.UnblockingModeEnabled)
             throw new OperationCanceledException(errorMessage);
 
         if (vm is null)
@@ -652,7 +652,7 @@ class ChequeTaskHelper : IDisposable
         do
         {
             var tryAgain = vm.ShowRetryCancelPopup("Ошибка при обработке позиции крепкого алкоголя",
-                                                   session.Message,
+                                                   responseInfo.Message,
                                                    "Повторить попытку",
                                                    "Игнорировать");
             // Choosing "Ignore" repeats the call with force true. Only a failure of that forced
