@@ -339,16 +339,16 @@ namespace Get.Front.SoldaFen.Services.IikoServices
                         {
                             var end = Math.Min(offset + (int)chunkLength, data.Length);
 
-                            var bt = data.Substring(offset, end - offset);
+                            var chunk = data.Substring(offset, end - offset);
 
                             if (end < data.Length)
                             {
-                                bt += "<CONTINUE>";
+                                chunk += "<CONTINUE>";
                             }
 
-                            var edt = new ExternalDataItem(bt, isPublic);
+                            var externalDataItem = new ExternalDataItem(chunk, isPublic);
 
-                            editSession.AddOrderExternalData(currentKey, edt, order);
+                            editSession.AddOrderExternalData(currentKey, externalDataItem, order);
 
                             // The first chunk uses the bare key and later ones use key_1, key_2
                             // and so on. The reader stops at the first chunk without the marker,
@@ -563,11 +563,11 @@ namespace Get.Front.SoldaFen.Services.IikoServices
         {
             try
             {
-                var firstorder = HardAlcoHelper.GetActualStampsInfo(order);
-                if (firstorder != null && firstorder.Any())
+                var actualStampsInfo = HardAlcoHelper.GetActualStampsInfo(order);
+                if (actualStampsInfo != null && actualStampsInfo.Any())
                 {
                     PluginContext.Log.Info($"Удаление всех позиций ЕГАИС из заказа #{order.Number} ({order.Id}) в связи с его разделением по фискальным регистраторам.");
-                    firstorder.ForEach(s =>
+                    actualStampsInfo.ForEach(s =>
                     {
                         HardAlcoHelper.ValidateItem(order, s, HttpMethod.Delete);
                     });
@@ -1259,30 +1259,30 @@ namespace Get.Front.SoldaFen.Services.IikoServices
                 // Type details
                 var currentOrderItems = orderItems.OfType<IOrderProductItem>();
 
-                var orderProductItems = TryGetExternalData<List<Models.ExternalProductData>>(order, extDataType)
+                var externalData = TryGetExternalData<List<Models.ExternalProductData>>(order, extDataType)
                                              ?? new List<Models.ExternalProductData>();
 
-                var orderItemsIds = new HashSet<Guid>(orderProductItems.Select(y => y.OrderItemId));
+                var externalOrderItemIds = new HashSet<Guid>(externalData.Select(y => y.OrderItemId));
 
-                var oldAmount = default(decimal);
-                // currentAmount is the total stored in external data, while oldAmount sums the
-                // live order items. For example, stored counts 1 + 1 against live amounts 1 + 2
+                var orderItemsSum = default(decimal);
+                // externalDataSum is the total stored in external data, while orderItemsSum sums
+                // the live order items. For example, stored counts 1 + 1 against live amounts 1 + 2
                 // give 2 ≠ 3, so true.
-                var currentAmount = orderProductItems.Sum(externalItem => externalItem.Count);
+                var externalDataSum = externalData.Sum(externalItem => externalItem.Count);
 
                 var needSplitting = false;
                 foreach (var item in currentOrderItems)
                 {
-                    oldAmount += item.Amount;
+                    orderItemsSum += item.Amount;
                     // Any live item whose id is not stored counts as a change. Stored ids no
                     // longer in the order show up only through the amount totals.
-                    if (!orderItemsIds.Contains(item.Id))
+                    if (!externalOrderItemIds.Contains(item.Id))
                     {
                         needSplitting = true;
                     }
                 }
 
-                return needSplitting || oldAmount != currentAmount;
+                return needSplitting || orderItemsSum != externalDataSum;
             }
             catch (Exception e)
             {
@@ -1379,7 +1379,7 @@ namespace Get.Front.SoldaFen.Services.IikoServices
             {
                 // The fallback takes any valid marking token, not necessarily the first one
                 // listed, and it may show that method's own warnings.
-                guid = GetLanroVelMarkingToken(out var data)?.FirstOrDefault() ?? Guid.Empty;
+                guid = GetLanroVelMarkingToken(out var markingDisabled)?.FirstOrDefault() ?? Guid.Empty;
             }
             else
             {
@@ -1483,14 +1483,14 @@ namespace Get.Front.SoldaFen.Services.IikoServices
             {
 
                 // Processing is cleared so the helper handles every item again.
-                foreach (var da in bottles)
+                foreach (var bottle in bottles)
                 {
-                    da.Processing = false;
+                    bottle.Processing = false;
                 }
 
-                foreach (var da in kegs)
+                foreach (var keg in kegs)
                 {
-                    da.Processing = false;
+                    keg.Processing = false;
                 }
 
                 var newSales = new List<ChequeSale>(task.Sales);
