@@ -34,8 +34,8 @@ namespace Get.Front.SoldaFen.Services.IikoServices.ChequeTaskProcessors
                 // DocumentNumber is read by reflection, so a null result or a result type without
                 // that property leaves docNum at 0 and keeps the snapshot. For example, "42" gives
                 // 42 and clears it, while a non-numeric value keeps it.
-                var prop = result?.GetType().GetProperty("DocumentNumber")?.GetValue(result);
-                if (prop != null && int.TryParse(prop.ToString(), out var n))
+                var documentNumber = result?.GetType().GetProperty("DocumentNumber")?.GetValue(result);
+                if (documentNumber != null && int.TryParse(documentNumber.ToString(), out var n))
                 {
                     docNum = n;
                 }

@@ -99,10 +99,10 @@ namespace Get.Front.SoldaFen.Services.IikoServices.ChequeTaskProcessors
                 // DocumentNumber, CashSum and Session are read by name from the result's runtime
                 // type. If that type lacks one of them, the ?. below yields null and the value
                 // stays at zero instead of throwing.
-                var messageProps = result.GetType();
-                var documentNumberProperty = messageProps.GetProperty("DocumentNumber");
-                var cashSumProperty = messageProps.GetProperty("CashSum");
-                var sessionProperty = messageProps.GetProperty("Session");
+                var resultType = result.GetType();
+                var documentNumberProperty = resultType.GetProperty("DocumentNumber");
+                var cashSumProperty = resultType.GetProperty("CashSum");
+                var sessionProperty = resultType.GetProperty("Session");
 
                 var documentNumber = documentNumberProperty?.GetValue(result);
                 var cashSum = cashSumProperty?.GetValue(result);
@@ -207,10 +207,10 @@ namespace Get.Front.SoldaFen.Services.IikoServices.ChequeTaskProcessors
                         if (correctionTask.PrepaymentIds.Any())
                             return;
 
-                        var messageProps = result.GetType();
-                        var documentNumberProperty = messageProps.GetProperty("DocumentNumber");
-                        var cashSumProperty = messageProps.GetProperty("CashSum");
-                        var sessionProperty = messageProps.GetProperty("Session");
+                        var resultType = result.GetType();
+                        var documentNumberProperty = resultType.GetProperty("DocumentNumber");
+                        var cashSumProperty = resultType.GetProperty("CashSum");
+                        var sessionProperty = resultType.GetProperty("Session");
 
                         var documentNumber = documentNumberProperty?.GetValue(result);
                         var cashSum = cashSumProperty?.GetValue(result);
