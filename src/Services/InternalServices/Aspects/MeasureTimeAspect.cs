@@ -28,16 +28,16 @@ namespace Get.Front.SoldaFen.Services.InternalServices.Aspects
             var stopwatch = (Stopwatch)args.MethodExecutionTag;
             stopwatch.Stop();
             // The class and method names of args.Method.
-            var arg = new MethodInfo { ClassName = args.Method.DeclaringType?.Name, Name = args.Method.Name };
+            var methodInfo = new MethodInfo { ClassName = args.Method.DeclaringType?.Name, Name = args.Method.Name };
             
             // The first entry is "Class.Method,ms" tagged MeasureTime for parsing. The second is a
             // readable Info line.
             SoldaFenPlugin.MethodTimeTrackingLogInstance.Log(
-                message: $"{arg.ClassName}.{arg.Name},{stopwatch.ElapsedMilliseconds}",
+                message: $"{methodInfo.ClassName}.{methodInfo.Name},{stopwatch.ElapsedMilliseconds}",
                 status: LogStatus.MeasureTime);
             
             SoldaFenPlugin.MethodTimeTrackingLogInstance.Log(
-                message: $"Method {arg.ClassName}.{arg.Name} exited, execution time : {stopwatch.ElapsedMilliseconds} ms",
+                message: $"Method {methodInfo.ClassName}.{methodInfo.Name} exited, execution time : {stopwatch.ElapsedMilliseconds} ms",
                 status: LogStatus.Info);
         }
     }
