@@ -220,11 +220,10 @@ namespace Get.Front.SoldaFen
                                                && !e.Entity.IsBanquetOrder
                                                && !(e.Entity is IDeliveryOrder))
                             {
-                                IEntity entity = e.Entity;
                                 // Besides the edited order itself, this matches a storno order
                                 // whose StornedOrderId points at the edited order. Guid.Empty is
                                 // rejected, so nothing matches when no order screen is open.
-                                return (entity.Id == CurrentEditedOrderId
+                                return (e.Entity.Id == CurrentEditedOrderId
                                         || e.Entity.StornedOrderId.HasValue &&
                                         e.Entity.StornedOrderId.Value == CurrentEditedOrderId) &&
                                        !CurrentEditedOrderId.Equals(Guid.Empty) &&
@@ -544,8 +543,7 @@ namespace Get.Front.SoldaFen
             var path = File.Exists(newPath) ? newPath : legacyPath;
             // When neither file exists, File.Exists(newPath) is false, so the context is opened on
             // legacyPath, not on the AppData location.
-            var context = new PluginDbContext(path);
-            return context;
+            return new PluginDbContext(path);
         }
         private static void TryMigrateOldDatabaseIfNeeded(string oldPath, string newPath)
         {
