@@ -115,8 +115,8 @@ namespace Get.Front.SoldaFen.Draft
                                                     OrderItemId = beer.Id,
                                                     Dish = keg.Dish,
                                                     Taps = keg.Taps[index],
-                                                    Volume = decimal.Round((decimal)inputValue.Number * (decimal)beer.Amount / hectoliter, 3, MidpointRounding.AwayFromZero),
-                                                    Count = (decimal)beer.Amount,
+                                                    Volume = decimal.Round((decimal)inputValue.Number * beer.Amount / hectoliter, 3, MidpointRounding.AwayFromZero),
+                                                    Count = beer.Amount,
                                                     FirstVolume = (decimal)inputValue.Number / hectoliter,
                                                     ProductName = beer.Size != null ? beer.Product.Name + " " + beer.Size.Name : beer.Product.Name,
                                                 };
@@ -132,7 +132,7 @@ namespace Get.Front.SoldaFen.Draft
                                                     Dish = keg.Dish,
                                                     Taps = null,
                                                     Volume = decimal.Zero,
-                                                    Count = (decimal)beer.Amount,
+                                                    Count = beer.Amount,
                                                     FirstVolume = decimal.Zero,
                                                     ProductName = beer.Size != null ? beer.Product.Name + " " + beer.Size.Name : beer.Product.Name
                                                 };
@@ -147,15 +147,15 @@ namespace Get.Front.SoldaFen.Draft
                                                 obj.Item2.AddErrorMessage("Необходимо выбрать кран для " + beer.Product.Name + " в меню LanroVel: Напитки на розлив", "LanroVel", TimeSpan.FromSeconds(15));
                                             }
                                         }
-                                        else if (extProduct.Count != (decimal)beer.Amount)
+                                        else if (extProduct.Count != beer.Amount)
                                         {
                                             PluginContext.Log.Info($"Изменение кол-во для позиции в заказе: {beer.Product.Name} - {beer.Id}");
 
                                             // The volume is rescaled from the stored per-unit
                                             // FirstVolume. Example: 0.5 × 3 = 1.500. The tap is
                                             // kept.
-                                            extProduct.Volume = decimal.Round(extProduct.FirstVolume * (decimal)beer.Amount, 3, MidpointRounding.AwayFromZero);
-                                            extProduct.Count = (decimal)beer.Amount;
+                                            extProduct.Volume = decimal.Round(extProduct.FirstVolume * beer.Amount, 3, MidpointRounding.AwayFromZero);
+                                            extProduct.Count = beer.Amount;
                                             extProduct.ProductName = beer.Size != null ? beer.Product.Name + " " + beer.Size.Name : beer.Product.Name;
                                             
                                             isUpdate = true;
@@ -192,9 +192,9 @@ namespace Get.Front.SoldaFen.Draft
                                     // Volume = volume per unit × amount, e.g. 0.5 × 2 = 1.000, with
                                     // the dish volume, else the fallback divided by 1000.
                                     extProduct.Volume = decimal.Round(keg.Dish.Volume > 0
-                                        ? (decimal)keg.Dish.Volume * (decimal)beer.Amount
-                                        : (decimal)volume.Number / hectoliter * (decimal)beer.Amount, 3, MidpointRounding.AwayFromZero);
-                                    extProduct.Count = (decimal)beer.Amount;
+                                        ? (decimal)keg.Dish.Volume * beer.Amount
+                                        : (decimal)volume.Number / hectoliter * beer.Amount, 3, MidpointRounding.AwayFromZero);
+                                    extProduct.Count = beer.Amount;
                                     extProduct.FirstVolume = (decimal)(keg.Dish.Volume > 0 ? keg.Dish.Volume : (decimal)volume.Number / hectoliter);
                                     extProduct.ProductName = beer.Size != null
                                         ? beer.Product.Name + " " + beer.Size.Name
@@ -203,7 +203,7 @@ namespace Get.Front.SoldaFen.Draft
                                     extData.Add(extProduct);
                                     isUpdate = true;
                                 }
-                                else if (extProduct.Count != (decimal)beer.Amount)
+                                else if (extProduct.Count != beer.Amount)
                                 {
                                     PluginContext.Log.Info($"Изменение кол-во для позиции в заказе: {beer.Product.Name} - {beer.Id}");
                                     // The entry is replaced, not edited. Tap, dish and FirstVolume
@@ -215,9 +215,9 @@ namespace Get.Front.SoldaFen.Draft
                                         OrderItemId = beer.Id,
                                         Dish = extProduct.Dish,
                                         Taps = extProduct.Taps,
-                                        Volume = decimal.Round(extProduct.FirstVolume * (decimal)beer.Amount, 3, MidpointRounding.AwayFromZero),
+                                        Volume = decimal.Round(extProduct.FirstVolume * beer.Amount, 3, MidpointRounding.AwayFromZero),
                                         FirstVolume = extProduct.FirstVolume,
-                                        Count = (decimal)beer.Amount,
+                                        Count = beer.Amount,
                                         ProductName = beer.Size != null ? beer.Product.Name + " " + beer.Size.Name : beer.Product.Name
                                     };
 
