@@ -20,7 +20,7 @@ namespace Get.Front.SoldaFen.UI
             // Status is forced to 0 when there is no tap, the volume is zero, or Count differs
             // from the order item's Amount. A missing order item gives a null Amount, which never
             // equals Count.
-            List<ItemToView> ls = beerItems.Select(x => new ItemToView { ItemId = x.OrderItemId, ItemStatus = (MarkStatus)((x.Taps == null || x.Volume == 0 || !x.Count.Equals(orderProductItems.FirstOrDefault(y=> y.Id.Equals(x.OrderItemId))?.Amount)) ? 0 : (int)x.MarkStatus),
+            List<ItemToView> ls = beerItems.Select(x => new ItemToView { ItemId = x.OrderItemId, ItemStatus = (x.Taps == null || x.Volume == 0 || !x.Count.Equals(orderProductItems.FirstOrDefault(y=> y.Id.Equals(x.OrderItemId))?.Amount)) ? MarkStatus.Unvalidated : x.MarkStatus,
                 Name = x.Taps == null ? $"{x.ProductName} | {x.Count} шт." : $"{x.ProductName} | {x.Taps.Name} | {x.FirstVolume}*{x.Count} л." }).ToList();
             ProductItems.ItemsSource = ls;
         }
@@ -32,7 +32,7 @@ namespace Get.Front.SoldaFen.UI
                 .Select(x => new ItemToView
                 {
                     ItemId = x.OrderItemId,
-                    ItemStatus = (MarkStatus)(!x.Count.Equals(orderProductItems.FirstOrDefault(y => y.Id.Equals(x.OrderItemId))?.Amount) || string.IsNullOrEmpty(x.Cis) ? 0 : (int)x.MarkStatus),
+                    ItemStatus = !x.Count.Equals(orderProductItems.FirstOrDefault(y => y.Id.Equals(x.OrderItemId))?.Amount) || string.IsNullOrEmpty(x.Cis) ? MarkStatus.Unvalidated : x.MarkStatus,
                     Name = $"{x.ProductName} | {x.Count} шт."
                 })
                 .ToList();
