@@ -20,15 +20,15 @@ namespace Get.Front.SoldaFen.UI
             // Status is forced to 0 when there is no tap, the volume is zero, or Count differs
             // from the order item's Amount. A missing order item gives a null Amount, which never
             // equals Count.
-            List<ItemToView> ls = beerItems.Select(x => new ItemToView { ItemId = x.OrderItemId, ItemStatus = (x.Taps == null || x.Volume == 0 || !x.Count.Equals(orderProductItems.FirstOrDefault(y=> y.Id.Equals(x.OrderItemId))?.Amount)) ? MarkStatus.Unvalidated : x.MarkStatus,
+            List<ItemToView> itemsToView = beerItems.Select(x => new ItemToView { ItemId = x.OrderItemId, ItemStatus = (x.Taps == null || x.Volume == 0 || !x.Count.Equals(orderProductItems.FirstOrDefault(y=> y.Id.Equals(x.OrderItemId))?.Amount)) ? MarkStatus.Unvalidated : x.MarkStatus,
                 Name = x.Taps == null ? $"{x.ProductName} | {x.Count} шт." : $"{x.ProductName} | {x.Taps.Name} | {x.FirstVolume}*{x.Count} л." }).ToList();
-            ProductItems.ItemsSource = ls;
+            ProductItems.ItemsSource = itemsToView;
         }
 
         public LanroVelItems(List<MarkingProductExternalDataObject> itemsMarks, List<IOrderProductItem> orderProductItems)
         {
             InitializeComponent();
-            var ls = itemsMarks
+            var itemsToView = itemsMarks
                 .Select(x => new ItemToView
                 {
                     ItemId = x.OrderItemId,
@@ -37,7 +37,7 @@ namespace Get.Front.SoldaFen.UI
                 })
                 .ToList();
             // Lower status values are listed first. The keg list keeps its input order.
-            ProductItems.ItemsSource = ls.OrderBy(x => x.ItemStatus);
+            ProductItems.ItemsSource = itemsToView.OrderBy(x => x.ItemStatus);
         }
 
 

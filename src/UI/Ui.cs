@@ -27,7 +27,7 @@ namespace Get.Front.SoldaFen.UI
         {
             // Scales a dish volume to whole ml, e.g. 0.5 becomes 500; decimal.ToInt32 truncates,
             // so 0.3337 becomes 333.
-            var count = 1000;
+            var millilitersInLiter = 1000;
             while (true)
             {
                 try
@@ -53,23 +53,23 @@ namespace Get.Front.SoldaFen.UI
                     PluginContext.Log.Info($"Выбрана позиция {beerProduct.Product.Name} - {beerProduct.Id}");
 
                     PluginContext.Log.Info($"Выбор крана для позиции в заказе: {beerProduct.Product.Name} - {beerProduct.Id}");
-                    var result1 = vm.ShowChooserPopup("Выберите кран для:\n" + beerProduct.Product.Name, stampData.Taps.Select(x => x.Name).ToList(), -1, ButtonWidth.Small);
+                    var tapIndex = vm.ShowChooserPopup("Выберите кран для:\n" + beerProduct.Product.Name, stampData.Taps.Select(x => x.Name).ToList(), -1, ButtonWidth.Small);
                     // -1 reopens the item list without saving.
-                    if (result1 == -1) continue;
+                    if (tapIndex == -1) continue;
 
                     // A positive fixed dish volume skips the prompt; if the dialog gives any other
                     // result type, the cast yields null and the else branch runs.
-                    var result2 = stampData.Dish.Volume > 0
-                        ? new NumberInputDialogResult(decimal.ToInt32((stampData.Dish.Volume * count).Value))
+                    var volumeInput = stampData.Dish.Volume > 0
+                        ? new NumberInputDialogResult(decimal.ToInt32((stampData.Dish.Volume * millilitersInLiter).Value))
                         : vm.ShowInputDialog("Введите объем в мл\nДля позиции " + stampData.Dish.Name, InputDialogTypes.Quantity, 0) as NumberInputDialogResult;
-                    if (result2 is NumberInputDialogResult volume)
+                    if (volumeInput is NumberInputDialogResult volume)
                     {
                         // Volume is litres for the whole line: 500 ml with Amount 2 gives 1.000.
                         KegExternalDataObject itemObject = new KegExternalDataObject
                         {
                             OrderItemId = beerProduct.Id,
                             Dish = stampData.Dish,
-                            Taps = stampData.Taps[result1],
+                            Taps = stampData.Taps[tapIndex],
                             Volume = Math.Round(volume.Number * beerProduct.Amount / 1000, 3, MidpointRounding.AwayFromZero),
                             Count = beerProduct.Amount,
                             FirstVolume = volume.Number / 1000m,
