@@ -98,7 +98,7 @@ namespace Get.Front.SoldaFen.UI.Bottle
         /// Handles PreviewTextInput. Every character is appended to the clone's code, and a
         /// carriage return ends the code and starts validation.
         /// </summary>
-        private void ScanMark_PreviewKeyDown(object sender, TextCompositionEventArgs e)
+        private void ScanMark_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             if (e.Text == "\r")
                 MarkValidation(SoldaFenPlugin.PluginConfigurations);
@@ -153,7 +153,7 @@ namespace Get.Front.SoldaFen.UI.Bottle
         private void MarkValidation(PluginConfigurations config)
         {
             PluginContext.Log.Info($"Отсканирован код маркировки {_localMarkingItem.ProductName}({_localMarkingItem.OrderItemId}): {_localMarkingItem.Cis}");
-            PreviewTextInput -= ScanMark_PreviewKeyDown;
+            PreviewTextInput -= ScanMark_PreviewTextInput;
             KeyDown -= OnKeyDown;
 
             // No legal person matching the item's token gives null, and then permissive mode is
@@ -432,7 +432,7 @@ namespace Get.Front.SoldaFen.UI.Bottle
             Mark.Content = string.Empty;
             // Handlers are added without any check. Every call must follow a detach, or each
             // character would be appended twice.
-            PreviewTextInput += ScanMark_PreviewKeyDown;
+            PreviewTextInput += ScanMark_PreviewTextInput;
             KeyDown += OnKeyDown;
         }
         private void DisableScanning()
@@ -441,7 +441,7 @@ namespace Get.Front.SoldaFen.UI.Bottle
             Button_Repeat.Visibility = Visibility.Visible;
             // Removing a handler that is not attached does nothing, so this is also safe to call
             // from the constructor.
-            PreviewTextInput -= ScanMark_PreviewKeyDown;
+            PreviewTextInput -= ScanMark_PreviewTextInput;
             KeyDown -= OnKeyDown;
         }
     }
