@@ -40,7 +40,7 @@ namespace Get.Front.SoldaFen.Draft
                 PluginContext.Log.Info($"Найдены изменения в составе разливных позиций для заказа {order.Number}({order.Id})");
                 PluginContext.Operations.TryEditCurrentOrder((obj) =>
                 {
-                    const int hectoliter = 1000;
+                    const int millilitersInLiter = 1000;
                     try
                     {
                         if (order.Status == OrderStatus.New)
@@ -98,9 +98,9 @@ namespace Get.Front.SoldaFen.Draft
                                                 // comes first, then 1000 ml when packages are
                                                 // enabled, and only then is the operator asked.
                                                 inputValue = keg.Dish.Volume > 0
-                                                    ? new NumberInputDialogResult(decimal.ToInt32((keg.Dish.Volume * hectoliter)!.Value))
+                                                    ? new NumberInputDialogResult(decimal.ToInt32((keg.Dish.Volume * millilitersInLiter)!.Value))
                                                     : SoldaFenPlugin.WorkWithPackagesEnabled
-                                                        ? new NumberInputDialogResult(hectoliter)
+                                                        ? new NumberInputDialogResult(millilitersInLiter)
                                                         : obj.Item3.ShowInputDialog("Введите объем в мл\nДля позиции " + beer.Product.Name, InputDialogTypes.INTEGER_NOT_NULL, 0) as NumberInputDialogResult;
                                             }
 
@@ -115,9 +115,9 @@ namespace Get.Front.SoldaFen.Draft
                                                     OrderItemId = beer.Id,
                                                     Dish = keg.Dish,
                                                     Taps = keg.Taps[index],
-                                                    Volume = decimal.Round((decimal)inputValue.Number * beer.Amount / hectoliter, 3, MidpointRounding.AwayFromZero),
+                                                    Volume = decimal.Round((decimal)inputValue.Number * beer.Amount / millilitersInLiter, 3, MidpointRounding.AwayFromZero),
                                                     Count = beer.Amount,
-                                                    FirstVolume = (decimal)inputValue.Number / hectoliter,
+                                                    FirstVolume = (decimal)inputValue.Number / millilitersInLiter,
                                                     ProductName = beer.Size != null ? beer.Product.Name + " " + beer.Size.Name : beer.Product.Name,
                                                 };
                                             }
@@ -176,7 +176,7 @@ namespace Get.Front.SoldaFen.Draft
                                     var volume = new NumberInputDialogResult(0);
                                     if (SoldaFenPlugin.WorkWithPackagesEnabled)
                                     {
-                                        volume = new NumberInputDialogResult(hectoliter);
+                                        volume = new NumberInputDialogResult(millilitersInLiter);
                                     }
 
                                     extProduct = new KegExternalDataObject
@@ -193,9 +193,9 @@ namespace Get.Front.SoldaFen.Draft
                                     // the dish volume, else the fallback divided by 1000.
                                     extProduct.Volume = decimal.Round(keg.Dish.Volume > 0
                                         ? (decimal)keg.Dish.Volume * beer.Amount
-                                        : (decimal)volume.Number / hectoliter * beer.Amount, 3, MidpointRounding.AwayFromZero);
+                                        : (decimal)volume.Number / millilitersInLiter * beer.Amount, 3, MidpointRounding.AwayFromZero);
                                     extProduct.Count = beer.Amount;
-                                    extProduct.FirstVolume = (decimal)(keg.Dish.Volume > 0 ? keg.Dish.Volume : (decimal)volume.Number / hectoliter);
+                                    extProduct.FirstVolume = (decimal)(keg.Dish.Volume > 0 ? keg.Dish.Volume : (decimal)volume.Number / millilitersInLiter);
                                     extProduct.ProductName = beer.Size != null
                                         ? beer.Product.Name + " " + beer.Size.Name
                                         : beer.Product.Name;
