@@ -121,8 +121,8 @@ namespace Get.Front.SoldaFen.HardAlco
 							_orderItems.Add(order.Id, items);
 							// The order is read again before its external data is written.
 							order = obj.Item2.GetOrderById(order.Id);
-							var id = JsonConvert.SerializeObject(_orderItems);
-							IikoService.TryAddOrderExternalData(HardAlcoHelper.ExtDataKeyHardAlco, id, false, order, obj.Item2);
+							var jsonData = JsonConvert.SerializeObject(_orderItems);
+							IikoService.TryAddOrderExternalData(HardAlcoHelper.ExtDataKeyHardAlco, jsonData, false, order, obj.Item2);
 						}
 					}
 				});

@@ -26,7 +26,7 @@ namespace Get.Front.SoldaFen.HardAlco.Helpers
 			{
 				var hardAlcoOrderItems = GetActualStampsInfo(order);
 				products = hardAlcoOrderItems.Cast<object>().ToList();
-				var result = HardAlcoHandling.GetActualAlcoProducts(order).TryGetValue(order.Id, out var cacheProducts);
+				var hasSnapshot = HardAlcoHandling.GetActualAlcoProducts(order).TryGetValue(order.Id, out var cacheProducts);
 				// For an open order whose current items match the snapshot in both directions,
 				// there is nothing to report. The match uses Contains, so it depends on how
 				// HardAlcoItem compares.
@@ -38,7 +38,7 @@ namespace Get.Front.SoldaFen.HardAlco.Helpers
 					return false;
 				}
 				// A stored snapshot with no current items still counts, so removals get reported.
-				return (hardAlcoOrderItems.Any() || result);
+				return (hardAlcoOrderItems.Any() || hasSnapshot);
 
 			}
 			catch
@@ -96,8 +96,8 @@ namespace Get.Front.SoldaFen.HardAlco.Helpers
 			}
 			// True repeats the request, and null rolls the item back. Any other value ends the
 			// loop with no change to the order.
-			bool? maxTriesCondition = true;
-			while (maxTriesCondition == true)
+			bool? retryAnswer = true;
+			while (retryAnswer == true)
 			{
 				var hardAlcoResponse = SoldaFenPlugin.LanroVelApiClientInstance.ChangeHardAlcoItem(hardAlcoItem, item.Id.ToString(), order.Id.ToString(), order.FiscalChequeNumbers.Count, method);
 
@@ -106,26 +106,26 @@ namespace Get.Front.SoldaFen.HardAlco.Helpers
 					break;
 				}
 
-				var deserializeObject = JsonConvert.DeserializeObject<CacheResponse>(hardAlcoResponse.Item2);
+				var cacheResponse = JsonConvert.DeserializeObject<CacheResponse>(hardAlcoResponse.Item2);
 				PluginContext.Log.Info(
-					$"Отправка информации завершилась неудачно. Причина: {deserializeObject.Message}." +
+					$"Отправка информации завершилась неудачно. Причина: {cacheResponse.Message}." +
 					$" Объект {item.Id} будет удален из заказа или изменено его количество в заказе");
-				if (deserializeObject.UnblockingModeEnabled == true)
+				if (cacheResponse.UnblockingModeEnabled == true)
 				{
-					maxTriesCondition = (orderItem.Status == OrderItemStatus.Added && !orderItem.Product.ImmediateCookingStart) 
-						? vm.ShowRetryIgnoreCancelPopup("Ошибка при обработке позиции крепкого алкоголя", deserializeObject.Message, "Повторить попытку", "Игнорировать", "Удалить\nпозицию")
-						: vm.ShowRetryCancelPopup("Ошибка при обработке позиции крепкого алкоголя", deserializeObject.Message, "Повторить попытку", "Игнорировать");
+					retryAnswer = (orderItem.Status == OrderItemStatus.Added && !orderItem.Product.ImmediateCookingStart) 
+						? vm.ShowRetryIgnoreCancelPopup("Ошибка при обработке позиции крепкого алкоголя", cacheResponse.Message, "Повторить попытку", "Игнорировать", "Удалить\nпозицию")
+						: vm.ShowRetryCancelPopup("Ошибка при обработке позиции крепкого алкоголя", cacheResponse.Message, "Повторить попытку", "Игнорировать");
 				}
 				else
 				{
 					// With unblocking mode off, every failure is treated as a cancel.
-					vm.ShowErrorPopup(deserializeObject.Message??"");
-					maxTriesCondition = null;
+					vm.ShowErrorPopup(cacheResponse.Message??"");
+					retryAnswer = null;
 				}
 
-				if (maxTriesCondition != true)
+				if (retryAnswer != true)
 				{
-					switch (maxTriesCondition)
+					switch (retryAnswer)
 					{
 						case null:
 							ApplyOrderItemChangesAfterCancel(order, item, os, orderItem);
