@@ -142,12 +142,12 @@ namespace Get.Front.SoldaFen.Marking
                             false, order, obj.Item2);
                         break;
                     }
-                    catch (Exception ex_)
+                    catch (Exception ex)
                     {
                         // Retries only when the current screen refuses the edit, matched by the
                         // exact message text, also when the parallel loop wraps it. Every other
                         // error goes to the outer catch.
-                        if ((ex_ is AggregateException aggregate ? aggregate.InnerException : ex_)?.Message == "Current screen doesn't support this operation." && attempts > 0)
+                        if ((ex is AggregateException aggregate ? aggregate.InnerException : ex)?.Message == "Current screen doesn't support this operation." && attempts > 0)
                         {
                             Thread.Sleep(700);
                         }

@@ -37,13 +37,13 @@ namespace Get.Front.SoldaFen.Marking.Helpers
                 // A set of marking product ids, so each order line needs one lookup.
                 var markingProductIds =
                     new HashSet<Guid>(LanroVelHandler.ProductData.MarkingProducts.Select(x => x.Id));
-                var possibleBottlesCount = order.Items
+                var possibleBottles = order.Items
                     .OfType<IOrderProductItem>()
                     .Where(i =>
                         !i.Deleted &&
                         markingProductIds.Contains(i.Product.Id))
                     .ToList();
-                beerBottle = possibleBottlesCount.Cast<object>().ToList();
+                beerBottle = possibleBottles.Cast<object>().ToList();
                 // True if the order still has stored marking data even when no live marked item is
                 // left, so callers can still clean up entries for deleted items.
                 return beerBottle.Any() || (IikoService.TryGetExternalData<List<MarkingProductExternalDataObject>>(order, ExtDataKeyForMarkingProducts) ?? new List<MarkingProductExternalDataObject>()).Any();
