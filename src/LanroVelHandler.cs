@@ -236,10 +236,10 @@ namespace Get.Front.SoldaFen
 
         private static bool CompareLegalPerson(LegalPerson legalPerson)
         {
-            LegalPerson svlegalPerson = LegalPersonsList.FirstOrDefault(x => x.LanroVelToken.Equals(legalPerson.LanroVelToken));
+            LegalPerson storedLegalPerson = LegalPersonsList.FirstOrDefault(x => x.LanroVelToken.Equals(legalPerson.LanroVelToken));
 
             // Also true when no stored entry exists for this token.
-            return svlegalPerson==null || legalPerson.HasChangedSince(svlegalPerson);
+            return storedLegalPerson==null || legalPerson.HasChangedSince(storedLegalPerson);
         }
 
         private static void ToggleWaiterInstance()
