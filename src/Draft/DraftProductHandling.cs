@@ -40,7 +40,7 @@ namespace Get.Front.SoldaFen.Draft
                 PluginContext.Log.Info($"Найдены изменения в составе разливных позиций для заказа {order.Number}({order.Id})");
                 PluginContext.Operations.TryEditCurrentOrder((obj) =>
                 {
-                    const int hectoliter = 1000;
+                    const int millilitersInLiter = 1000;
                     try
                     {
                         if (order.Status == OrderStatus.New)
@@ -98,9 +98,9 @@ namespace Get.Front.SoldaFen.Draft
                                                 // comes first, then 1000 ml when packages are
                                                 // enabled, and only then is the operator asked.
                                                 inputValue = keg.Dish.Volume > 0
-                                                    ? new NumberInputDialogResult(decimal.ToInt32((keg.Dish.Volume * hectoliter)!.Value))
+                                                    ? new NumberInputDialogResult(decimal.ToInt32((keg.Dish.Volume * millilitersInLiter)!.Value))
                                                     : SoldaFenPlugin.WorkWithPackagesEnabled
-                                                        ? new NumberInputDialogResult(hectoliter)
+                                                        ? new NumberInputDialogResult(millilitersInLiter)
                                                         : obj.Item3.ShowInputDialog("Введите объем в мл\nДля позиции " + beer.Product.Name, InputDialogTypes.INTEGER_NOT_NULL, 0) as NumberInputDialogResult;
                                             }
 
@@ -115,9 +115,9 @@ namespace Get.Front.SoldaFen.Draft
                                                     OrderItemId = beer.Id,
                                                     Dish = keg.Dish,
                                                     Taps = keg.Taps[index],
-                                                    Volume = decimal.Round((decimal)inputValue.Number * (decimal)beer.Amount / hectoliter, 3, MidpointRounding.AwayFromZero),
-                                                    Count = (decimal)beer.Amount,
-                                                    FirstVolume = (decimal)inputValue.Number / hectoliter,
+                                                    Volume = decimal.Round((decimal)inputValue.Number * beer.Amount / millilitersInLiter, 3, MidpointRounding.AwayFromZero),
+                                                    Count = beer.Amount,
+                                                    FirstVolume = (decimal)inputValue.Number / millilitersInLiter,
                                                     ProductName = beer.Size != null ? beer.Product.Name + " " + beer.Size.Name : beer.Product.Name,
                                                 };
                                             }
@@ -132,7 +132,7 @@ namespace Get.Front.SoldaFen.Draft
                                                     Dish = keg.Dish,
                                                     Taps = null,
                                                     Volume = decimal.Zero,
-                                                    Count = (decimal)beer.Amount,
+                                                    Count = beer.Amount,
                                                     FirstVolume = decimal.Zero,
                                                     ProductName = beer.Size != null ? beer.Product.Name + " " + beer.Size.Name : beer.Product.Name
                                                 };
@@ -147,15 +147,15 @@ namespace Get.Front.SoldaFen.Draft
                                                 obj.Item2.AddErrorMessage("Необходимо выбрать кран для " + beer.Product.Name + " в меню LanroVel: Напитки на розлив", "LanroVel", TimeSpan.FromSeconds(15));
                                             }
                                         }
-                                        else if (extProduct.Count != (decimal)beer.Amount)
+                                        else if (extProduct.Count != beer.Amount)
                                         {
                                             PluginContext.Log.Info($"Изменение кол-во для позиции в заказе: {beer.Product.Name} - {beer.Id}");
 
                                             // The volume is rescaled from the stored per-unit
                                             // FirstVolume. Example: 0.5 × 3 = 1.500. The tap is
                                             // kept.
-                                            extProduct.Volume = decimal.Round(extProduct.FirstVolume * (decimal)beer.Amount, 3, MidpointRounding.AwayFromZero);
-                                            extProduct.Count = (decimal)beer.Amount;
+                                            extProduct.Volume = decimal.Round(extProduct.FirstVolume * beer.Amount, 3, MidpointRounding.AwayFromZero);
+                                            extProduct.Count = beer.Amount;
                                             extProduct.ProductName = beer.Size != null ? beer.Product.Name + " " + beer.Size.Name : beer.Product.Name;
                                             
                                             isUpdate = true;
@@ -176,7 +176,7 @@ namespace Get.Front.SoldaFen.Draft
                                     var volume = new NumberInputDialogResult(0);
                                     if (SoldaFenPlugin.WorkWithPackagesEnabled)
                                     {
-                                        volume = new NumberInputDialogResult(hectoliter);
+                                        volume = new NumberInputDialogResult(millilitersInLiter);
                                     }
 
                                     extProduct = new KegExternalDataObject
@@ -192,10 +192,10 @@ namespace Get.Front.SoldaFen.Draft
                                     // Volume = volume per unit × amount, e.g. 0.5 × 2 = 1.000, with
                                     // the dish volume, else the fallback divided by 1000.
                                     extProduct.Volume = decimal.Round(keg.Dish.Volume > 0
-                                        ? (decimal)keg.Dish.Volume * (decimal)beer.Amount
-                                        : (decimal)volume.Number / hectoliter * (decimal)beer.Amount, 3, MidpointRounding.AwayFromZero);
-                                    extProduct.Count = (decimal)beer.Amount;
-                                    extProduct.FirstVolume = (decimal)(keg.Dish.Volume > 0 ? keg.Dish.Volume : (decimal)volume.Number / hectoliter);
+                                        ? (decimal)keg.Dish.Volume * beer.Amount
+                                        : (decimal)volume.Number / millilitersInLiter * beer.Amount, 3, MidpointRounding.AwayFromZero);
+                                    extProduct.Count = beer.Amount;
+                                    extProduct.FirstVolume = (decimal)(keg.Dish.Volume > 0 ? keg.Dish.Volume : (decimal)volume.Number / millilitersInLiter);
                                     extProduct.ProductName = beer.Size != null
                                         ? beer.Product.Name + " " + beer.Size.Name
                                         : beer.Product.Name;
@@ -203,7 +203,7 @@ namespace Get.Front.SoldaFen.Draft
                                     extData.Add(extProduct);
                                     isUpdate = true;
                                 }
-                                else if (extProduct.Count != (decimal)beer.Amount)
+                                else if (extProduct.Count != beer.Amount)
                                 {
                                     PluginContext.Log.Info($"Изменение кол-во для позиции в заказе: {beer.Product.Name} - {beer.Id}");
                                     // The entry is replaced, not edited. Tap, dish and FirstVolume
@@ -215,9 +215,9 @@ namespace Get.Front.SoldaFen.Draft
                                         OrderItemId = beer.Id,
                                         Dish = extProduct.Dish,
                                         Taps = extProduct.Taps,
-                                        Volume = decimal.Round(extProduct.FirstVolume * (decimal)beer.Amount, 3, MidpointRounding.AwayFromZero),
+                                        Volume = decimal.Round(extProduct.FirstVolume * beer.Amount, 3, MidpointRounding.AwayFromZero),
                                         FirstVolume = extProduct.FirstVolume,
-                                        Count = (decimal)beer.Amount,
+                                        Count = beer.Amount,
                                         ProductName = beer.Size != null ? beer.Product.Name + " " + beer.Size.Name : beer.Product.Name
                                     };
 
