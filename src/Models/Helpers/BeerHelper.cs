@@ -507,18 +507,18 @@ namespace Get.Front.SoldaFen.Models.Helpers
 			var orderItemsSum = 0M;
 			var externalDataSum = externalData.Sum(externalItem => externalItem.Count);
 
-			var anyExternalItem = false;
+			var anyItemWithoutRecord = false;
 			foreach (var kegItem in kegItems)
 			{
 				orderItemsSum += kegItem.Amount;
 				if (!externalOrderItemIds.Contains(kegItem.Id))
 				{
-					anyExternalItem = true;
+					anyItemWithoutRecord = true;
 					break;
 				}
 			}
 
-			if (!anyExternalItem)
+			if (!anyItemWithoutRecord)
 				return orderItemsSum != externalDataSum;
 			
 			return true;
@@ -569,17 +569,17 @@ namespace Get.Front.SoldaFen.Models.Helpers
 				}
 			}
 
-			var result2 = new List<IOrderProductItem>();
+			var result = new List<IOrderProductItem>();
 
 			foreach (var product in products)
 			{
 				if (!itemMarksDict.TryGetValue(product.Id, out var markingProduct) || product.Amount != markingProduct.Count)
 				{
-					result2.Add(product);
+					result.Add(product);
 				}
 			}
 
-			return result2;
+			return result;
 		}
 
 		#endregion
@@ -688,12 +688,12 @@ namespace Get.Front.SoldaFen.Models.Helpers
 
 			PluginContext.Log.Info(string.Format("Старт обработки маркированного товара в заказе {0}", tuple.Order.Number));
 
-			if (!TryFindMarkingProductInOrder(order, out var kegsBeer))
+			if (!TryFindMarkingProductInOrder(order, out var beerBottle))
 				return;
 
 			LanroVelHandler.IsChangedByPlugin = true;
 
-			var beerItems = kegsBeer?.OfType<IOrderProductItem>().ToList() ?? new List<IOrderProductItem>();
+			var beerItems = beerBottle?.OfType<IOrderProductItem>().ToList() ?? new List<IOrderProductItem>();
 			if (beerItems.Contains(null))
 			{
 				beerItems.RemoveAll(x => x == null);
@@ -730,13 +730,13 @@ namespace Get.Front.SoldaFen.Models.Helpers
 
 				// The item list is read again after splitting so that the new single-unit items
 				// are the ones given records below.
-				if (!TryFindMarkingProductInOrder(order, out kegsBeer))
+				if (!TryFindMarkingProductInOrder(order, out beerBottle))
 				{
 					LanroVelHandler.IsChangedByPlugin = false;
 					return;
 				}
 			}
-			beerItems = kegsBeer.OfType<IOrderProductItem>().ToList();
+			beerItems = beerBottle.OfType<IOrderProductItem>().ToList();
 
 			var markingProductList = new List<MarkingProductExternalDataObject>();
 			// Reads the records from the tuple's order, which may be a different snapshot from the
@@ -907,17 +907,17 @@ namespace Get.Front.SoldaFen.Models.Helpers
 					{
 						// Uses the same rule as the keg check: only records whose item is gone
 						// from all non-deleted order items are dropped.
-						foreach (var keg in bottleList.ToArray().Where(x => !obj.Order.Items.Where(y => !y.Deleted).Select(s => s.Id).Contains(x.OrderItemId)))
+						foreach (var bottle in bottleList.ToArray().Where(x => !obj.Order.Items.Where(y => !y.Deleted).Select(s => s.Id).Contains(x.OrderItemId)))
 						{
-							PluginContext.Log.Info($"Для удаления найден объект {keg.ProductName} - {keg.OrderItemId}");
+							PluginContext.Log.Info($"Для удаления найден объект {bottle.ProductName} - {bottle.OrderItemId}");
 							var infoBreadcrumb = new Dictionary<string, string>()
 							{
-								{"BottleItem", JsonConvert.SerializeObject(keg)}
+								{"BottleItem", JsonConvert.SerializeObject(bottle)}
 							};
-							sentryHandler.AddBreadcrumb(infoBreadcrumb, $"Для удаления найден объект {keg.ProductName} - {keg.OrderItemId}", SentryHandler.BreadcrumbType.debug, "Delete keg.", BreadcrumbLevel.Warning);
-							if (bottleList.Contains(keg))
+							sentryHandler.AddBreadcrumb(infoBreadcrumb, $"Для удаления найден объект {bottle.ProductName} - {bottle.OrderItemId}", SentryHandler.BreadcrumbType.debug, "Delete keg.", BreadcrumbLevel.Warning);
+							if (bottleList.Contains(bottle))
 							{
-								bottleList.Remove(keg);
+								bottleList.Remove(bottle);
 							}
 						}
 
