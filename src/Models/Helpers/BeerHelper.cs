@@ -780,11 +780,10 @@ namespace Get.Front.SoldaFen.Models.Helpers
 				.Where(x => x != null)
 				.ToDictionary(x => x.OrderItemId);
 
-			foreach (var beer in beerItems)
+			foreach (var productFromOrder in beerItems)
 			{
 				try
 				{
-					var productFromOrder = beer;
 					order = tuple.OperationService.GetOrderById(order.Id);
 
 					// An item with no stored record gets a fresh one built from the product
