@@ -37,7 +37,7 @@ namespace Get.Front.SoldaFen.Models.Helpers
 					if (LanroVelHandler.ProductData.KegsBeer == null)
 						return;
 
-					UpdateProductsNameIfNessasary(obj, PluginMode.Kegs);
+					UpdateProductsNameIfNecessary(obj, PluginMode.Kegs);
 
 					//Ещё раз проходим по всем позициям и исправляем названия
 					ProcessingBeerProducts(obj);
@@ -155,7 +155,7 @@ namespace Get.Front.SoldaFen.Models.Helpers
 		/// Rewrites each stored record's product name from the order's current item, then saves the
 		/// whole list back. For kegs the name becomes null when no order item has that dish.
 		/// </summary>
-		private static void UpdateProductsNameIfNessasary((IOrder Order, IOperationService OperationService, IViewManager ViewManager) obj, PluginMode pluginMode)
+		private static void UpdateProductsNameIfNecessary((IOrder Order, IOperationService OperationService, IViewManager ViewManager) obj, PluginMode pluginMode)
 		{
 			//проверка что главный продукт сохранился верно
 			var items = obj.Order.Items.OfType<IOrderProductItem>().ToList();
@@ -833,7 +833,7 @@ namespace Get.Front.SoldaFen.Models.Helpers
 			PluginContext.Log.Info($"Проверка позиций маркированного товара на разделение в заказе");
 
 			obj.Order = obj.OperationService.GetOrderById(obj.Order.Id);
-			UpdateProductsNameIfNessasary(obj, PluginMode.Marking);
+			UpdateProductsNameIfNecessary(obj, PluginMode.Marking);
 
 			var beerItems = obj.Order.Items.OfType<IOrderProductItem>()
 				.Where(x => !x.Deleted && (x.Product.Category != null && SoldaFenPlugin.BeerCategory.Contains(x.Product.Category.Id))).ToList();
@@ -868,7 +868,7 @@ namespace Get.Front.SoldaFen.Models.Helpers
 
 					PluginContext.Log.Info($"Проверка маркированного товара на готовность к оплате и закрытию заказа {obj.Order.Number}");
 
-					UpdateProductsNameIfNessasary(obj, PluginMode.Marking);
+					UpdateProductsNameIfNecessary(obj, PluginMode.Marking);
 
 					//Ещё раз проходим по всем позициям и делаем разделение маркированного товара
 					ProcessingMarkingProducts(obj);
