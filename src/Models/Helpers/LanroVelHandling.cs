@@ -13,16 +13,16 @@ namespace Get.Front.SoldaFen.Models.Helpers
 		/// Обработать позиции "Крепкие напитки" до отправки заказа
 		/// </summary>
 		/// <param name="orderInfo">Данные всего заказа и необходимые сервисы plugin'a</param>
-		public static void ProcessingHardDrinks((IOrder IOrder, IOperationService IOperationService, IViewManager IViewManager) orderInfo)
+		public static void ProcessingHardDrinks((IOrder Order, IOperationService OperationService, IViewManager ViewManager) orderInfo)
 		{
 			// Returns quietly if the order can no longer be found.
-			var order = PluginContext.Operations.TryGetOrderById(orderInfo.IOrder.Id);
+			var order = PluginContext.Operations.TryGetOrderById(orderInfo.Order.Id);
 			if (order == null) return;
 			var orderNum = order.Number;
 			var orderId = order.Id;
 			PluginContext.Log.Info($"Processing Hard drinks in order - {orderNum}({orderId})");
 
-			var (lanroVelPreparedItems, lanroVelCreatedItems) = LanroVelHandler.GetLanroVelProductsInfo(order, false, orderInfo.IOperationService);
+			var (lanroVelPreparedItems, lanroVelCreatedItems) = LanroVelHandler.GetLanroVelProductsInfo(order, false, orderInfo.OperationService);
 			#region Запретить продавать пиво в доставке.
 			// Delivery orders may not hold spirits or keg beer; throwing
 			// OperationCanceledException cancels the send and shows the list of items to remove.
@@ -51,7 +51,7 @@ namespace Get.Front.SoldaFen.Models.Helpers
 
 				try
 				{
-					LanroVelHandler.AddOrUpdateOrderStampInfo(order, orderItemStampInfo, orderInfo.IOperationService);
+					LanroVelHandler.AddOrUpdateOrderStampInfo(order, orderItemStampInfo, orderInfo.OperationService);
 				}
 				catch (Exception error)
 				{
