@@ -16,13 +16,13 @@ namespace Get.Front.SoldaFen.Models.DTOs
         /// </summary>
         public Receipt(IOrder order)
         {
-            Identity = ((IEntity)order).Id.ToString();
+            Identity = order.Id.ToString();
             Date = DateTime.Now;
             Number = order.FiscalChequeNumber.ToString();
             CashMachine = PluginContext.Operations.GetHostTerminal().Name;
             // Prefers the main desk shift number; when that is null, falls back to cached terminal
             // data, whose lookup must then return an entry.
-            Shift = SoldaFenPlugin.CurrentCafeSassionMainDeskNumber ?? SoldaFenPlugin.NotSendedCache.GetTerminalDataById(((IEntity)PluginContext.Operations.GetHostTerminal()).Id).ShiftNumber;
+            Shift = SoldaFenPlugin.CurrentCafeSassionMainDeskNumber ?? SoldaFenPlugin.NotSendedCache.GetTerminalDataById(PluginContext.Operations.GetHostTerminal().Id).ShiftNumber;
             Type = "SALE";
         }
         [JsonProperty("identity")]
