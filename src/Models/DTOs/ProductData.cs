@@ -25,10 +25,10 @@ namespace Get.Front.SoldaFen.Models.DTOs
         /// </summary>
         public override int GetHashCode()
         {
-            var jsonBytes = JsonConvert.SerializeObject(this);
+            var json = JsonConvert.SerializeObject(this);
             using (SHA256 sha256Hash = SHA256.Create())
             {
-                var bytes = Encoding.ASCII.GetBytes(jsonBytes);
+                var bytes = Encoding.ASCII.GetBytes(json);
                 return BitConverter.ToInt32(sha256Hash.ComputeHash(bytes), 0);
             }
         }
