@@ -37,7 +37,7 @@ namespace Get.Front.SoldaFen.Models.Helpers
 					if (LanroVelHandler.ProductData.KegsBeer == null)
 						return;
 
-					UpdateProductsNameIfNessasary(obj, PluginMode.Kegs);
+					UpdateProductsNameIfNecessary(obj, PluginMode.Kegs);
 
 					//Ещё раз проходим по всем позициям и исправляем названия
 					ProcessingBeerProducts(obj);
@@ -155,7 +155,7 @@ namespace Get.Front.SoldaFen.Models.Helpers
 		/// Rewrites each stored record's product name from the order's current item, then saves the
 		/// whole list back. For kegs the name becomes null when no order item has that dish.
 		/// </summary>
-		private static void UpdateProductsNameIfNessasary((IOrder Order, IOperationService OperationService, IViewManager ViewManager) obj, PluginMode pluginMode)
+		private static void UpdateProductsNameIfNecessary((IOrder Order, IOperationService OperationService, IViewManager ViewManager) obj, PluginMode pluginMode)
 		{
 			//проверка что главный продукт сохранился верно
 			var items = obj.Order.Items.OfType<IOrderProductItem>().ToList();
@@ -507,18 +507,18 @@ namespace Get.Front.SoldaFen.Models.Helpers
 			var orderItemsSum = 0M;
 			var externalDataSum = externalData.Sum(externalItem => externalItem.Count);
 
-			var anyExternalItem = false;
+			var anyItemWithoutRecord = false;
 			foreach (var kegItem in kegItems)
 			{
 				orderItemsSum += kegItem.Amount;
 				if (!externalOrderItemIds.Contains(kegItem.Id))
 				{
-					anyExternalItem = true;
+					anyItemWithoutRecord = true;
 					break;
 				}
 			}
 
-			if (!anyExternalItem)
+			if (!anyItemWithoutRecord)
 				return orderItemsSum != externalDataSum;
 			
 			return true;
@@ -569,17 +569,17 @@ namespace Get.Front.SoldaFen.Models.Helpers
 				}
 			}
 
-			var result2 = new List<IOrderProductItem>();
+			var result = new List<IOrderProductItem>();
 
 			foreach (var product in products)
 			{
 				if (!itemMarksDict.TryGetValue(product.Id, out var markingProduct) || product.Amount != markingProduct.Count)
 				{
-					result2.Add(product);
+					result.Add(product);
 				}
 			}
 
-			return result2;
+			return result;
 		}
 
 		#endregion
@@ -688,12 +688,12 @@ namespace Get.Front.SoldaFen.Models.Helpers
 
 			PluginContext.Log.Info(string.Format("Старт обработки маркированного товара в заказе {0}", tuple.Order.Number));
 
-			if (!TryFindMarkingProductInOrder(order, out var kegsBeer))
+			if (!TryFindMarkingProductInOrder(order, out var beerBottle))
 				return;
 
 			LanroVelHandler.IsChangedByPlugin = true;
 
-			var beerItems = kegsBeer?.OfType<IOrderProductItem>().ToList() ?? new List<IOrderProductItem>();
+			var beerItems = beerBottle?.OfType<IOrderProductItem>().ToList() ?? new List<IOrderProductItem>();
 			if (beerItems.Contains(null))
 			{
 				beerItems.RemoveAll(x => x == null);
@@ -730,13 +730,13 @@ namespace Get.Front.SoldaFen.Models.Helpers
 
 				// The item list is read again after splitting so that the new single-unit items
 				// are the ones given records below.
-				if (!TryFindMarkingProductInOrder(order, out kegsBeer))
+				if (!TryFindMarkingProductInOrder(order, out beerBottle))
 				{
 					LanroVelHandler.IsChangedByPlugin = false;
 					return;
 				}
 			}
-			beerItems = kegsBeer.OfType<IOrderProductItem>().ToList();
+			beerItems = beerBottle.OfType<IOrderProductItem>().ToList();
 
 			var markingProductList = new List<MarkingProductExternalDataObject>();
 			// Reads the records from the tuple's order, which may be a different snapshot from the
@@ -780,11 +780,10 @@ namespace Get.Front.SoldaFen.Models.Helpers
 				.Where(x => x != null)
 				.ToDictionary(x => x.OrderItemId);
 
-			foreach (var beer in beerItems)
+			foreach (var productFromOrder in beerItems)
 			{
 				try
 				{
-					var productFromOrder = beer;
 					order = tuple.OperationService.GetOrderById(order.Id);
 
 					// An item with no stored record gets a fresh one built from the product
@@ -834,7 +833,7 @@ namespace Get.Front.SoldaFen.Models.Helpers
 			PluginContext.Log.Info($"Проверка позиций маркированного товара на разделение в заказе");
 
 			obj.Order = obj.OperationService.GetOrderById(obj.Order.Id);
-			UpdateProductsNameIfNessasary(obj, PluginMode.Marking);
+			UpdateProductsNameIfNecessary(obj, PluginMode.Marking);
 
 			var beerItems = obj.Order.Items.OfType<IOrderProductItem>()
 				.Where(x => !x.Deleted && (x.Product.Category != null && SoldaFenPlugin.BeerCategory.Contains(x.Product.Category.Id))).ToList();
@@ -869,7 +868,7 @@ namespace Get.Front.SoldaFen.Models.Helpers
 
 					PluginContext.Log.Info($"Проверка маркированного товара на готовность к оплате и закрытию заказа {obj.Order.Number}");
 
-					UpdateProductsNameIfNessasary(obj, PluginMode.Marking);
+					UpdateProductsNameIfNecessary(obj, PluginMode.Marking);
 
 					//Ещё раз проходим по всем позициям и делаем разделение маркированного товара
 					ProcessingMarkingProducts(obj);
@@ -907,17 +906,17 @@ namespace Get.Front.SoldaFen.Models.Helpers
 					{
 						// Uses the same rule as the keg check: only records whose item is gone
 						// from all non-deleted order items are dropped.
-						foreach (var keg in bottleList.ToArray().Where(x => !obj.Order.Items.Where(y => !y.Deleted).Select(s => s.Id).Contains(x.OrderItemId)))
+						foreach (var bottle in bottleList.ToArray().Where(x => !obj.Order.Items.Where(y => !y.Deleted).Select(s => s.Id).Contains(x.OrderItemId)))
 						{
-							PluginContext.Log.Info($"Для удаления найден объект {keg.ProductName} - {keg.OrderItemId}");
+							PluginContext.Log.Info($"Для удаления найден объект {bottle.ProductName} - {bottle.OrderItemId}");
 							var infoBreadcrumb = new Dictionary<string, string>()
 							{
-								{"BottleItem", JsonConvert.SerializeObject(keg)}
+								{"BottleItem", JsonConvert.SerializeObject(bottle)}
 							};
-							sentryHandler.AddBreadcrumb(infoBreadcrumb, $"Для удаления найден объект {keg.ProductName} - {keg.OrderItemId}", SentryHandler.BreadcrumbType.debug, "Delete keg.", BreadcrumbLevel.Warning);
-							if (bottleList.Contains(keg))
+							sentryHandler.AddBreadcrumb(infoBreadcrumb, $"Для удаления найден объект {bottle.ProductName} - {bottle.OrderItemId}", SentryHandler.BreadcrumbType.debug, "Delete keg.", BreadcrumbLevel.Warning);
+							if (bottleList.Contains(bottle))
 							{
-								bottleList.Remove(keg);
+								bottleList.Remove(bottle);
 							}
 						}
 
