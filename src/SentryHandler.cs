@@ -60,7 +60,7 @@ namespace Get.Front.SoldaFen
 
         /// <summary>
         /// Breadcrumbs are kept by the SDK and attached to later captured events. The type is sent
-        /// as the member's EnumMember value, so ddefault goes as "default".
+        /// as the member's EnumMember value, so @default goes as "default".
         /// </summary>
         public void AddBreadcrumb(Dictionary<string, string> dictionary, string message, BreadcrumbType type, string category, BreadcrumbLevel level)
         {
@@ -69,18 +69,18 @@ namespace Get.Front.SoldaFen
                     data: dictionary, level: level);
         }
 
-        public void AddOrderBeerItemsToScope(List<IOrderProductItem> orderIteem)
+        public void AddOrderBeerItemsToScope(List<IOrderProductItem> orderItems)
         {
             // An empty list returns early and leaves any earlier "Beer Items" context in place. A
             // null list throws from Any.
-            if (!orderIteem.Any())
+            if (!orderItems.Any())
                 return;
 
             SentrySdk.ConfigureScope(scope =>
             {
                 scope.Contexts["Beer Items"] = new
                 {
-                    items = new SentryItems(orderIteem.Select(x => new SentryOrderItem(x)).ToList())
+                    items = new SentryItems(orderItems.Select(x => new SentryOrderItem(x)).ToList())
                 };
             });
         }
@@ -214,7 +214,7 @@ namespace Get.Front.SoldaFen
         public enum BreadcrumbType
         {
             [EnumMember(Value = "default")]
-            ddefault,
+            @default,
             [EnumMember(Value = "debug")]
             debug,
             [EnumMember(Value = "error")]

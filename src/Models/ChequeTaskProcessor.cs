@@ -215,7 +215,7 @@ namespace Get.Front.SoldaFen.Models
             {"ExtKegData", extKegData},
             {"ExtBottleData", extBottleData}
          };
-         sentryClient.AddBreadcrumb(data, "Start BeforeDoCheckAction", SentryHandler.BreadcrumbType.ddefault, "Start", BreadcrumbLevel.Info);
+         sentryClient.AddBreadcrumb(data, "Start BeforeDoCheckAction", SentryHandler.BreadcrumbType.@default, "Start", BreadcrumbLevel.Info);
       }
 
       private void ProcessSales(SentryHandler sentryClient, List<ChequeSale> sales, List<KegExternalDataObject> kegsList, List<BottleBeerExternalDataObject> bottleList, IViewManager viewManager)

@@ -187,7 +187,7 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
                 {"ExtBottleData", extBottleData}
             };
 
-            sentryClient.AddBreadcrumb(overloadObj, "Start BeforeDoCheckAction", SentryHandler.BreadcrumbType.ddefault, "Start", BreadcrumbLevel.Info);
+            sentryClient.AddBreadcrumb(overloadObj, "Start BeforeDoCheckAction", SentryHandler.BreadcrumbType.@default, "Start", BreadcrumbLevel.Info);
         }
 
         /// <summary>

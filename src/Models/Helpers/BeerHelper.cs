@@ -72,7 +72,7 @@ namespace Get.Front.SoldaFen.Models.Helpers
 						{"Order sum", obj.Order.ResultSum.ToString(CultureInfo.CurrentCulture)},
 						{"ExtData", obj.OperationService.TryGetOrderExternalDataByKey(obj.Order, "LanroVel_KegsBeer") }
 					};
-					sentryHandler.AddBreadcrumb(orderInfoBreadcrumb, "Start CheckKegsInOrder", SentryHandler.BreadcrumbType.ddefault, "Start", BreadcrumbLevel.Info);
+					sentryHandler.AddBreadcrumb(orderInfoBreadcrumb, "Start CheckKegsInOrder", SentryHandler.BreadcrumbType.@default, "Start", BreadcrumbLevel.Info);
 					PluginContext.Log.Info("Старт метода для проверки выбраных кранов и введеных объемов");
 					//проверка на удаленные позиции
 					if (kegsList.Any(x => !beerItems.Select(s => s.Id).Contains(x.OrderItemId)))
@@ -900,7 +900,7 @@ namespace Get.Front.SoldaFen.Models.Helpers
 						{"Order sum", obj.Order.ResultSum.ToString(CultureInfo.CurrentCulture)},
 						{"ExtData", obj.OperationService.TryGetOrderExternalDataByKey(obj.Order, "LanroVel_BottleBeer")}
 					};
-					sentryHandler.AddBreadcrumb(orderInfoBreadcrumb, "Start CheckBottlesInOrder", SentryHandler.BreadcrumbType.ddefault, "Start", BreadcrumbLevel.Info);
+					sentryHandler.AddBreadcrumb(orderInfoBreadcrumb, "Start CheckBottlesInOrder", SentryHandler.BreadcrumbType.@default, "Start", BreadcrumbLevel.Info);
 
 					//проверка на удаленные позиции
 					if (bottleList.Any(x => !beerItems.Select(s => s.Id).Contains(x.OrderItemId)))
