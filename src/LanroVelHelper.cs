@@ -19,7 +19,7 @@ namespace Get.Front.SoldaFen
         /// <returns>True, если десериализация прошла успешно; иначе false</returns>
         /// <remarks>Метод перехватывает и логирует любые исключения, возникающие при десериализации, чтобы избежать аварийного завершения приложения. 
         /// Если входная строка некорректна или десериализация невозможна, метод возвращает false и показывает сообщение об ошибке.</remarks>
-        public static bool TryDeserializeeJSON<T>(string json, out T result)
+        public static bool TryDeserializeJSON<T>(string json, out T result)
         {
             try
             {

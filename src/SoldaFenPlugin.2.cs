@@ -142,12 +142,12 @@ namespace Get.Front.SoldaFen
         /// <summary>
         /// Получение номера текущей сессии для передачи в акцизные марки
         /// </summary>
-        public static string CurrentCafeSassionNumber;
+        public static string CurrentCafeSessionNumber;
 
         /// <summary>
         /// Получение номера текущей сессии для передачи в акцизные марки у ГК
         /// </summary>
-        public static string CurrentCafeSassionMainDeskNumber;
+        public static string CurrentCafeSessionMainDeskNumber;
 
         /// <summary>
         /// Получение даты текущей сессии для передачи в акцизные марки
@@ -167,7 +167,7 @@ namespace Get.Front.SoldaFen
         /// <summary>
         /// Получение даты текущей сессии для передачи в акцизные марки у ГК
         /// </summary>
-        public static string CurrentCafeSassionMainDeskOpenDate;
+        public static string CurrentCafeSessionMainDeskOpenDate;
 
         /// <summary>
         /// Конструктор плагина
@@ -427,7 +427,7 @@ namespace Get.Front.SoldaFen
                     // A null category list becomes an empty one, so the Any() check in the
                     // bottled-goods filter can run.
                     BeerCategory = TerminalData.BeerCategory ?? new List<Guid>();
-                    CurrentCafeSassionNumber = TerminalData.ShiftNumber;
+                    CurrentCafeSessionNumber = TerminalData.ShiftNumber;
                     CurrentCafeSessionOpenDate = TerminalData.ShiftOpenDate;
                 }
 
@@ -460,9 +460,9 @@ namespace Get.Front.SoldaFen
                     var mainTerminalSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(_pointOfSale.CashRegister);
                     if (mainTerminalSession != null)
                     {
-                        CurrentCafeSassionMainDeskNumber = mainTerminalSession.Number.ToString();
+                        CurrentCafeSessionMainDeskNumber = mainTerminalSession.Number.ToString();
                         // The stored date has no time zone and no fractional seconds.
-                        CurrentCafeSassionMainDeskOpenDate = mainTerminalSession.OpenTime.ToString("yyyy-MM-ddTHH:mm:ss");
+                        CurrentCafeSessionMainDeskOpenDate = mainTerminalSession.OpenTime.ToString("yyyy-MM-ddTHH:mm:ss");
                     }
                 }
 
@@ -581,8 +581,8 @@ namespace Get.Front.SoldaFen
                         if (mainTerminalSession != null)
                         {
                             cashierChanged = true;
-                            CurrentCafeSassionMainDeskNumber = mainTerminalSession.Number.ToString();
-                            CurrentCafeSassionMainDeskOpenDate = mainTerminalSession.OpenTime.ToString("yyyy-MM-ddTHH:mm:ss");
+                            CurrentCafeSessionMainDeskNumber = mainTerminalSession.Number.ToString();
+                            CurrentCafeSessionMainDeskOpenDate = mainTerminalSession.OpenTime.ToString("yyyy-MM-ddTHH:mm:ss");
                         }
                     }
                 }
@@ -595,13 +595,13 @@ namespace Get.Front.SoldaFen
                         if (mainTerminalSession != null)
                         {
                             cashierChanged = true;
-                            CurrentCafeSassionNumber = mainTerminalSession.Number.ToString();
+                            CurrentCafeSessionNumber = mainTerminalSession.Number.ToString();
                             CurrentCafeSessionOpenDate = mainTerminalSession.OpenTime.ToString("yyyy-MM-ddTHH:mm:ss");
                         }
                     }
                     else
                     {
-                        CurrentCafeSassionNumber = obj.Entity.Number.ToString();
+                        CurrentCafeSessionNumber = obj.Entity.Number.ToString();
                         CurrentCafeSessionOpenDate = obj.Entity.OpenTime.ToString("yyyy-MM-ddTHH:mm:ss");
                         cashierChanged = true;
                     }
@@ -610,29 +610,29 @@ namespace Get.Front.SoldaFen
                 if (cashierChanged)
                 {
                     var terminalId = PluginContext.Operations.GetHostTerminal().Id;
-                    // Whichever condition holds, the saved record carries CurrentCafeSassionNumber
+                    // Whichever condition holds, the saved record carries CurrentCafeSessionNumber
                     // and CurrentCafeSessionOpenDate. Nothing is saved when both pairs of strings
                     // are empty.
-                    if (!string.IsNullOrEmpty(CurrentCafeSassionMainDeskNumber) &&
-                        !string.IsNullOrEmpty(CurrentCafeSassionMainDeskOpenDate))
+                    if (!string.IsNullOrEmpty(CurrentCafeSessionMainDeskNumber) &&
+                        !string.IsNullOrEmpty(CurrentCafeSessionMainDeskOpenDate))
                     {
                         // Storing BeerCategory with the shift lets the constructor restore the
                         // chosen categories from the cache after a restart.
                         NotSendedCache.AddOrUpdateTerminalsData(new TerminalData()
                         {
                             TerminalId = terminalId,
-                            ShiftNumber = CurrentCafeSassionNumber,
+                            ShiftNumber = CurrentCafeSessionNumber,
                             ShiftOpenDate = CurrentCafeSessionOpenDate,
                             BeerCategory = BeerCategory
                         });
                     }
-                    else if (!string.IsNullOrEmpty(CurrentCafeSassionNumber) &&
+                    else if (!string.IsNullOrEmpty(CurrentCafeSessionNumber) &&
                              !string.IsNullOrEmpty(CurrentCafeSessionOpenDate))
                     {
                         NotSendedCache.AddOrUpdateTerminalsData(new TerminalData()
                         {
                             TerminalId = terminalId,
-                            ShiftNumber = CurrentCafeSassionNumber,
+                            ShiftNumber = CurrentCafeSessionNumber,
                             ShiftOpenDate = CurrentCafeSessionOpenDate,
                             BeerCategory = BeerCategory
                         });

@@ -85,7 +85,7 @@ namespace Get.Front.SoldaFen.Models
                         // The pattern is not anchored, so the split indexes assume the URL starts
                         // with "orders/". For "orders/{a}/items/{b}", Split gives [orders, a,
                         // items, b], so index 1 is the order and index 3 is the item.
-                        if (CheckChangeHardAlcoItemUrlBuRegex(url))
+                        if (CheckChangeHardAlcoItemUrlByRegex(url))
                         {
                             var splitUrl = url.Split('/');
                             SoldaFenPlugin.LogInstance.LogAsync("----- QUERY ------ ", LogStatus.LanroVelApi);
@@ -409,7 +409,7 @@ namespace Get.Front.SoldaFen.Models
             return regex.IsMatch(input);
         }
 
-        static bool CheckChangeHardAlcoItemUrlBuRegex(string input)
+        static bool CheckChangeHardAlcoItemUrlByRegex(string input)
         {
             // Requires both the order and item segments to be GUID-shaped; otherwise the query
             // logging above is skipped.

@@ -32,12 +32,12 @@ namespace Get.Front.SoldaFen.Models.Beer
                 var orderItems = products?.ToList();
                 if (orderItems == null) return;
 
-                var productsForProcesing = orderItems.OfType<IOrderProductItem>().ToList();
+                var productsForProcessing = orderItems.OfType<IOrderProductItem>().ToList();
 
                 PluginContext.Log.Info($"OrderChanged - {order.Number}({order.Id})");
 
                 // Delivery orders and changes without order product items are not processed.
-                if (!productsForProcesing.Any() || order is IDeliveryOrder) return;
+                if (!productsForProcessing.Any() || order is IDeliveryOrder) return;
 
                 LanroVelHandler.IsChangedByPlugin = true;
                 PluginContext.Log.Info("Старт обработки маркированного товара");

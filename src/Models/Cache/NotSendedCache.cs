@@ -41,7 +41,7 @@ namespace Get.Front.SoldaFen.Models.Cache
                 _orderTimer = new Timer(60000);
                 // Elapsed runs on a thread-pool thread. If one pass takes longer than a minute,
                 // the next tick finds it still running and returns at once.
-                _orderTimer.Elapsed += ResentOrders;
+                _orderTimer.Elapsed += ResendOrders;
                 _orderTimer.AutoReset = true;
                 _orderTimer.Enabled = true;
                 PluginContext.Log.Info("Конец инициализации БД плагина. БД инициализирована.");
@@ -129,7 +129,7 @@ namespace Get.Front.SoldaFen.Models.Cache
             _notSendedOrders.Delete(Guid.Parse(identity));
         }
 
-        private void ResentOrders(object sender, ElapsedEventArgs e)
+        private void ResendOrders(object sender, ElapsedEventArgs e)
         {
             if (!System.Threading.Monitor.TryEnter(_resendLocker))
                 return;

@@ -22,7 +22,7 @@ namespace Get.Front.SoldaFen.Models.DTOs
             CashMachine = PluginContext.Operations.GetHostTerminal().Name;
             // Prefers the main desk shift number; when that is null, falls back to cached terminal
             // data, whose lookup must then return an entry.
-            Shift = SoldaFenPlugin.CurrentCafeSassionMainDeskNumber ?? SoldaFenPlugin.NotSendedCache.GetTerminalDataById(((IEntity)PluginContext.Operations.GetHostTerminal()).Id).ShiftNumber;
+            Shift = SoldaFenPlugin.CurrentCafeSessionMainDeskNumber ?? SoldaFenPlugin.NotSendedCache.GetTerminalDataById(((IEntity)PluginContext.Operations.GetHostTerminal()).Id).ShiftNumber;
             Type = "SALE";
         }
         [JsonProperty("identity")]

@@ -21,9 +21,9 @@ namespace Get.Front.SoldaFen.Models.DTOs
         {
             get {
                 if (SoldaFenPlugin.IsMainCashDesk)
-                    return SoldaFenPlugin.CurrentCafeSassionMainDeskNumber;
+                    return SoldaFenPlugin.CurrentCafeSessionMainDeskNumber;
                 else
-                    return SoldaFenPlugin.CurrentCafeSassionNumber;
+                    return SoldaFenPlugin.CurrentCafeSessionNumber;
             }
             set { }
         } 
@@ -36,7 +36,7 @@ namespace Get.Front.SoldaFen.Models.DTOs
             get
             {
                 if (SoldaFenPlugin.IsMainCashDesk)
-                    return SoldaFenPlugin.CurrentCafeSassionMainDeskOpenDate;
+                    return SoldaFenPlugin.CurrentCafeSessionMainDeskOpenDate;
                 else
                     return SoldaFenPlugin.CurrentCafeSessionOpenDate;
             }

@@ -47,8 +47,8 @@ namespace Get.Front.SoldaFen.Models.WPF
                 _terminalData = new TerminalData
                 {
                     TerminalId = PluginContext.Operations.GetHostTerminal().Id,
-                    ShiftNumber = SoldaFenPlugin.CurrentCafeSassionMainDeskNumber,
-                    ShiftOpenDate = SoldaFenPlugin.CurrentCafeSassionMainDeskOpenDate
+                    ShiftNumber = SoldaFenPlugin.CurrentCafeSessionMainDeskNumber,
+                    ShiftOpenDate = SoldaFenPlugin.CurrentCafeSessionMainDeskOpenDate
                 };
             }
             else
@@ -56,7 +56,7 @@ namespace Get.Front.SoldaFen.Models.WPF
                 _terminalData = new TerminalData
                 {
                     TerminalId = PluginContext.Operations.GetHostTerminal().Id,
-                    ShiftNumber = SoldaFenPlugin.CurrentCafeSassionNumber,
+                    ShiftNumber = SoldaFenPlugin.CurrentCafeSessionNumber,
                     ShiftOpenDate = SoldaFenPlugin.CurrentCafeSessionOpenDate
                 };
             }

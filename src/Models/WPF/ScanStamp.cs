@@ -111,7 +111,7 @@ namespace Get.Front.SoldaFen.Models.WPF
 
         private void DisableScanning()
         {
-            ValidateItem itemToVelidate = new ValidateItem
+            ValidateItem itemToValidate = new ValidateItem
             {
                 Dish = new DTOs.Dish
                 {
@@ -125,12 +125,12 @@ namespace Get.Front.SoldaFen.Models.WPF
             
             // Validation runs synchronously on the UI thread, so the window does not respond until
             // the service answers.
-            var (success, info) = SoldaFenPlugin.LanroVelApiClient.ValidateStamp(itemToVelidate);
+            var (success, info) = SoldaFenPlugin.LanroVelApiClient.ValidateStamp(itemToValidate);
             if (!success)
             {
                 // When the failure body parses as ValidMark, its message is shown; otherwise only
                 // the generic failure text appears.
-                if (!string.IsNullOrEmpty(info) && LanroVelHelper.TryDeserializeeJSON(info,out ValidMark valid))
+                if (!string.IsNullOrEmpty(info) && LanroVelHelper.TryDeserializeJSON(info,out ValidMark valid))
                 {
                     StampInfo.Content = "МАРКА НЕ ПРОШЛА ВАЛИДАЦИЮ";
                     StampMessage.Content = valid.Message;
