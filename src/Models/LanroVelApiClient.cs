@@ -132,8 +132,8 @@ namespace Get.Front.SoldaFen.Models
                             }
                             else if (url == $"shifts/emptybottles" && method == HttpMethod.Post)
                             {
-                                var array = JObject.Parse(responseContent);
-                                return (T)(object)(string)array["status"];
+                                var responseJson = JObject.Parse(responseContent);
+                                return (T)(object)(string)responseJson["status"];
                             }
                             if (response.IsSuccessStatusCode)
                             {
@@ -183,11 +183,11 @@ namespace Get.Front.SoldaFen.Models
                         SoldaFenPlugin.LogInstance.LogAsync($"Status Description : {((HttpWebResponse)webEx.Response).StatusDescription}", LogStatus.LanroVelApi);
 
                         var responseText = string.Empty;
-                        using (var reader = new MemoryStream((webEx.Response.GetResponseStream() as MemoryStream).ToArray()))
+                        using (var stream = new MemoryStream((webEx.Response.GetResponseStream() as MemoryStream).ToArray()))
                         {
-                            using (StreamReader rd = new StreamReader(reader))
+                            using (StreamReader reader = new StreamReader(stream))
                             {
-                                responseText = rd.ReadToEnd();
+                                responseText = reader.ReadToEnd();
                             }
                         }
                         return (T)(object)(((HttpWebResponse)webEx.Response).StatusCode, responseText);

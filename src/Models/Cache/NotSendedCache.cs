@@ -135,7 +135,7 @@ namespace Get.Front.SoldaFen.Models.Cache
                 return;
             try
             {                
-                var haveErrors = false;                
+                var haveResentOrders = false;                
                 // A snapshot is taken so that removing entries during the loop does not affect the
                 // enumeration.
                 var notSendedAlcoOrders = _notSendedOrders.FindAll().ToList();
@@ -171,7 +171,7 @@ namespace Get.Front.SoldaFen.Models.Cache
                                     // The entry is removed only after a confirmed success, so a
                                     // failed attempt is retried on the next tick.
                                     RemoveOrder(notSendedOrder.Receipt.Identity);
-                                    haveErrors = true;
+                                    haveResentOrders = true;
                                     // хорошо, вернулись в онлайн
                                     PluginContext.Log.Info("Online mode enabled");
                                     PluginContext.Operations.AddNotificationMessage("LanroVel(акцизные марки): Online-режим", "LanroVel");
@@ -198,7 +198,7 @@ namespace Get.Front.SoldaFen.Models.Cache
                         {
                             PluginContext.Log.Error($"{exception}");
                             // попробуем понять, что связь с Dx пропала и данные пока не обрабатываются?
-                            if (!_isOffline && CheckAndSetOfflineMode(exception))
+                            if (!_isOffline && IsOfflineException(exception))
                             {
                                 PluginContext.Log.Warn("Оффлайн режим включен");
                                 _isOffline = true;
@@ -209,9 +209,9 @@ namespace Get.Front.SoldaFen.Models.Cache
                     }
                 }                
                 notSendedAlcoOrders = _notSendedOrders.FindAll().ToList();
-                // haveErrors is set once a cached receipt has been resent, so this notification is
+                // haveResentOrders is set once a cached receipt has been resent, so this notification is
                 // shown when such a pass leaves the cache empty.
-                if ((notSendedAlcoOrders == null || notSendedAlcoOrders.Count == 0) && haveErrors)
+                if ((notSendedAlcoOrders == null || notSendedAlcoOrders.Count == 0) && haveResentOrders)
                 {
                     PluginContext.Operations.AddNotificationMessage("LanroVel(акцизные марки): Данные по всем заказам выгружены.", "LanroVel");
                 }
@@ -230,7 +230,7 @@ namespace Get.Front.SoldaFen.Models.Cache
         /// <summary>
         /// Содержит ли Exception значения, указывающие, что связь с Сервером по марочному учету отсутствует
         /// </summary>
-        private static bool CheckAndSetOfflineMode(Exception ex)
+        private static bool IsOfflineException(Exception ex)
         {
             // Connectivity loss is detected by matching the localized text of the exception
             // message. On a system with another UI language these messages differ, and the check
@@ -247,7 +247,7 @@ namespace Get.Front.SoldaFen.Models.Cache
 
             // The check recurses through the inner exceptions, because web errors usually wrap the
             // socket error that carries the message.
-            return ex.InnerException != null && CheckAndSetOfflineMode(ex.InnerException);
+            return ex.InnerException != null && IsOfflineException(ex.InnerException);
         }
 
         public void Dispose()

@@ -104,11 +104,11 @@ namespace Get.Front.SoldaFen.Models.WPF
         {
             // Only valid as the Loaded handler of a TextBlock whose DataContext is an ItemToView;
             // anything else gives a null reference.
-            var textBox = sender as System.Windows.Controls.TextBlock;
+            var textBlock = sender as System.Windows.Controls.TextBlock;
 
-            var ctx = textBox.DataContext as ItemToView;
+            var ctx = textBlock.DataContext as ItemToView;
 
-            textBox.Text = $"{ctx.Name} x {ctx.Count}";
+            textBlock.Text = $"{ctx.Name} x {ctx.Count}";
 
         }
 

@@ -49,7 +49,7 @@ namespace LormeDor.Front.DejavooSpinIntegration
 
 		public BeforeDoCheckActionResult BeforeDoCheckAction(ChequeTask chequeTask, ICashRegisterInfo device, CashRegisterChequeExtensions chequeExtensions, IViewManager viewManager)
 		{
-			int minPrice = 1;
+			int minAmount = 1;
 			if (chequeTask.IsRefund)
 			{
 				// The order is recorded before any marking work, so a refund is kept even if the
@@ -71,7 +71,7 @@ namespace LormeDor.Front.DejavooSpinIntegration
 						// Sales above one unit are matched against single-pour keg records, one
 						// record per pour and no more records than the sale's amount; smaller
 						// amounts are matched by exact count.
-						if (sale.Amount > minPrice)
+						if (sale.Amount > minAmount)
 						{
 							var externalDataObjects = new System.Collections.Generic.List<KegExternalDataObject>();
 							// Matching records are collected first and removed after the loop,

@@ -65,10 +65,10 @@ namespace Get.Front.SoldaFen.Models.WPF.Bottle
                 }
                 catch (Exception e)
                 {
-                    var ex = LanroVelHandler.GetErrorMessage(e);
+                    var message = LanroVelHandler.GetErrorMessage(e);
                     // Only "Закрыть" returns to the list. Any other error ends the loop, including
                     // the case where no line matches the selection.
-                    if (ex == "Закрыть")
+                    if (message == "Закрыть")
                         continue;
                     showItems = false;
                     break;
