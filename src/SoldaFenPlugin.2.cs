@@ -454,10 +454,10 @@ namespace Get.Front.SoldaFen
 
                 PluginContext.Log.Info("Points of sale info:\n" + JsonConvert.SerializeObject(PluginContext.Operations.GetHostTerminalPointsOfSale()));
                 // Only the first point of sale is used to find the main desk's session.
-                var _pointOfSale = PluginContext.Operations.GetHostTerminalPointsOfSale()?.FirstOrDefault();
-                if (_pointOfSale != null)
+                var pointOfSale = PluginContext.Operations.GetHostTerminalPointsOfSale()?.FirstOrDefault();
+                if (pointOfSale != null)
                 {
-                    var mainTerminalSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(_pointOfSale.CashRegister);
+                    var mainTerminalSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(pointOfSale.CashRegister);
                     if (mainTerminalSession != null)
                     {
                         CurrentCafeSessionMainDeskNumber = mainTerminalSession.Number.ToString();
@@ -574,10 +574,10 @@ namespace Get.Front.SoldaFen
                 // session in the event.
                 if (IsMainCashDesk)
                 {
-                    var _pointOfSale = PluginContext.Operations.GetHostTerminalPointsOfSale()?.FirstOrDefault();
-                    if (_pointOfSale != null)
+                    var pointOfSale = PluginContext.Operations.GetHostTerminalPointsOfSale()?.FirstOrDefault();
+                    if (pointOfSale != null)
                     {
-                        var mainTerminalSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(_pointOfSale.CashRegister);
+                        var mainTerminalSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(pointOfSale.CashRegister);
                         if (mainTerminalSession != null)
                         {
                             cashierChanged = true;
@@ -588,10 +588,10 @@ namespace Get.Front.SoldaFen
                 }
                 else
                 {
-                    var _pointOfSale = PluginContext.Operations.GetHostTerminalPointsOfSale()?.FirstOrDefault();
-                    if (_pointOfSale != null)
+                    var pointOfSale = PluginContext.Operations.GetHostTerminalPointsOfSale()?.FirstOrDefault();
+                    if (pointOfSale != null)
                     {
-                        var mainTerminalSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(_pointOfSale.CashRegister);
+                        var mainTerminalSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(pointOfSale.CashRegister);
                         if (mainTerminalSession != null)
                         {
                             cashierChanged = true;
@@ -674,14 +674,14 @@ namespace Get.Front.SoldaFen
 
                 // The file is written to ApplicationData\PrivoRio\TokenInfo and is named after the
                 // terminal id. The directory is created if it is missing.
-                var path4 = Path.Combine(path) + @"\PrivoRio\TokenInfo";
+                var dir = Path.Combine(path) + @"\PrivoRio\TokenInfo";
 
-                if (!Directory.Exists(path4))
+                if (!Directory.Exists(dir))
                 {
-                    Directory.CreateDirectory(path4);
+                    Directory.CreateDirectory(dir);
                 }
 
-                File.WriteAllText(string.Format(@"{0}\{1}.json", path4, PluginContext.Operations.GetHostTerminal().Id), dto);
+                File.WriteAllText(string.Format(@"{0}\{1}.json", dir, PluginContext.Operations.GetHostTerminal().Id), dto);
             }
             catch (Exception ex)
             {

@@ -53,7 +53,7 @@ namespace Get.Front.SoldaFen.Models
                         // At most four passes are made: a "Current screen doesn't support this
                         // operation." error is retried after 700 ms while the counter is above
                         // zero, and any other error is rethrown to the outer catch.
-                        var iterator = 3; while (true)
+                        var attempts = 3; while (true)
                         {
                             try
                             {
@@ -84,14 +84,14 @@ namespace Get.Front.SoldaFen.Models
                             }
                             catch (Exception e)
                             {
-                                if (e.Message == "Current screen doesn't support this operation." && iterator > 0)
+                                if (e.Message == "Current screen doesn't support this operation." && attempts > 0)
                                 {
                                     Thread.Sleep(700);
                                 }
                                 else
                                     throw;
                             }
-                            iterator--;
+                            attempts--;
                         }
 
                     }

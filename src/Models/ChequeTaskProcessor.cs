@@ -254,19 +254,19 @@ namespace Get.Front.SoldaFen.Models
       {
          const int amount = 1; // Количество
          var counter = 0m;
-         var flag = false;
+         var hadMiss = false;
 
          SplitSaleNameIfNecessary(sentryClient, oldSale, kegsList, bottleList);
 
          // Splits off the fractional part of the line sum before flooring, e.g. Sum 250.75 gives
          // 0.75 and the line keeps 250.
-         var tempNumber = (oldSale.Sum % amount).GetValueOrDefault();
+         var remainder = (oldSale.Sum % amount).GetValueOrDefault();
          oldSale.Sum = Math.Floor((decimal) oldSale.Sum); //Отрезаем дробную часть
          // Also adds the whole-unit remainder that cannot be spread evenly over the containers,
          // e.g. Sum 250 with Amount 3 adds 250 % 3 = 1, so the remainder becomes 1.75.
          if (oldSale.Amount >= amount || (oldSale.Sum < amount && oldSale.Sum > 0))
          {
-            tempNumber += (oldSale.Sum % oldSale.Amount).GetValueOrDefault();
+            remainder += (oldSale.Sum % oldSale.Amount).GetValueOrDefault();
          }
 
          // counter counts container units already covered, and x caps the loop at Amount passes,
@@ -284,18 +284,18 @@ namespace Get.Front.SoldaFen.Models
             if (keg == null && bottle == null)
             {
                counter += 1;
-               flag = true;
+               hadMiss = true;
             }
             else
             {
-               if (flag)
+               if (hadMiss)
                {
                   counter -= 1;
                }
 
                // The remainder goes to the first new line only; it is reset to zero right after,
                // so the split lines still add up to the original sum.
-               var newSale = CreateChequeSale(oldSale, keg, bottle, ref tempNumber, viewManager);
+               var newSale = CreateChequeSale(oldSale, keg, bottle, ref remainder, viewManager);
 
                sentryClient.AddBreadcrumb(new Dictionary<string, string> {{"EditChequeSale", JsonConvert.SerializeObject(newSale)}}, "Result of product change", SentryHandler.BreadcrumbType.query, "Edit Result", BreadcrumbLevel.Info);
                sales.Add(newSale);
@@ -306,14 +306,14 @@ namespace Get.Front.SoldaFen.Models
                   // Marking the container as processed keeps it from matching again for this sale
                   // or for a later sale of the same product.
                   keg.Processing = true;
-                  tempNumber = 0;
+                  remainder = 0;
                }
 
                if (bottle != null)
                {
                   counter += bottle.Count;
                   bottle.Processing = true;
-                  tempNumber = 0;
+                  remainder = 0;
                }
             }
          }
@@ -488,8 +488,8 @@ namespace Get.Front.SoldaFen.Models
       private static void ValidateSalesSum(ChequeTask chequeTask, List<ChequeSale> sales)
       {
          var temp = chequeTask.ResultSum;
-         var temp2 = sales.Sum(x => x.Sum) - chequeTask.RoundSum;
-         if (temp != temp2)
+         var salesSum = sales.Sum(x => x.Sum) - chequeTask.RoundSum;
+         if (temp != salesSum)
          {
             throw new Exception("Сумма позиций не равна сумме чека!");
          }

@@ -49,7 +49,7 @@ namespace Get.Front.SoldaFen.Models.Beer
 					{
 						// Milliliters per litre. Dish.Volume is in litres, and the dialog works in
 						// milliliters.
-						int k = 1000;
+						int millilitersPerLiter = 1000;
 						try
 						{
 							if (order.Status == Resto.Front.Api.Data.Orders.OrderStatus.New)
@@ -58,12 +58,12 @@ namespace Get.Front.SoldaFen.Models.Beer
 								// found again after the split, because their ids may have changed.
 								Get.Front.SoldaFen.Models.Helpers.LanroVelHelper.SplitOrderItems(orderBeer, false, obj.Item2, order);
 							}
-							System.Collections.Generic.List<object> list;
-							if (!Get.Front.SoldaFen.Models.Helpers.BeerHelper.TryFindKegsBeerInOrder(order, out list))
+							System.Collections.Generic.List<object> beerProducts;
+							if (!Get.Front.SoldaFen.Models.Helpers.BeerHelper.TryFindKegsBeerInOrder(order, out beerProducts))
 							{
 								return;
 							}
-							orderBeer = list.OfType<Resto.Front.Api.Data.Orders.IOrderProductItem>().ToList<Resto.Front.Api.Data.Orders.IOrderProductItem>();
+							orderBeer = beerProducts.OfType<Resto.Front.Api.Data.Orders.IOrderProductItem>().ToList<Resto.Front.Api.Data.Orders.IOrderProductItem>();
 							// The order is fetched again so its external data and items reflect
 							// any edits made earlier in this session.
 							order = obj.Item2.GetOrderById(order.Id);
@@ -94,7 +94,7 @@ namespace Get.Front.SoldaFen.Models.Beer
 												// The old record is replaced rather than edited, so
 												// the list keeps one record per OrderItemId.
 												kegsList.Remove(kegExternalDataObject);
-												KegExternalDataObject kegExternalDataObject2 = new KegExternalDataObject
+												KegExternalDataObject tapData = new KegExternalDataObject
 												{
 													OrderItemId = orderProd.Id,
 													Dish = kegExternalDataObject.Dish,
@@ -104,26 +104,26 @@ namespace Get.Front.SoldaFen.Models.Beer
 													Count = orderProd.Amount,
 													ProductName = (((orderProd.Size != null) ? (orderProd.Product.Name + " " + orderProd.Size.Name) : null) ?? orderProd.Product.Name)
 												};
-												kegsList.Add(kegExternalDataObject2);
+												kegsList.Add(tapData);
 												isUpdate = true;
 											}
 										}
 										else
 										{
 											Resto.Front.Api.PluginContext.Log.Info(string.Format("Выбор крана для позиции в заказе: {0} - {1}", orderProd.Product.Name, orderProd.Id));
-											int num;
+											int tapIndex;
 											// With exactly one tap the chooser is skipped and
 											// index 0 is used. If the dish has no taps at all, the
 											// chooser is shown with an empty list.
 											if (kegsBeer.Taps.Count != 1)
 											{
-												num = obj.Item3.ShowChooserPopup("Выберите кран для:\n" + orderProd.Product.Name, kegsBeer.Taps.Select((Get.Front.SoldaFen.Models.DTOs.Taps x) => x.Name).ToList<string>(), -1, Resto.Front.Api.UI.ButtonWidth.Wide);
+												tapIndex = obj.Item3.ShowChooserPopup("Выберите кран для:\n" + orderProd.Product.Name, kegsBeer.Taps.Select((Get.Front.SoldaFen.Models.DTOs.Taps x) => x.Name).ToList<string>(), -1, Resto.Front.Api.UI.ButtonWidth.Wide);
 											}
 											else
 											{
-												num = 0;
+												tapIndex = 0;
 											}
-											int num2 = num;
+											int num2 = tapIndex;
 											// -1 means the cashier dismissed the chooser. A
 											// placeholder with no tap and zero volume is still
 											// stored, so the line is not asked about again on the
@@ -134,14 +134,14 @@ namespace Get.Front.SoldaFen.Models.Beer
 												// A dish with a known volume skips the dialog. For
 												// example, 0.5 L becomes 500 ml, so FirstVolume is
 												// 0.5 again after dividing by 1000.
-												Resto.Front.Api.Data.View.NumberInputDialogResult numberInputDialogResult = (kegsBeer.Dish.Volume > 0m) ? new Resto.Front.Api.Data.View.NumberInputDialogResult(Decimal.ToInt32(kegsBeer.Dish.Volume.Value * (decimal)k)) : (obj.Item3.ShowInputDialog("Введите объем в мл\nДля позиции " + orderProd.Product.Name, Resto.Front.Api.Data.View.InputDialogTypes.Number, new int?(0)) as Resto.Front.Api.Data.View.NumberInputDialogResult);
+												Resto.Front.Api.Data.View.NumberInputDialogResult numberInputDialogResult = (kegsBeer.Dish.Volume > 0m) ? new Resto.Front.Api.Data.View.NumberInputDialogResult(Decimal.ToInt32(kegsBeer.Dish.Volume.Value * (decimal)millilitersPerLiter)) : (obj.Item3.ShowInputDialog("Введите объем в мл\nДля позиции " + orderProd.Product.Name, Resto.Front.Api.Data.View.InputDialogTypes.Number, new int?(0)) as Resto.Front.Api.Data.View.NumberInputDialogResult);
 												// A null result means the volume dialog gave no
 												// number. That case stores the same tap-less
 												// placeholder and shows the same error as a
 												// dismissed chooser.
 												if (numberInputDialogResult != null)
 												{
-													KegExternalDataObject kegExternalDataObject3 = new KegExternalDataObject
+													KegExternalDataObject tapData = new KegExternalDataObject
 													{
 														OrderItemId = orderProd.Id,
 														Dish = kegsBeer.Dish,
@@ -152,12 +152,12 @@ namespace Get.Front.SoldaFen.Models.Beer
 														ProductName = ((orderProd.Size != null) ? (orderProd.Product.Name + " " + orderProd.Size.Name) : orderProd.Product.Name)
 													};
 													order = obj.Item2.GetOrderById(order.Id);
-													kegsList.Add(kegExternalDataObject3);
+													kegsList.Add(tapData);
 													isUpdate = true;
 												}
 												else if (numberInputDialogResult == null)
 												{
-													KegExternalDataObject kegExternalDataObject4 = new KegExternalDataObject
+													KegExternalDataObject tapData = new KegExternalDataObject
 													{
 														OrderItemId = orderProd.Id,
 														Dish = kegsBeer.Dish,
@@ -168,14 +168,14 @@ namespace Get.Front.SoldaFen.Models.Beer
 														ProductName = ((orderProd.Size != null) ? (orderProd.Product.Name + " " + orderProd.Size.Name) : orderProd.Product.Name)
 													};
 													order = obj.Item2.GetOrderById(order.Id);
-													kegsList.Add(kegExternalDataObject4);
+													kegsList.Add(tapData);
 													isUpdate = true;
 													obj.Item2.AddErrorMessage("Необходимо выбрать кран для " + orderProd.Product.Name + " в меню LanroVel Beer", "LanroVel", new TimeSpan?(TimeSpan.FromSeconds(15.0)));
 												}
 											}
 											else if (num2 == -1)
 											{
-												KegExternalDataObject kegExternalDataObject5 = new KegExternalDataObject
+												KegExternalDataObject tapData = new KegExternalDataObject
 												{
 													OrderItemId = orderProd.Id,
 													Dish = kegsBeer.Dish,
@@ -186,7 +186,7 @@ namespace Get.Front.SoldaFen.Models.Beer
 													ProductName = ((orderProd.Size != null) ? (orderProd.Product.Name + " " + orderProd.Size.Name) : orderProd.Product.Name)
 												};
 												order = obj.Item2.GetOrderById(order.Id);
-												kegsList.Add(kegExternalDataObject5);
+												kegsList.Add(tapData);
 												isUpdate = true;
 												obj.Item2.AddErrorMessage("Необходимо выбрать кран для " + orderProd.Product.Name + " в меню LanroVel Beer", "LanroVel", new TimeSpan?(TimeSpan.FromSeconds(15.0)));
 											}
@@ -197,7 +197,7 @@ namespace Get.Front.SoldaFen.Models.Beer
 										// Outside strict mode the tap is filled in only when it is
 										// unambiguous, and the volume only when the dish defines
 										// one. Otherwise both stay empty or zero.
-										KegExternalDataObject kegExternalDataObject6 = new KegExternalDataObject
+										KegExternalDataObject tapData = new KegExternalDataObject
 										{
 											OrderItemId = orderProd.Id,
 											Dish = kegsBeer.Dish,
@@ -208,14 +208,14 @@ namespace Get.Front.SoldaFen.Models.Beer
 											ProductName = ((orderProd.Size != null) ? (orderProd.Product.Name + " " + orderProd.Size.Name) : orderProd.Product.Name)
 										};
 										order = obj.Item2.GetOrderById(order.Id);
-										kegsList.Add(kegExternalDataObject6);
+										kegsList.Add(tapData);
 										isUpdate = true;
 									}
 									else if (kegExternalDataObject.Count != orderProd.Amount)
 									{
 										Resto.Front.Api.PluginContext.Log.Info(string.Format("Изменение кол-во для позиции в заказе: {0} - {1}", orderProd.Product.Name, orderProd.Id));
 										kegsList.Remove(kegExternalDataObject);
-										KegExternalDataObject kegExternalDataObject7 = new KegExternalDataObject
+										KegExternalDataObject tapData = new KegExternalDataObject
 										{
 											OrderItemId = orderProd.Id,
 											Dish = kegExternalDataObject.Dish,
@@ -225,7 +225,7 @@ namespace Get.Front.SoldaFen.Models.Beer
 											Count = orderProd.Amount,
 											ProductName = ((orderProd.Size != null) ? (orderProd.Product.Name + " " + orderProd.Size.Name) : orderProd.Product.Name)
 										};
-										kegsList.Add(kegExternalDataObject7);
+										kegsList.Add(tapData);
 										isUpdate = true;
 									}
 								}
@@ -242,12 +242,12 @@ namespace Get.Front.SoldaFen.Models.Beer
 							// which covers deleted lines.
 							if (orderBeer.Count<Resto.Front.Api.Data.Orders.IOrderProductItem>() != kegsList.Count<Get.Front.SoldaFen.Models.Beer.KegExternalDataObject>())
 							{
-								KegExternalDataObject[] array = kegsList.ToArray();
+								KegExternalDataObject[] kegsSnapshot = kegsList.ToArray();
 								Func<KegExternalDataObject, bool> predicate = (KegExternalDataObject x) => !order.Items.Where((Resto.Front.Api.Data.Orders.IOrderRootItem y) => !y.Deleted).Select((Resto.Front.Api.Data.Orders.IOrderRootItem s) => s.Id).Contains(x.OrderItemId);
-								KegExternalDataObject[] array2 = array.Where(predicate).ToArray<KegExternalDataObject>();
-								for (int i = 0; i < array2.Length; i++)
+								KegExternalDataObject[] kegsForDelete = kegsSnapshot.Where(predicate).ToArray<KegExternalDataObject>();
+								for (int i = 0; i < kegsForDelete.Length; i++)
 								{
-									KegExternalDataObject deleteKeg = array2[i];
+									KegExternalDataObject deleteKeg = kegsForDelete[i];
 									Resto.Front.Api.PluginContext.Log.Info(string.Format("Для удаления найден объект {0} - {1}", deleteKeg.ProductName, deleteKeg.OrderItemId));
 									kegsList.Remove(deleteKeg);
 									isUpdate = true;
@@ -258,10 +258,10 @@ namespace Get.Front.SoldaFen.Models.Beer
 								// Deleted or closed orders are not written to, although the list
 								// has still been rebuilt.
 								order = obj.Item2.GetOrderById(order.Id);
-								string text = JsonConvert.SerializeObject(kegsList);
+								string json = JsonConvert.SerializeObject(kegsList);
 								if (order.Status != Resto.Front.Api.Data.Orders.OrderStatus.Deleted && order.Status != Resto.Front.Api.Data.Orders.OrderStatus.Closed)
 								{
-									Get.Front.SoldaFen.Models.Helpers.LanroVelHelper.TryAddOrderExternalData("LanroVel_KegsBeer", text, false, order, obj.Item2);
+									Get.Front.SoldaFen.Models.Helpers.LanroVelHelper.TryAddOrderExternalData("LanroVel_KegsBeer", json, false, order, obj.Item2);
 								}
 							}
 						}

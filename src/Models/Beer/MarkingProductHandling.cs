@@ -81,7 +81,7 @@ namespace Get.Front.SoldaFen.Models.Beer
                 // Retry budget for the busy-screen case. The counter drops in finally on every
                 // pass, and a sleep happens only while it is still above zero, which allows at
                 // most three 700 ms waits.
-                int i = 3;
+                int attempts = 3;
 
                 while (true)
                 {
@@ -148,12 +148,12 @@ namespace Get.Front.SoldaFen.Models.Beer
                     {
                         // Only this exact message is retried. Any other exception, or one after
                         // the budget runs out, goes to the outer handler and is logged.
-                        if (e.Message == "Current screen doesn't support this operation." && i > 0) System.Threading.Thread.Sleep(700);
+                        if (e.Message == "Current screen doesn't support this operation." && attempts > 0) System.Threading.Thread.Sleep(700);
                         else throw;
                     }
                     finally
                     {
-                        i--;
+                        attempts--;
                     }
                 }
             }

@@ -176,7 +176,7 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
 
         private void AddInitialBreadcrumbs(SentryHandler sentryClient, IOrder order, ChequeTask chequeTask, string extKegData, string extBottleData)
         {
-            var overloadObj = new Dictionary<string, string>
+            var data = new Dictionary<string, string>
             {
                 {"Number", order.Number.ToString()},
                 {"Id", order.Id.ToString()},
@@ -187,7 +187,7 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
                 {"ExtBottleData", extBottleData}
             };
 
-            sentryClient.AddBreadcrumb(overloadObj, "Start BeforeDoCheckAction", SentryHandler.BreadcrumbType.@default, "Start", BreadcrumbLevel.Info);
+            sentryClient.AddBreadcrumb(data, "Start BeforeDoCheckAction", SentryHandler.BreadcrumbType.@default, "Start", BreadcrumbLevel.Info);
         }
 
         /// <summary>
