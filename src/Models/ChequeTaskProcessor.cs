@@ -382,8 +382,6 @@ namespace Get.Front.SoldaFen.Models
                                                       || (y.Count % amount != 0 && oldSale.Amount % amount != 0)));
          }
 
-            var bottle2 = bottle;
-
          // Keg matching uses the dish id where bottles use ProductId; a sale can match both, and
          // CreateChequeSale gives the keg priority.
          var keg = kegsList?.FirstOrDefault(x => !x.Processing && x.Dish.Id.Equals(oldSale.ProductId) && oldSale.Name.Contains(x.ProductName) && oldSale.Amount == x.Count);
@@ -397,17 +395,15 @@ namespace Get.Front.SoldaFen.Models
                    || (x.Count % amount != 0 && oldSale.Amount % amount != 0)));
          }
 
-         var keg2 = keg;
-
          var data = new Dictionary<string, string>
          {
-            {"Bottle", JsonConvert.SerializeObject(bottle2)},
-            {"Keg", JsonConvert.SerializeObject(keg2)},
+            {"Bottle", JsonConvert.SerializeObject(bottle)},
+            {"Keg", JsonConvert.SerializeObject(keg)},
             {"OldSale", JsonConvert.SerializeObject(oldSale)}
          };
          sentryClient.AddBreadcrumb(data, "Find sale for edit", SentryHandler.BreadcrumbType.navigation, "Find Sale", BreadcrumbLevel.Info);
 
-         return (bottle2, keg2);
+         return (bottle, keg);
       }
 
       private ChequeSale CreateChequeSale(ChequeSale oldSale, KegExternalDataObject keg, BottleBeerExternalDataObject bottle, ref decimal lcOst, IViewManager viewManager)
@@ -416,12 +412,10 @@ namespace Get.Front.SoldaFen.Models
 
          // Fields not derived from the container are copied from the original line so tax, section
          // and marking data carry over.
-         var newSale = new ChequeSale(chequeData.Name, oldSale.Code, (decimal) chequeData.Price, (decimal) chequeData.Amount, oldSale.GuestName, oldSale.Section, oldSale.Vat, (decimal) chequeData.DiscountSum, (decimal) chequeData.IncreaseSum, (decimal) chequeData.Sum, oldSale.TaxId)
+         return new ChequeSale(chequeData.Name, oldSale.Code, (decimal) chequeData.Price, (decimal) chequeData.Amount, oldSale.GuestName, oldSale.Section, oldSale.Vat, (decimal) chequeData.DiscountSum, (decimal) chequeData.IncreaseSum, (decimal) chequeData.Sum, oldSale.TaxId)
          {
             Comment = oldSale.Comment, Contractor = oldSale.Contractor, Discount = oldSale.Discount, Ffd12 = chequeData.Ffd12 ?? oldSale.Ffd12, CommodityMark = oldSale.CommodityMark, CommodityCode = oldSale.CommodityCode, Increase = oldSale.Increase, ItemCategory = ItemCategory, ProductId = oldSale.ProductId, TaricCode = TaricCode, GtinCode = oldSale.GtinCode, IsTaxable = oldSale.IsTaxable, TaxId = oldSale.TaxId, TransferType = oldSale.TransferType, UkraineChequeSaleData = oldSale.UkraineChequeSaleData
          };
-         
-         return newSale;
       }
 
       /// <summary>
@@ -487,9 +481,8 @@ namespace Get.Front.SoldaFen.Models
       /// </summary>
       private static void ValidateSalesSum(ChequeTask chequeTask, List<ChequeSale> sales)
       {
-         var temp = chequeTask.ResultSum;
          var salesSum = sales.Sum(x => x.Sum) - chequeTask.RoundSum;
-         if (temp != salesSum)
+         if (chequeTask.ResultSum != salesSum)
          {
             throw new Exception("Сумма позиций не равна сумме чека!");
          }

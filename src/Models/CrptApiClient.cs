@@ -41,8 +41,7 @@ namespace Get.Front.SoldaFen.Models
 
         private CdnHealthStat GetCdnHealthStat(string crptToken, string cdnUrl)
         {
-            var cdnHealthStats = ApiRequest<CdnHealthStat>($"cdn/health/check", HttpMethod.Get, PluginMode.CDN, null, crptToken, cdnUrl);
-            return cdnHealthStats;
+            return ApiRequest<CdnHealthStat>($"cdn/health/check", HttpMethod.Get, PluginMode.CDN, null, crptToken, cdnUrl);
         }
 
         public VerifiedMark ValidateStamp(Guid crptToken, Stamp stamp, List<Host> legalPersonHosts)
@@ -113,8 +112,7 @@ namespace Get.Front.SoldaFen.Models
                             PluginContext.Log.Info($"----- BODY -----");
                             PluginContext.Log.Info($"{json}");
 
-                            var stringContent = new StringContent(json, Encoding.UTF8, "application/json");
-                            request.Content = stringContent;
+                            request.Content = new StringContent(json, Encoding.UTF8, "application/json");
                         }
                         // Blocks on .Result. The body is read in full before the status is
                         // checked, so it is logged on failure too.

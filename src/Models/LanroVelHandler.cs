@@ -553,15 +553,13 @@ namespace Get.Front.SoldaFen.Models
             int index = -1;
 
             ITerminal terminal = PluginContext.Operations.GetHostTerminal();
-            var terminalData = SoldaFenPlugin.NotSendedCache.GetTerminalDataById(terminal.Id);
+            var currentTerminal = SoldaFenPlugin.NotSendedCache.GetTerminalDataById(terminal.Id);
             // A terminal with no cached record gets a new one, saved on its first change.
-            if (terminalData == null)
+            if (currentTerminal == null)
             {
-                terminalData = new TerminalData();
-                terminalData.TerminalId = terminal.Id;
+                currentTerminal = new TerminalData();
+                currentTerminal.TerminalId = terminal.Id;
             }
-
-            TerminalData currentTerminal = terminalData;
 
             PluginContext.Log.Info("Нажата кнопка \"LanroVel: Категории маркированных товаров\"");
             if (SoldaFenPlugin.ProductCategories.Any())

@@ -123,12 +123,11 @@ namespace Get.Front.SoldaFen.Models.Beer
 											{
 												tapIndex = 0;
 											}
-											int num2 = tapIndex;
 											// -1 means the cashier dismissed the chooser. A
 											// placeholder with no tap and zero volume is still
 											// stored, so the line is not asked about again on the
 											// next change.
-											if (num2 != -1)
+											if (tapIndex != -1)
 											{
 												Resto.Front.Api.PluginContext.Log.Info("orderItem.Product.MeasuringUnitName == " + orderProd.Product.MeasuringUnitName);
 												// A dish with a known volume skips the dialog. For
@@ -145,7 +144,7 @@ namespace Get.Front.SoldaFen.Models.Beer
 													{
 														OrderItemId = orderProd.Id,
 														Dish = kegsBeer.Dish,
-														Taps = kegsBeer.Taps[num2],
+														Taps = kegsBeer.Taps[tapIndex],
 														Volume = Math.Round(Convert.ToDecimal(numberInputDialogResult.Number) * orderProd.Amount / 1000m, 3, MidpointRounding.AwayFromZero),
 														Count = orderProd.Amount,
 														FirstVolume = (Convert.ToDecimal(numberInputDialogResult.Number) / 1000m),
@@ -173,7 +172,7 @@ namespace Get.Front.SoldaFen.Models.Beer
 													obj.Item2.AddErrorMessage("Необходимо выбрать кран для " + orderProd.Product.Name + " в меню LanroVel Beer", "LanroVel", new TimeSpan?(TimeSpan.FromSeconds(15.0)));
 												}
 											}
-											else if (num2 == -1)
+											else if (tapIndex == -1)
 											{
 												KegExternalDataObject tapData = new KegExternalDataObject
 												{

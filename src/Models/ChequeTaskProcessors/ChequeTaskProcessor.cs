@@ -233,11 +233,9 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
             // enumeration of the same list. Entries with Count of 1 or less stay as they are.
             foreach (var keg in list.Where(x => x.Count > decimal.One).ToList())
             {
-                var tempKeg = keg;
+                var baseCount = keg.Count;
 
-                var baseCount = tempKeg.Count;
-
-                while (tempKeg.Count > decimal.One)
+                while (keg.Count > decimal.One)
                 {
                     var newKeg = new T();
                     // Shallow copy of every public property, so each public property of T needs a
@@ -245,7 +243,7 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
                     // the copies.
                     foreach (var propInfo in typeof(T).GetProperties())
                     {
-                        propInfo.SetValue(newKeg, propInfo.GetValue(tempKeg));
+                        propInfo.SetValue(newKeg, propInfo.GetValue(keg));
                     }
                     newKeg.Count = decimal.One;
 
@@ -257,16 +255,16 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
                         tempKegExt.Volume = tempKegExt.Volume / baseCount;
                     }
 
-                    tempKeg.Count--;
+                    keg.Count--;
                     list.Add(newKeg);
                 }
 
-                if (tempKeg is KegExternalDataObject lastTempKeg)
+                if (keg is KegExternalDataObject lastTempKeg)
                 {
                     // The remaining entry keeps the leftover Count, either 1 or a fraction. Its
                     // Volume is rebuilt from FirstVolume, so in the example above it becomes
                     // FirstVolume × 0.5.
-                    lastTempKeg.Volume = lastTempKeg.FirstVolume * tempKeg.Count;
+                    lastTempKeg.Volume = lastTempKeg.FirstVolume * keg.Count;
                 }
             }
 
@@ -428,7 +426,7 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
                 // scales it by keg.Count. Example: old Sum 450 over Amount 2.5 gives Price 180,
                 // with Sum 180 for Count 1 and 90 for Count 0.5. Discount and increase stay per
                 // unit and are not scaled by Count.
-                var tempChequeFfd12 = new ChequeData
+                return new ChequeData
                 {
                     Name = keg.ProductName,
                     Amount = keg.Volume,
@@ -438,8 +436,6 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
                     Sum = Math.Round((oldSale.Sum.Value / oldSale.Amount.Value) * keg.Count, 2),
                     Ffd12 = LanroVelHelper.GetFormattedFfd12Data(keg, oldSale, viewManager) ?? oldSale.Ffd12
                 };
-
-                return tempChequeFfd12;
             }
 
             if (bottle != null)
@@ -457,7 +453,7 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
                 if (bottle.MarkStatus == MarkStatus.forbidden || bottle.MarkStatus == default(MarkStatus))
                     throw new Exception("Необходимо отсканировать другой код маркировки у продукта \"" + bottle.ProductName + "\". Код маркировки не прошел валидацию");
 
-                var tempChequeData = new ChequeData
+                return new ChequeData
                 {
                     Name = bottle.ProductName,
                     Amount = bottle.Count,
@@ -467,13 +463,11 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
                     Sum = Math.Round(oldSale.Sum.Value / oldSale.Amount.Value, 2),
                     Ffd12 = LanroVelHelper.GetFormattedFfd12Data(bottle, oldSale, viewManager) ?? oldSale.Ffd12
                 };
-                
-                return tempChequeData;
             }
 
             // Fallback when no unit data matched: the old name and Ffd12 are kept with quantity 1.
             // Discount and increase are not rounded in this branch.
-            var tempChequeFfd120 = new ChequeData
+            return new ChequeData
             {
                 Name = oldSale.Name,
                 Amount = decimal.One,
@@ -483,8 +477,6 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
                 Sum = Math.Round(oldSale.Sum.Value / oldSale.Amount.Value, 2),
                 Ffd12 = oldSale.Ffd12
             };
-
-            return tempChequeFfd120;
         }
 
         /// <summary>
