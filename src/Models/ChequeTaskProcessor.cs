@@ -412,7 +412,7 @@ namespace Get.Front.SoldaFen.Models
 
          // Fields not derived from the container are copied from the original line so tax, section
          // and marking data carry over.
-         return new ChequeSale(chequeData.Name, oldSale.Code, (decimal) chequeData.Price, (decimal) chequeData.Amount, oldSale.GuestName, oldSale.Section, oldSale.Vat, (decimal) chequeData.DiscountSum, (decimal) chequeData.IncreaseSum, (decimal) chequeData.Sum, oldSale.TaxId)
+         return new ChequeSale(chequeData.Name, oldSale.Code, chequeData.Price, chequeData.Amount, oldSale.GuestName, oldSale.Section, oldSale.Vat, chequeData.DiscountSum, chequeData.IncreaseSum, chequeData.Sum, oldSale.TaxId)
          {
             Comment = oldSale.Comment, Contractor = oldSale.Contractor, Discount = oldSale.Discount, Ffd12 = chequeData.Ffd12 ?? oldSale.Ffd12, CommodityMark = oldSale.CommodityMark, CommodityCode = oldSale.CommodityCode, Increase = oldSale.Increase, ItemCategory = ItemCategory, ProductId = oldSale.ProductId, TaricCode = TaricCode, GtinCode = oldSale.GtinCode, IsTaxable = oldSale.IsTaxable, TaxId = oldSale.TaxId, TransferType = oldSale.TransferType, UkraineChequeSaleData = oldSale.UkraineChequeSaleData
          };

@@ -133,7 +133,7 @@ namespace Get.Front.SoldaFen.Models.Beer
 												// A dish with a known volume skips the dialog. For
 												// example, 0.5 L becomes 500 ml, so FirstVolume is
 												// 0.5 again after dividing by 1000.
-												Resto.Front.Api.Data.View.NumberInputDialogResult numberInputDialogResult = (kegsBeer.Dish.Volume > 0m) ? new Resto.Front.Api.Data.View.NumberInputDialogResult(Decimal.ToInt32(kegsBeer.Dish.Volume.Value * (decimal)millilitersPerLiter)) : (obj.Item3.ShowInputDialog("Введите объем в мл\nДля позиции " + orderProd.Product.Name, Resto.Front.Api.Data.View.InputDialogTypes.Number, new int?(0)) as Resto.Front.Api.Data.View.NumberInputDialogResult);
+												Resto.Front.Api.Data.View.NumberInputDialogResult numberInputDialogResult = (kegsBeer.Dish.Volume > 0m) ? new Resto.Front.Api.Data.View.NumberInputDialogResult(Decimal.ToInt32(kegsBeer.Dish.Volume.Value * millilitersPerLiter)) : (obj.Item3.ShowInputDialog("Введите объем в мл\nДля позиции " + orderProd.Product.Name, Resto.Front.Api.Data.View.InputDialogTypes.Number, 0) as Resto.Front.Api.Data.View.NumberInputDialogResult);
 												// A null result means the volume dialog gave no
 												// number. That case stores the same tap-less
 												// placeholder and shows the same error as a
@@ -169,7 +169,7 @@ namespace Get.Front.SoldaFen.Models.Beer
 													order = obj.Item2.GetOrderById(order.Id);
 													kegsList.Add(tapData);
 													isUpdate = true;
-													obj.Item2.AddErrorMessage("Необходимо выбрать кран для " + orderProd.Product.Name + " в меню LanroVel Beer", "LanroVel", new TimeSpan?(TimeSpan.FromSeconds(15.0)));
+													obj.Item2.AddErrorMessage("Необходимо выбрать кран для " + orderProd.Product.Name + " в меню LanroVel Beer", "LanroVel", TimeSpan.FromSeconds(15.0));
 												}
 											}
 											else if (tapIndex == -1)
@@ -187,7 +187,7 @@ namespace Get.Front.SoldaFen.Models.Beer
 												order = obj.Item2.GetOrderById(order.Id);
 												kegsList.Add(tapData);
 												isUpdate = true;
-												obj.Item2.AddErrorMessage("Необходимо выбрать кран для " + orderProd.Product.Name + " в меню LanroVel Beer", "LanroVel", new TimeSpan?(TimeSpan.FromSeconds(15.0)));
+												obj.Item2.AddErrorMessage("Необходимо выбрать кран для " + orderProd.Product.Name + " в меню LanroVel Beer", "LanroVel", TimeSpan.FromSeconds(15.0));
 											}
 										}
 									}

@@ -25,9 +25,8 @@ namespace Get.Front.SoldaFen.Models.ChequeTaskProcessors
 
         public BeforeDoCheckActionResult BeforeDoCheckAction(ChequeTask chequeTask, ICashRegisterInfo device, CashRegisterChequeExtensions chequeExtensions, IViewManager viewManager)
         {
-            // ChequeTask derives from BillTask, so this cast holds for every cheque task, refunds
-            // included.
-            SoldaFenPlugin.ProcessedOrderId.Add(((BillTask)chequeTask).OrderId);
+            // Every cheque task is recorded, refunds included.
+            SoldaFenPlugin.ProcessedOrderId.Add(chequeTask.OrderId);
             // Returning null lets the cheque proceed without altering the check action.
             return null;
         }
