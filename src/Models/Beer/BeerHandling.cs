@@ -145,9 +145,9 @@ namespace Get.Front.SoldaFen.Models.Beer
 														OrderItemId = orderProd.Id,
 														Dish = kegsBeer.Dish,
 														Taps = kegsBeer.Taps[tapIndex],
-														Volume = Math.Round(Convert.ToDecimal(numberInputDialogResult.Number) * orderProd.Amount / 1000m, 3, MidpointRounding.AwayFromZero),
+														Volume = Math.Round(Convert.ToDecimal(numberInputDialogResult.Number) * orderProd.Amount / millilitersPerLiter, 3, MidpointRounding.AwayFromZero),
 														Count = orderProd.Amount,
-														FirstVolume = (Convert.ToDecimal(numberInputDialogResult.Number) / 1000m),
+														FirstVolume = (Convert.ToDecimal(numberInputDialogResult.Number) / millilitersPerLiter),
 														ProductName = ((orderProd.Size != null) ? (orderProd.Product.Name + " " + orderProd.Size.Name) : orderProd.Product.Name)
 													};
 													order = obj.Item2.GetOrderById(order.Id);

@@ -114,9 +114,9 @@ namespace Get.Front.SoldaFen.Models.WPF
                             OrderItemId = beerProduct.Id,
                             Dish = kegBeer.Dish,
                             Taps = kegBeer.Taps[chosenTapIndex],
-                            Volume = Math.Round((decimal)volume.Number * beerProduct.Amount / 1000, 3, MidpointRounding.AwayFromZero),
+                            Volume = Math.Round((decimal)volume.Number * beerProduct.Amount / volumeMultipler, 3, MidpointRounding.AwayFromZero),
                             Count = beerProduct.Amount,
-                            FirstVolume = (decimal)volume.Number / 1000,
+                            FirstVolume = (decimal)volume.Number / volumeMultipler,
                             ProductName = beerProduct.Size != null ? beerProduct.Product.Name + @" " + beerProduct.Size.Name : beerProduct.Product.Name,
                         };
 
