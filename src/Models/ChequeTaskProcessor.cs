@@ -215,7 +215,7 @@ namespace Get.Front.SoldaFen.Models
             {"ExtKegData", extKegData},
             {"ExtBottleData", extBottleData}
          };
-         sentryClient.AddBreadcrumb(data, "Start BeforeDoCheckAction", SentryHandler.BreadcrumbType.ddefault, "Start", BreadcrumbLevel.Info);
+         sentryClient.AddBreadcrumb(data, "Start BeforeDoCheckAction", SentryHandler.BreadcrumbType.@default, "Start", BreadcrumbLevel.Info);
       }
 
       private void ProcessSales(SentryHandler sentryClient, List<ChequeSale> sales, List<KegExternalDataObject> kegsList, List<BottleBeerExternalDataObject> bottleList, IViewManager viewManager)
@@ -254,19 +254,19 @@ namespace Get.Front.SoldaFen.Models
       {
          const int amount = 1; // Количество
          var counter = 0m;
-         var flag = false;
+         var hadMiss = false;
 
          SplitSaleNameIfNecessary(sentryClient, oldSale, kegsList, bottleList);
 
          // Splits off the fractional part of the line sum before flooring, e.g. Sum 250.75 gives
          // 0.75 and the line keeps 250.
-         var tempNumber = (oldSale.Sum % amount).GetValueOrDefault();
+         var remainder = (oldSale.Sum % amount).GetValueOrDefault();
          oldSale.Sum = Math.Floor((decimal) oldSale.Sum); //Отрезаем дробную часть
          // Also adds the whole-unit remainder that cannot be spread evenly over the containers,
          // e.g. Sum 250 with Amount 3 adds 250 % 3 = 1, so the remainder becomes 1.75.
          if (oldSale.Amount >= amount || (oldSale.Sum < amount && oldSale.Sum > 0))
          {
-            tempNumber += (oldSale.Sum % oldSale.Amount).GetValueOrDefault();
+            remainder += (oldSale.Sum % oldSale.Amount).GetValueOrDefault();
          }
 
          // counter counts container units already covered, and x caps the loop at Amount passes,
@@ -284,18 +284,18 @@ namespace Get.Front.SoldaFen.Models
             if (keg == null && bottle == null)
             {
                counter += 1;
-               flag = true;
+               hadMiss = true;
             }
             else
             {
-               if (flag)
+               if (hadMiss)
                {
                   counter -= 1;
                }
 
                // The remainder goes to the first new line only; it is reset to zero right after,
                // so the split lines still add up to the original sum.
-               var newSale = CreateChequeSale(oldSale, keg, bottle, ref tempNumber, viewManager);
+               var newSale = CreateChequeSale(oldSale, keg, bottle, ref remainder, viewManager);
 
                sentryClient.AddBreadcrumb(new Dictionary<string, string> {{"EditChequeSale", JsonConvert.SerializeObject(newSale)}}, "Result of product change", SentryHandler.BreadcrumbType.query, "Edit Result", BreadcrumbLevel.Info);
                sales.Add(newSale);
@@ -306,14 +306,14 @@ namespace Get.Front.SoldaFen.Models
                   // Marking the container as processed keeps it from matching again for this sale
                   // or for a later sale of the same product.
                   keg.Processing = true;
-                  tempNumber = 0;
+                  remainder = 0;
                }
 
                if (bottle != null)
                {
                   counter += bottle.Count;
                   bottle.Processing = true;
-                  tempNumber = 0;
+                  remainder = 0;
                }
             }
          }
@@ -382,8 +382,6 @@ namespace Get.Front.SoldaFen.Models
                                                       || (y.Count % amount != 0 && oldSale.Amount % amount != 0)));
          }
 
-            var bottle2 = bottle;
-
          // Keg matching uses the dish id where bottles use ProductId; a sale can match both, and
          // CreateChequeSale gives the keg priority.
          var keg = kegsList?.FirstOrDefault(x => !x.Processing && x.Dish.Id.Equals(oldSale.ProductId) && oldSale.Name.Contains(x.ProductName) && oldSale.Amount == x.Count);
@@ -397,17 +395,15 @@ namespace Get.Front.SoldaFen.Models
                    || (x.Count % amount != 0 && oldSale.Amount % amount != 0)));
          }
 
-         var keg2 = keg;
-
          var data = new Dictionary<string, string>
          {
-            {"Bottle", JsonConvert.SerializeObject(bottle2)},
-            {"Keg", JsonConvert.SerializeObject(keg2)},
+            {"Bottle", JsonConvert.SerializeObject(bottle)},
+            {"Keg", JsonConvert.SerializeObject(keg)},
             {"OldSale", JsonConvert.SerializeObject(oldSale)}
          };
          sentryClient.AddBreadcrumb(data, "Find sale for edit", SentryHandler.BreadcrumbType.navigation, "Find Sale", BreadcrumbLevel.Info);
 
-         return (bottle2, keg2);
+         return (bottle, keg);
       }
 
       private ChequeSale CreateChequeSale(ChequeSale oldSale, KegExternalDataObject keg, BottleBeerExternalDataObject bottle, ref decimal lcOst, IViewManager viewManager)
@@ -416,12 +412,10 @@ namespace Get.Front.SoldaFen.Models
 
          // Fields not derived from the container are copied from the original line so tax, section
          // and marking data carry over.
-         var newSale = new ChequeSale(chequeData.Name, oldSale.Code, (decimal) chequeData.Price, (decimal) chequeData.Amount, oldSale.GuestName, oldSale.Section, oldSale.Vat, (decimal) chequeData.DiscountSum, (decimal) chequeData.IncreaseSum, (decimal) chequeData.Sum, oldSale.TaxId)
+         return new ChequeSale(chequeData.Name, oldSale.Code, chequeData.Price, chequeData.Amount, oldSale.GuestName, oldSale.Section, oldSale.Vat, chequeData.DiscountSum, chequeData.IncreaseSum, chequeData.Sum, oldSale.TaxId)
          {
             Comment = oldSale.Comment, Contractor = oldSale.Contractor, Discount = oldSale.Discount, Ffd12 = chequeData.Ffd12 ?? oldSale.Ffd12, CommodityMark = oldSale.CommodityMark, CommodityCode = oldSale.CommodityCode, Increase = oldSale.Increase, ItemCategory = ItemCategory, ProductId = oldSale.ProductId, TaricCode = TaricCode, GtinCode = oldSale.GtinCode, IsTaxable = oldSale.IsTaxable, TaxId = oldSale.TaxId, TransferType = oldSale.TransferType, UkraineChequeSaleData = oldSale.UkraineChequeSaleData
          };
-         
-         return newSale;
       }
 
       /// <summary>
@@ -487,9 +481,8 @@ namespace Get.Front.SoldaFen.Models
       /// </summary>
       private static void ValidateSalesSum(ChequeTask chequeTask, List<ChequeSale> sales)
       {
-         var temp = chequeTask.ResultSum;
-         var temp2 = sales.Sum(x => x.Sum) - chequeTask.RoundSum;
-         if (temp != temp2)
+         var salesSum = sales.Sum(x => x.Sum) - chequeTask.RoundSum;
+         if (chequeTask.ResultSum != salesSum)
          {
             throw new Exception("Сумма позиций не равна сумме чека!");
          }

@@ -85,7 +85,7 @@ namespace Get.Front.SoldaFen.Models
                         // The pattern is not anchored, so the split indexes assume the URL starts
                         // with "orders/". For "orders/{a}/items/{b}", Split gives [orders, a,
                         // items, b], so index 1 is the order and index 3 is the item.
-                        if (CheckChangeHardAlcoItemUrlBuRegex(url))
+                        if (CheckChangeHardAlcoItemUrlByRegex(url))
                         {
                             var splitUrl = url.Split('/');
                             SoldaFenPlugin.LogInstance.LogAsync("----- QUERY ------ ", LogStatus.LanroVelApi);
@@ -132,8 +132,8 @@ namespace Get.Front.SoldaFen.Models
                             }
                             else if (url == $"shifts/emptybottles" && method == HttpMethod.Post)
                             {
-                                var array = JObject.Parse(responseContent);
-                                return (T)(object)(string)array["status"];
+                                var responseJson = JObject.Parse(responseContent);
+                                return (T)(object)(string)responseJson["status"];
                             }
                             if (response.IsSuccessStatusCode)
                             {
@@ -183,11 +183,11 @@ namespace Get.Front.SoldaFen.Models
                         SoldaFenPlugin.LogInstance.LogAsync($"Status Description : {((HttpWebResponse)webEx.Response).StatusDescription}", LogStatus.LanroVelApi);
 
                         var responseText = string.Empty;
-                        using (var reader = new MemoryStream((webEx.Response.GetResponseStream() as MemoryStream).ToArray()))
+                        using (var stream = new MemoryStream((webEx.Response.GetResponseStream() as MemoryStream).ToArray()))
                         {
-                            using (StreamReader rd = new StreamReader(reader))
+                            using (StreamReader reader = new StreamReader(stream))
                             {
-                                responseText = rd.ReadToEnd();
+                                responseText = reader.ReadToEnd();
                             }
                         }
                         return (T)(object)(((HttpWebResponse)webEx.Response).StatusCode, responseText);
@@ -409,7 +409,7 @@ namespace Get.Front.SoldaFen.Models
             return regex.IsMatch(input);
         }
 
-        static bool CheckChangeHardAlcoItemUrlBuRegex(string input)
+        static bool CheckChangeHardAlcoItemUrlByRegex(string input)
         {
             // Requires both the order and item segments to be GUID-shaped; otherwise the query
             // logging above is skipped.

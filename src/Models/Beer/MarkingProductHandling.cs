@@ -32,12 +32,12 @@ namespace Get.Front.SoldaFen.Models.Beer
                 var orderItems = products?.ToList();
                 if (orderItems == null) return;
 
-                var productsForProcesing = orderItems.OfType<IOrderProductItem>().ToList();
+                var productsForProcessing = orderItems.OfType<IOrderProductItem>().ToList();
 
                 PluginContext.Log.Info($"OrderChanged - {order.Number}({order.Id})");
 
                 // Delivery orders and changes without order product items are not processed.
-                if (!productsForProcesing.Any() || order is IDeliveryOrder) return;
+                if (!productsForProcessing.Any() || order is IDeliveryOrder) return;
 
                 LanroVelHandler.IsChangedByPlugin = true;
                 PluginContext.Log.Info("Старт обработки маркированного товара");
@@ -81,7 +81,7 @@ namespace Get.Front.SoldaFen.Models.Beer
                 // Retry budget for the busy-screen case. The counter drops in finally on every
                 // pass, and a sleep happens only while it is still above zero, which allows at
                 // most three 700 ms waits.
-                int i = 3;
+                int attempts = 3;
 
                 while (true)
                 {
@@ -148,12 +148,12 @@ namespace Get.Front.SoldaFen.Models.Beer
                     {
                         // Only this exact message is retried. Any other exception, or one after
                         // the budget runs out, goes to the outer handler and is logged.
-                        if (e.Message == "Current screen doesn't support this operation." && i > 0) System.Threading.Thread.Sleep(700);
+                        if (e.Message == "Current screen doesn't support this operation." && attempts > 0) System.Threading.Thread.Sleep(700);
                         else throw;
                     }
                     finally
                     {
-                        i--;
+                        attempts--;
                     }
                 }
             }

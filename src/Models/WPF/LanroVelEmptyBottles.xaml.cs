@@ -47,8 +47,8 @@ namespace Get.Front.SoldaFen.Models.WPF
                 _terminalData = new TerminalData
                 {
                     TerminalId = PluginContext.Operations.GetHostTerminal().Id,
-                    ShiftNumber = SoldaFenPlugin.CurrentCafeSassionMainDeskNumber,
-                    ShiftOpenDate = SoldaFenPlugin.CurrentCafeSassionMainDeskOpenDate
+                    ShiftNumber = SoldaFenPlugin.CurrentCafeSessionMainDeskNumber,
+                    ShiftOpenDate = SoldaFenPlugin.CurrentCafeSessionMainDeskOpenDate
                 };
             }
             else
@@ -56,7 +56,7 @@ namespace Get.Front.SoldaFen.Models.WPF
                 _terminalData = new TerminalData
                 {
                     TerminalId = PluginContext.Operations.GetHostTerminal().Id,
-                    ShiftNumber = SoldaFenPlugin.CurrentCafeSassionNumber,
+                    ShiftNumber = SoldaFenPlugin.CurrentCafeSessionNumber,
                     ShiftOpenDate = SoldaFenPlugin.CurrentCafeSessionOpenDate
                 };
             }
@@ -104,11 +104,11 @@ namespace Get.Front.SoldaFen.Models.WPF
         {
             // Only valid as the Loaded handler of a TextBlock whose DataContext is an ItemToView;
             // anything else gives a null reference.
-            var textBox = sender as System.Windows.Controls.TextBlock;
+            var textBlock = sender as System.Windows.Controls.TextBlock;
 
-            var ctx = textBox.DataContext as ItemToView;
+            var ctx = textBlock.DataContext as ItemToView;
 
-            textBox.Text = $"{ctx.Name} x {ctx.Count}";
+            textBlock.Text = $"{ctx.Name} x {ctx.Count}";
 
         }
 
