@@ -261,7 +261,7 @@ namespace Get.Front.SoldaFen
 
                 !MarkingDisabled
                     ? PluginContext.Notifications.OrderEditBarcodeScanned.Subscribe(MarkingBarCodeScanHandling
-                        .Proccessing)
+                        .Processing)
                     : Disposable.Empty,
 
                 #endregion

@@ -27,7 +27,7 @@ namespace Get.Front.SoldaFen.Marking
     {
         /// <summary> Добавление позиций по штрихкоду </summary>
         /// <returns></returns>
-        public static bool Proccessing((string barcode, IOrder order, IOperationService os, IViewManager viewManager) arg)
+        public static bool Processing((string barcode, IOrder order, IOperationService os, IViewManager viewManager) arg)
         {
             // Returns false for a missing order, a forbidden mark or any exception. Otherwise
             // returns true, even if no item was added.

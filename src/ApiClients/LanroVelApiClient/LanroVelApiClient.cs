@@ -345,7 +345,7 @@ namespace Get.Front.SoldaFen.ApiClients.LanroVelApiClient
                         // The URL is split on '/'. For "orders/{o}/items/{i}?receiptCount=2", part
                         // 1 is {o} and part 3 is "{i}?receiptCount=2", so the query string is
                         // logged with the item id.
-                        if (CheckChangeHardAlcoItemUrlBuRegex(url))
+                        if (CheckChangeHardAlcoItemUrlByRegex(url))
                         {
                             var urlParts = url.Split('/');
                             SoldaFenPlugin.LanroVelApiLogInstance.Log("----- QUERY ------ ");
@@ -590,7 +590,7 @@ namespace Get.Front.SoldaFen.ApiClients.LanroVelApiClient
         /// Not anchored. Both the order id and the item id must be hyphenated GUIDs for the query
         /// ids to be logged.
         /// </summary>
-        private static bool CheckChangeHardAlcoItemUrlBuRegex(string input)
+        private static bool CheckChangeHardAlcoItemUrlByRegex(string input)
         {
             Regex regex = new Regex(
                 @"orders/[0-9A-Fa-f]{8}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{12}/items/[0-9A-Fa-f]{8}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{12}",

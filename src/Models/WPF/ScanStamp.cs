@@ -64,7 +64,7 @@ namespace Get.Front.SoldaFen.Models.WPF
         /// Scanner input arrives as text characters; a carriage return ends the code, and every
         /// other character is appended to the buffer.
         /// </summary>
-        private void ScanStamp_PreviewKeyDown(object sender, TextCompositionEventArgs e)
+        private void ScanStamp_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             if (e.Text != "\r")
             {
@@ -106,7 +106,7 @@ namespace Get.Front.SoldaFen.Models.WPF
             
             // Subscribing here and unsubscribing after validation keeps keystrokes out of the
             // buffer while a result is shown.
-            PreviewTextInput += ScanStamp_PreviewKeyDown;
+            PreviewTextInput += ScanStamp_PreviewTextInput;
         }
 
         private void DisableScanning()
@@ -156,7 +156,7 @@ namespace Get.Front.SoldaFen.Models.WPF
             Button_Repeat.Visibility = Visibility.Visible;    
             Stamp.Content = _stamp;
 
-            PreviewTextInput -= ScanStamp_PreviewKeyDown;
+            PreviewTextInput -= ScanStamp_PreviewTextInput;
         }
     }
 }

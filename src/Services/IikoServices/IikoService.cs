@@ -1525,7 +1525,7 @@ namespace Get.Front.SoldaFen.Services.IikoServices
         /// Метод смены раскладки клавиатуры
         /// </summary>
         /// <param name="keyboardLayout"></param>
-        public static void ChangeKayboardLayout(string keyboardLayout)
+        public static void ChangeKeyboardLayout(string keyboardLayout)
         {
             // Flag 1 (KLF_ACTIVATE) loads and activates the layout. The request is then posted to
             // all top-level windows through HWND_BROADCAST.

@@ -39,7 +39,7 @@ namespace Get.Front.SoldaFen.UI.Bottle
         private readonly IOperationService _os;
 
         private const string ValidatedScanMarkMessage = "КОД МАРКИРОВКИ УСПЕШНО ОТСКАНИРОВАН";
-        private const string NotAvaibleScanMarkMessage = "ТОВАР БУДЕТ ПРОДАН С ПЕРЕДАЧЕЙ GTIN В ЧЕК";
+        private const string NotAvailableScanMarkMessage = "ТОВАР БУДЕТ ПРОДАН С ПЕРЕДАЧЕЙ GTIN В ЧЕК";
         private const string ScanMarkMessage = "ОТСКАНИРУЙТЕ КОД МАРКИРОВКИ";
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace Get.Front.SoldaFen.UI.Bottle
                     MarkInfo.Content = ValidatedScanMarkMessage;
                     break;
                 case MarkStatus.NotAvailable:
-                    MarkInfo.Content = NotAvaibleScanMarkMessage;
+                    MarkInfo.Content = NotAvailableScanMarkMessage;
                     break;
                 default:
                     MarkInfo.Content = ScanMarkMessage;
@@ -200,7 +200,7 @@ namespace Get.Front.SoldaFen.UI.Bottle
                     if (response.MarkStatus == MarkStatus.NotAvailable)
                     {
                         _localMarkingItem.MarkStatus = MarkStatus.NotAvailable;
-                        DisplayMarkingData(true, NotAvaibleScanMarkMessage);
+                        DisplayMarkingData(true, NotAvailableScanMarkMessage);
                         
                         if (IsAvailableToSaveGtinToServer())
                             SaveGtinToServer();
@@ -420,7 +420,7 @@ namespace Get.Front.SoldaFen.UI.Bottle
         {
             // PreviewTextInput delivers characters as the active keyboard layout maps them, so the
             // layout is switched before input is captured.
-            IikoService.ChangeKayboardLayout("00000409");
+            IikoService.ChangeKeyboardLayout("00000409");
             MarkInfo.Foreground = new SolidColorBrush
             {
                 Color = Colors.White

@@ -67,7 +67,7 @@ public class MarkingCodeInfo
     public string Version { get; set; }
 
     /// <summary>
-    /// Values outside ValidateStatus are cast from 0 by Validator.
+    /// Values outside ValidateStatus are read as ValidationError by Validator.
     /// </summary>
     [JsonProperty("errorCode")]
     public int ErrorCode { get; set; }

@@ -61,7 +61,7 @@ namespace Get.Front.SoldaFen.Models.WPF.Bottle {
         /// Typed or scanned text is collected into the working code. Enter ("\r") ends the code and
         /// runs the checks, and is never appended itself.
         /// </summary>
-        private void ScanMark_PreviewKeyDown(object sender, TextCompositionEventArgs e)
+        private void ScanMark_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             if (e.Text == "\r")
             {
@@ -110,7 +110,7 @@ namespace Get.Front.SoldaFen.Models.WPF.Bottle {
             PluginContext.Log.Info($"Отсканирован код маркировки {_localMarkingItem.ProductName}({_localMarkingItem.OrderItemId}): {_localMarkingItem.Cis}");
             // Input is detached first, so keys pressed after Enter are not appended while the code
             // is checked. Repeat reattaches it.
-            PreviewTextInput -= ScanMark_PreviewKeyDown;
+            PreviewTextInput -= ScanMark_PreviewTextInput;
             KeyDown -= OnKeyDown;
 
             var company = LanroVelHandler.LegalPersonsList.FirstOrDefault(x => x.LanroVelToken.Equals(_item.Token));
@@ -256,7 +256,7 @@ namespace Get.Front.SoldaFen.Models.WPF.Bottle {
         {
             // Switches to the US English layout (00000409) before keystrokes are accepted as code
             // characters.
-            LanroVelHelper.ChangeKayboardLayout("00000409");
+            LanroVelHelper.ChangeKeyboardLayout("00000409");
             MarkInfo.Foreground = new SolidColorBrush(Colors.White);
             MarkInfo.Content = "ОТСКАНИРУЙТЕ КОД МАРКИРОВКИ";
             MarkMessage.Visibility = Visibility.Hidden;
@@ -265,7 +265,7 @@ namespace Get.Front.SoldaFen.Models.WPF.Bottle {
             Mark.Content = string.Empty;
             // The handlers are added with +=, so this must only run while they are detached.
             // Otherwise each keystroke would be added twice.
-            PreviewTextInput += ScanMark_PreviewKeyDown;
+            PreviewTextInput += ScanMark_PreviewTextInput;
             KeyDown += OnKeyDown;
         }
 
@@ -273,7 +273,7 @@ namespace Get.Front.SoldaFen.Models.WPF.Bottle {
         {
             Button_Ok.Visibility = Visibility.Visible;
             Button_Repeat.Visibility = Visibility.Visible;
-            PreviewTextInput -= ScanMark_PreviewKeyDown;
+            PreviewTextInput -= ScanMark_PreviewTextInput;
             KeyDown -= OnKeyDown;
         }
     }
